@@ -34,11 +34,20 @@ namespace PlayerLogic
 			string exePath = Assembly.GetEntryAssembly().Location;
 			DirectoryInfo dir = new DirectoryInfo(Path.GetDirectoryName(exePath));
 			FileInfo[] dlls = dir.GetFiles("*.dll");
+			// LoadFrom, not LoadFile: LoadFile gives each DLL a context of its own, whose
+			// BehaviourAttribute is not this one, so no behaviour was found.
 			foreach (var din in dlls)
-				assemblies.Add(Assembly.LoadFile(din.FullName));
+			{
+				try { assemblies.Add(Assembly.LoadFrom(din.FullName)); }
+				catch (BadImageFormatException) { }
+			}
 			List<Type> list = new List<Type>();
 			foreach (var din in assemblies)
-				list.AddRange(din.GetTypes());
+			{
+				// A DLL whose dependencies are not all beside it still lends the types that load.
+				try { list.AddRange(din.GetTypes()); }
+				catch (ReflectionTypeLoadException e) { list.AddRange(e.Types.Where(t => t != null)); }
+			}
 			foreach (var t in list)
 			{
 				BehaviourAttribute[] dynClasses = (BehaviourAttribute[])t.GetCustomAttributes(typeof(BehaviourAttribute), false);

@@ -81,7 +81,7 @@ public class GameStatus
         {
             // Per-frame displacement, divided as integers by frameFactor; this is the raw sample
             // before smoothing. A move of 7 pixels over frameFactor 2 counts as 3.
-            int dx = (x - asteroidsOld[previousIndex].X) / frameFactor, dy = (y - asteroidsOld[previousIndex].Y) / frameFactor;
+            int dx = Utility.normalizeX(x - asteroidsOld[previousIndex].X) / frameFactor, dy = Utility.normalizeY(y - asteroidsOld[previousIndex].Y) / frameFactor;
             asteroids[numAsteroids].HasDirection = true;
             if (asteroidsOld[previousIndex].HasDirection)
             {

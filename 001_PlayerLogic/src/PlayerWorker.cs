@@ -424,8 +424,8 @@ namespace PlayerLogic
 									game.saucer.HasDirection = true;
 									// Velocity is divided by frames elapsed so a gap does not
 									// inflate the speed.
-									game.saucer.DX = (x - game.saucer.X) / frameFactor;
-									game.saucer.DY = (y - game.saucer.Y) / frameFactor;
+									game.saucer.DX = Utility.normalizeX(x - game.saucer.X) / frameFactor;
+									game.saucer.DY = Utility.normalizeY(y - game.saucer.Y) / frameFactor;
 								}
 								else
 								{
@@ -540,8 +540,8 @@ namespace PlayerLogic
 								case 1:
 								{
 									game.hasShip = true;
-									game.shipDX = (x - game.shipX) / frameFactor;
-									game.shipDY = (y - game.shipY) / frameFactor;
+									game.shipDX = Utility.normalizeX(x - game.shipX) / frameFactor;
+									game.shipDY = Utility.normalizeY(y - game.shipY) / frameFactor;
 									game.shipX = x;
 									game.shipY = y;
 									float shipSize = (float)Math.Sqrt((shipOX - dx) * (shipOX - dx) + (shipOY - s) * (shipOY - s));
