@@ -9,10 +9,7 @@ using CyvovelAI.Utils;
 using TelraVan.Interfaces;
 using TelraVan.Player;
 using TelraVan.Player.PlayableScript;
-using PlayerLogic.Helpers;
 using PlayerLogic.Interfaces.WebPlayer;
-using PlayerLogic.PlayerPlugins.PlayerUtils.Complex;
-using PlayerLogic.PlayerPlugins.Players;
 using System.Text.Json;
 
 namespace PlayerLogic;

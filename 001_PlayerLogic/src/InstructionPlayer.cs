@@ -46,7 +46,7 @@ public class InstructionPlayer : IInstructionPlayer
             EvaluationResult evaluationResult = variablesResolver.Resolve(instruction);
             // A resolve error stops the run before the play runner is called, so no value or
             // parameter is recorded.
-            if (evaluationResult.Status == ExpressionResultStatus.Error)
+            if (evaluationResult.Status == ExpressionResultStatus.Failed)
             {
                 logger.Error(LogCyvovelContext.ExecuteWebInstruction, $"Error occurred while trying to resolve variables for instruction number {instruction.Number} with Id {instruction.Uid}:  {(instruction.UsingSensitiveData.GetValueOrDefault() ? Constants.SensitiveString : instruction.DisplayText)}");
                 return InstructionExecutePluginResult.BuildErrorResult("Failed to resolve expression: " + (evaluationResult.Result ?? Cyvovel.Gui.Common.Localization.CyvovelStrings.ExpressionResolverErrorMessage));

@@ -114,7 +114,7 @@ namespace PlayerLogic.Commands
 
                 // A failed status carries the reply body as its back trace, unless the body is
                 // empty.
-                List<string> backTrace =
+                string[] backTrace =
                     string.IsNullOrEmpty(result) ? null : [result];
                 return InstructionExecutePluginResult.BuildErrorResult(
                                                       $"Error executing API call command - Status Code: {(int)responseStatusCode}",

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using NLog;
 using TelraVan.Player;
 using Cyvovel.Infra;
-using Cyvovel.Infra.Data;
 using Cyvovel.Infra.Data.Enums;
 using Cyvovel.Infra.Log;
 

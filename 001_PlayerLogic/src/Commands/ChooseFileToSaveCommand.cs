@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using NLog;
 using TelraVan.Player;
 using Cyvovel.Infra;
-using Cyvovel.Infra.Data;
 using Cyvovel.Infra.Data.Enums;
 using Cyvovel.Infra.Log;
 using Cyvovel.Infra.Utils.win;

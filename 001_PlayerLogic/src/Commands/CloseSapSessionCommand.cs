@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using NLog;
 using Cyvovel.Infra;
-using Cyvovel.Infra.Data;
 using Cyvovel.Infra.Data.Enums;
 using Cyvovel.Infra.Log;
 using TelraVan.Player;

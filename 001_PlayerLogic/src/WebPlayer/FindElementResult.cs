@@ -44,8 +44,8 @@ namespace PlayerLogic.WebPlayer
             IDictionary<Guid,
                 FindElementResultStatus> locatorRunStatuses,
             string actualXpath,
-            IDictionary<Guid, TextConditionStatus> textConditionStatuses,
-            IDictionary<Guid, bool> embeddedDocumentsListRunStatuses,
+            IDictionary<Guid, TextConditionStatus> textConditionStatuses = null,
+            IDictionary<Guid, bool> embeddedDocumentsListRunStatuses = null,
             Dictionary<string, Dictionary<string, ColumnMismatchInfo>> mismatchColumns = null,
             bool ruleUpdated = false)
         {

@@ -1,23 +1,15 @@
 using CyvovelAI.Interfaces;
 using CyvovelAI.Models;
 using CyvovelAI.Models.DomBasedRequests;
-using TelraVan.HTTP;
 using TelraVan.Interfaces;
 using TelraVan.Player.PlayableScript;
-using TelraVan.Utils.ParamateresHandling;
 using TelraVan.WebRecorder.Model;
 using PlayerLogic.Interfaces.WebPlayer;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Cyvovel.Infra.Log;
-using TelraVan.WebRecorder.Model.Language;
-using TelraVan.Communication.ResponsesToAii;
 using TelraVan;
-using TelraVan.Csharp;
-using TelraVan.DTO;
-using TelraVan.Net;
 using TelraVan.Player;
-using PlayerLogic.Exceptions;
 
 namespace PlayerLogic.WebPlayer
 {
@@ -157,7 +149,7 @@ namespace PlayerLogic.WebPlayer
                     if (theWord == null || theWord == "")
                     {
                         // Maintain instructionText before replacements, to be given to AI with screenshot, which better identify what element we are trying to click.
-                        string userPrompt = $"Input:\r\n" + $"<<<{nameof(Sentence)}\r\n{instructionText}\r\n{nameof(Sentence)}>>>";
+                        string userPrompt = $"Input:\r\n" + $"<<<Sentence\r\n{instructionText}\r\nSentence>>>";
                         List<AiMessageContent> content = new() { AiMessageContent.Text(userPrompt), AiMessageContent.Screenshot(screenshot) };
 
                         try
@@ -457,7 +449,7 @@ namespace PlayerLogic.WebPlayer
         {
             // An integrator is created when none exists yet for this instruction, so this call can
             // start a new automation session.
-            IWebAutomationIntegrator webAutomationIntegrator = await webAutomationIntegratorsRepository.GetIntegrator(webInstruction, createNewInstanceIfThereIsNone: true, token);
+            IWebAutomationIntegrator webAutomationIntegrator = await webAutomationIntegratorsRepository.GetIntegrator(webInstruction, true, token);
             string aiRawResponse = null;
             // The rule argument is passed as null, and instructionConfiguration is passed through
             // unchanged.
@@ -498,8 +490,8 @@ namespace PlayerLogic.WebPlayer
                 try
                 {
                     string userPrompt = $"Input:\r\n" +
-                                        $"<<<{nameof(Sentence)}\r\n{instructionText}\r\n{nameof(Sentence)}>>>\r\n\r\n" +
-                                        $"<<<{nameof(Htmls)}\r\n{tempRequest.Query}\r\n{nameof(Htmls)}>>>";
+                                        $"<<<Sentence\r\n{instructionText}\r\nSentence>>>\r\n\r\n" +
+                                        $"<<<Htmls\r\n{tempRequest.Query}\r\nHtmls>>>";
                     List<AiMessageContent> content = new() { AiMessageContent.Text(userPrompt), AiMessageContent.Screenshot(screenshot) };
                     AiResponse aiResponse = await aiPromptService.AskWithPromptAsync(
                         AiRequestType.XpathGeneration, 
@@ -598,7 +590,7 @@ namespace PlayerLogic.WebPlayer
                 try
                 {
                     string userPrompt = $"Input:\r\n" +
-                                        $"<<<{nameof(Sentence)}\r\n{instructionText}\r\n{nameof(Sentence)}>>>";
+                                        $"<<<Sentence\r\n{instructionText}\r\nSentence>>>";
                     List<AiMessageContent> content = new() { AiMessageContent.Text(userPrompt), AiMessageContent.Screenshot(screenshot) };
                     AiResponse aiResponse = await aiPromptService.AskWithPromptAsync(
                         AiRequestType.BackendInitiated,

@@ -1,22 +1,17 @@
 using NLog;
 using Cyvovel.Infra.Log;
-using CyvovelAI.Constants;
 using CyvovelAI.Interfaces;
 using CyvovelAI.Models;
 using CyvovelAI.Models.DomBasedRequests;
 using CyvovelAI.Prompts.Utils;
-using Cyvovel.DTOs.WebRecorder;
 using TelraVan.WebRecorder.Model;
 using PlayerLogic.WebPlayer.WebSelectors;
 using System.Text.RegularExpressions;
 using HtmlAgilityPack;
 using System.Linq;
-using TelraVan.Helpers;
 using TelraVan.Player.PlayableScript;
 using PlayerLogic.Interfaces.WebPlayer;
 using Newtonsoft.Json;
-using static TelraVan.Webrecorder;
-using TelraVan.SelectorOptimizer;
 using TelraVan.Interfaces;
 using OpenQA.Selenium;
 

@@ -1,12 +1,10 @@
 using HtmlAgilityPack;
 using CyvovelAI.Interfaces;
-using PlayerLogic.Interfaces.PlayerLogic.Interfaces;
 using System.Text;
 using CyvovelAI.Models;
 using CyvovelAI.Models.DomBasedRequests;
 using TelraVan.WebRecorder.Model;
 using PlayerLogic.Interfaces.WebPlayer;
-using PlayerLogic.CyvovelGuiCommon;
 using Cyvovel.Infra.Log;
 using LogCyvovelContext = Cyvovel.Infra.Log.LogCyvovelContext;
 

@@ -1,7 +1,6 @@
 using HtmlAgilityPack;
 using Cyvovel.Infra.Log;
 using TelraVan.Player.PlayableScript;
-using TelraVan.Player.PlayPayloads.WebTask;
 using TelraVan.WebRecorder.Context;
 using PlayerLogic.Interfaces.WebPlayer;
 using System;
@@ -11,7 +10,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using static PlayerLogic.WebPlayer.WebInstructionPlayerHelper;
 
 namespace PlayerLogic.WebPlayer
 {

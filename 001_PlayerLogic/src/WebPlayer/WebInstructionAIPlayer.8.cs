@@ -16,7 +16,6 @@ using CyvovelAI.Models.DomBasedRequests;
 using TelraVan.Interfaces;
 using TelraVan.Player.PlayableScript;
 using TelraVan.WebRecorder.Model;
-using CyvovelGuiCommon.FailureReportGenerator;
 using PlayerLogic.Interfaces.WebPlayer;
 using PlayerLogic.Utils;
 using PlayerLogic.WebPlayer.WebSelectors;

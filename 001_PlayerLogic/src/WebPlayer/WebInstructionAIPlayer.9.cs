@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Cyvovel.Infra.Log;
-using CyvovelAI.Impl;
 using CyvovelAI.Interfaces;
 using CyvovelAI.Models;
 using CyvovelAI.Models.DomBasedRequests;
@@ -13,8 +12,6 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Threading;
 using PlayerLogic.Interfaces.WebPlayer;
-using PlayerLogic.Utils.ErrorRecovery;
-using Action = TelraVan.Player.PlayableScript.Action;
 using Match = System.Text.RegularExpressions.Match;
 using MatchCollection = System.Text.RegularExpressions.MatchCollection;
 using Regex = System.Text.RegularExpressions.Regex;
@@ -35,10 +32,10 @@ namespace PlayerLogic.WebPlayer
         /// failure path both lists are null and the message is set; on success the message is null
         /// and the click list may be empty but never null.
         /// </summary>
-        private async Task<(List<WebSelector> toHealSelectors, string message, List<WebSelector> newSelectors)> HealCellNotFound(
+        public async Task<(List<WebSelector> toHealSelectors, string message, List<WebSelector> newSelectors)> HealTableCellNotFound(
             PlayableScriptWebInstruction webInstruction,
-            IWebAutomationIntegrator webAutomationIntegrator,
             string screenshot,
+            IWebAutomationIntegrator webAutomationIntegrator,
             CancellationToken token)
         {
             string plainInstructionText = "";

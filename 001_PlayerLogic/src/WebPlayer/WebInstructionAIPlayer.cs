@@ -6,25 +6,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using HtmlAgilityPack;
-using CyvovelInfra.Web;
 using WebRecorder.Common.Context;
 using Cyvovel.Infra.Log;
 using Microsoft.Playwright;
 using Newtonsoft.Json;
 using OpenQA.Selenium;
 using OpenQA.Selenium.DevTools;
-using OpenQA.Selenium.DevTools.V85.DOM;
-using OpenQA.Selenium.DevTools.V85.DOMSnapshot;
 using OpenQA.Selenium.Support.Extensions;
 using Cyvovel.Gui.Common.Localization;
-using PlayerLogic.WebPlayer.XpathBuilderLogic;
-using ai = Cyvovel.DevTeam.Ai;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 using JsonNode = System.Text.Json.Nodes.JsonNode;
 using JsonArray = System.Text.Json.Nodes.JsonArray;
 using JsonObject = System.Text.Json.Nodes.JsonObject;
-using Cyvovel.Localization;
-using Cyvovel.UILogic.TestPlan;
 using CyvovelAI.Interfaces;
 using CyvovelAI.Models;
 using CyvovelAI.Models.DomBasedRequests;
@@ -32,7 +25,6 @@ using CyvovelAI.Utils;
 using TelraVan;
 using Cyvovel.Infra;
 using Cyvovel.Infra.Interfaces;
-using TelraVan.Exceptions;
 using TelraVan.Extensions;
 using TelraVan.Interfaces;
 using TelraVan.Rules.Reader;
@@ -41,24 +33,13 @@ using TelraVan.Player;
 using TelraVan.Player.PlayableScript;
 using TelraVan.Rules;
 using System.IO;
-using TelraVan.Player.ConfigurationGroup;
-using TelraVan.Player.Result;
-using TelraVan.Web;
 using TelraVan.WebRecorder;
 using TelraVan.WebRecorder.Model;
 using PlayerLogic.WebPlayer.WebSelectors;
-using Cyvovel.InfraIntegration.ElementRecognition;
 using Cyvovel.Infra.Data.Enums;
-using PlayerLogic.Exceptions;
 using PlayerLogic.Interfaces.WebPlayer;
-using CyvovelBuildManager;
-using Cyvovel.DevTeam.Ai;
 using System;
-using Cyvovel.Infra.Constants;
 using JsonSerializerOptions = System.Text.Json.JsonSerializerOptions;
-using Cyvovel.Infra.Extensions;
-using CyvovelAI.Constants;
-using TelraVan.Web.Dom;
 
 namespace PlayerLogic.WebPlayer;
 
@@ -141,7 +122,7 @@ public partial class WebInstructionAIPlayer : InstructionAIPlayer
         }
         else
         {
-            htmlSnippet = FindAndWrapElements([html], false, false, false);
+            htmlSnippet = FindAndWrapElements([html], false, false, false, null);
         }
 
 
@@ -594,7 +575,7 @@ public partial class WebInstructionAIPlayer : InstructionAIPlayer
             };
 
             // Simplify DOM for AI
-            SetMinimizedHtmlForAi(request, null, webAutomationIntegrator, isGuiValidation: true);
+            SetMinimizedHtmlForAi(request, null, webAutomationIntegrator, true);
 
             var response = await aiService.AskAsync(request, token, instructionExecuteManager);
 

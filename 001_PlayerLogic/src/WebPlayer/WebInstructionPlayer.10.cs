@@ -17,24 +17,15 @@ using OpenQA.Selenium;
 using TelraVan.Interfaces;
 using TelraVan.Player;
 using TelraVan.Utils;
-using WebRecorder.HandleXPaths.HandlerUtils;
-using TelraVan.WebRecorder.Provider;
 using TelraVan.WebRecorder.Model;
-using Cyvovel.Infra.Data.Entities;
 using Cyvovel.Infra.Data.Enums;
 using NLog;
 using Microsoft.Extensions.DependencyInjection;
-using CyvovelInfra.Services.WebAutomation;
 using Point = System.Drawing.Point;
-using PlaywrightWebRecorder;
-using PlaywrightWebRecorder.Interfaces.ElementFinder;
-using PlaywrightWebRecorder.Utils;
 using PlayerLogic.WebPlayer.Playwright;
 using PlayerLogic.WebPlayer.Selenium;
-using Cyvovel.Gui.Common.Controllers.AlmSettings;
 using Newtonsoft.Json.Linq;
 using OpenQA.Selenium.Support.Events;
-using CyvovelInfra.WebDriverPool;
 
 namespace PlayerLogic.WebPlayer
 {
@@ -66,7 +57,7 @@ namespace PlayerLogic.WebPlayer
                         // after the run has been cancelled.
                         if (TelraVan.Utils.LocalScreenshotsUtil.IsBackdoorOn() || instructionConfiguration.ShouldTakeScreenshots)
                         {
-                            retrieveResult.Screenshot = await TakeScreenshot(webInstruction, webAutomationIntegrator, CancellationToken.None, shouldTakeScreenshot: true, waitForPageLoaded: true);
+                            retrieveResult.Screenshot = await TakeScreenshot(webInstruction, webAutomationIntegrator, CancellationToken.None, shouldTakeScreenshot: true);
                             retrieveResult.Screenshot = DrawBorderOnElement(retrieveResult.Screenshot, elementWrapper, webAutomationIntegrator);
                             retrieveResult.ScreenshotId = Guid.NewGuid();
                         }
@@ -110,7 +101,7 @@ namespace PlayerLogic.WebPlayer
                 if (IsButtonDisabled(elementWrapper))
                 {
                     screenshotUrlOfFailedInstruction = await TakeScreenshot(webInstruction, webAutomationIntegrator, shouldTakeScreenshot: instructionConfiguration.ShouldTakeScreenshots, 
-                        cancellationToken: CancellationToken.None, waitForPageLoaded: true);
+                        token: CancellationToken.None);
                     screenshotUrlOfFailedInstruction = this.DrawBorderOnElement(screenshotUrlOfFailedInstruction, elementWrapper, webAutomationIntegrator);
                     // This runs before the error result is built, so a user's cancel request is
                     // applied before this failure returns.
@@ -130,7 +121,7 @@ namespace PlayerLogic.WebPlayer
                 if (IsTextEntry(webInstruction) && !TryResolveTextEditableTarget(ref elementWrapper))
                 {
                     screenshotUrlOfFailedInstruction = await TakeScreenshot(webInstruction, webAutomationIntegrator,
-                        shouldTakeScreenshot: instructionConfiguration.ShouldTakeScreenshots, cancellationToken: CancellationToken.None, waitForPageLoaded: true);
+                        shouldTakeScreenshot: instructionConfiguration.ShouldTakeScreenshots, token: CancellationToken.None);
                     screenshotUrlOfFailedInstruction = this.DrawBorderOnElement(screenshotUrlOfFailedInstruction, elementWrapper, webAutomationIntegrator);
                     instructionExecuteManager.CancelExecutionIfUserRequested(webInstruction.Uid);
                     executeResult = WebInstructionPlayerResult.BuildErrorResult(screenshotUrlOfFailedInstruction,
@@ -203,7 +194,7 @@ namespace PlayerLogic.WebPlayer
             {
                 logger.Error(invalidOperationException, LogCyvovelContext.ExecutableInstruction, "Failed to execute Web Instruction: ");
                 screenshotUrlOfFailedInstruction = await TakeScreenshot(webInstruction, webAutomationIntegrator, shouldTakeScreenshot: instructionConfiguration.ShouldTakeScreenshots, 
-                    cancellationToken: CancellationToken.None, waitForPageLoaded: true);
+                    token: CancellationToken.None);
                 executeResult = WebInstructionPlayerResult.BuildErrorResult(screenshotUrlOfFailedInstruction, "No matching value found in the element", 
                     ErrorCodes.ValidationInstructionValueMismatchWithActualValuePlayError);
                 // This saves under the ScreenshotId from BuildErrorResult, whether or not
@@ -215,7 +206,7 @@ namespace PlayerLogic.WebPlayer
             {
                 logger.Error(exception, LogCyvovelContext.ExecutableInstruction, "Failed to execute Web Instruction: ");
                 screenshotUrlOfFailedInstruction = await TakeScreenshot(webInstruction, webAutomationIntegrator, shouldTakeScreenshot: instructionConfiguration.ShouldTakeScreenshots, 
-                    cancellationToken: CancellationToken.None, waitForPageLoaded: true);
+                    token: CancellationToken.None);
                 executeResult = WebInstructionPlayerResult.BuildErrorResult(screenshotUrlOfFailedInstruction, "The element is overlayed, could not be clicked.", ErrorCodes.NotFoundToRetrieveElement);
                 TelraVan.Utils.LocalScreenshotsUtil.SaveScreenshotsLocally(screenshotUrlOfFailedInstruction, executeResult.ScreenshotId.ToString(), "Playback");
                 return executeResult;
@@ -224,7 +215,7 @@ namespace PlayerLogic.WebPlayer
             {
                 logger.Error(elementNotInteractableException, LogCyvovelContext.ExecutableInstruction, "Failed to execute Web Instruction: ");
                 screenshotUrlOfFailedInstruction = await TakeScreenshot(webInstruction, webAutomationIntegrator, shouldTakeScreenshot: instructionConfiguration.ShouldTakeScreenshots, 
-                    cancellationToken: CancellationToken.None, waitForPageLoaded: true);
+                    token: CancellationToken.None);
                 executeResult = WebInstructionPlayerResult.BuildErrorResult(screenshotUrlOfFailedInstruction, "The element is not interactable.", ErrorCodes.NotInteractableElement);
                 TelraVan.Utils.LocalScreenshotsUtil.SaveScreenshotsLocally(screenshotUrlOfFailedInstruction, executeResult.ScreenshotId.ToString(), "Playback");
                 return executeResult;
@@ -233,7 +224,7 @@ namespace PlayerLogic.WebPlayer
             {
                 logger.Error(elementStateException, "Failed to execute Web Instruction: ");
                 screenshotUrlOfFailedInstruction = await TakeScreenshot(webInstruction, webAutomationIntegrator, shouldTakeScreenshot: instructionConfiguration.ShouldTakeScreenshots, 
-                    cancellationToken: CancellationToken.None, waitForPageLoaded: true);
+                    token: CancellationToken.None);
                 executeResult = WebInstructionPlayerResult.BuildErrorResult(screenshotUrlOfFailedInstruction, "The element is in an invalid state.", ErrorCodes.InvalidStateElement);
                 TelraVan.Utils.LocalScreenshotsUtil.SaveScreenshotsLocally(screenshotUrlOfFailedInstruction, executeResult.ScreenshotId.ToString(), "Playback");
                 return executeResult;
@@ -241,7 +232,7 @@ namespace PlayerLogic.WebPlayer
             catch(JavaScriptException jsException)
             {
                 screenshotUrlOfFailedInstruction = await TakeScreenshot(webInstruction, webAutomationIntegrator, shouldTakeScreenshot: instructionConfiguration.ShouldTakeScreenshots, 
-                    cancellationToken: CancellationToken.None, waitForPageLoaded: true);
+                    token: CancellationToken.None);
                 // Script errors are reported with the InvalidStateElement code, using the
                 // extracted text.
                 string errorMessage = ExtractErrorMessageFromJavascriptError(jsException.Message);
@@ -253,7 +244,7 @@ namespace PlayerLogic.WebPlayer
             {
                 logger.Error(exception, LogCyvovelContext.ExecutableInstruction, "Failed to execute Web Instruction: ");
                 screenshotUrlOfFailedInstruction = await TakeScreenshot(
-                    webInstruction, webAutomationIntegrator, shouldTakeScreenshot: instructionConfiguration.ShouldTakeScreenshots, cancellationToken: CancellationToken.None, waitForPageLoaded: true);
+                    webInstruction, webAutomationIntegrator, shouldTakeScreenshot: instructionConfiguration.ShouldTakeScreenshots, token: CancellationToken.None);
                 executeResult = WebInstructionPlayerResult.BuildErrorResult(screenshotUrlOfFailedInstruction, CyvovelStrings.PlayerInstructionRunUnhandledException, ErrorCodes.Failure);
                 TelraVan.Utils.LocalScreenshotsUtil.SaveScreenshotsLocally(screenshotUrlOfFailedInstruction, executeResult.ScreenshotId.ToString(), "Playback");
                 return executeResult;

@@ -197,7 +197,7 @@ namespace PlayerLogic.WebPlayer
 				        InstructionIndicationQueue.Enqueue(new InstructionIndication(webInstruction.Uid, "PERFORMING_ACTION"));
 			        }
 
-                    instructionResult = await ExecuteWebInstruction(webInstruction, webAutomationIntegrator, findElementResult.ElementFound, instructionConfiguration);
+                    instructionResult = await ExecuteWebInstruction(webInstruction, webAutomationIntegrator, findElementResult.ElementFound, instructionConfiguration, CancellationToken.None);
 
                     // The search diagnostics are copied onto the execute result so both are
                     // reported together.

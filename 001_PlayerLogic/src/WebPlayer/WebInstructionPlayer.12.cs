@@ -374,7 +374,7 @@ namespace PlayerLogic.WebPlayer
                     {
                         // The error detail includes the script error. If it comes back null, the
                         // generic message is used instead.
-                        var errorDetail = _cyvovelJavascriptHelper.GetScriptExecutionError(result, includeScriptError: true);
+                        var errorDetail = _cyvovelJavascriptHelper.GetScriptExecutionError(result);
                         logger.Error(LogCyvovelContext.Player, $"Script execution failed: {errorDetail}");
                         return new WebInstructionPlayerResult(
                             InstructionRunStatus.Failed,

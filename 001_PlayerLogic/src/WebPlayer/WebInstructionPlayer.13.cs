@@ -10,7 +10,7 @@ namespace PlayerLogic.WebPlayer
         /// Returns true only when a wait was requested and performed; a null instruction, a missing
         /// mode or WaitTimeMode.None all return false without queuing an indication.
         /// </summary>
-        private async Task<bool> WaitForNetworkIdleIfNeededAsync(PlayableScriptWebInstruction webInstruction,
+        private async Task<bool> WaitForNetworkIdleBeforeExecutionAsync(PlayableScriptWebInstruction webInstruction,
             IWebAutomationIntegrator webAutomationIntegrator)
         {
             if (webInstruction?.WaitTimeMode == null || webInstruction.WaitTimeMode == WaitTimeMode.None)

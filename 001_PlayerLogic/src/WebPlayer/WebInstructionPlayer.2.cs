@@ -3,35 +3,16 @@ using NLog.Targets;
 using OpenQA.Selenium.Chrome;
 using OpenQA.Selenium.Support.UI;
 using Cyvovel.Infra.Data.Enums;
-using Cyvovel.Infra.General;
 using Cyvovel.Infra.Interfaces;
 using Cyvovel.Infra.Log;
 using Cyvovel.Infra.Utils;
 using Cyvovel.Infra.Utils.Http;
-using CyvovelAI.Utils.Recorder;
-using CyvovelAI.Utils.WebRecorder;
-using TelraVan.Managers;
-using TelraVan.Models;
 using TelraVan.Player;
-using TelraVan.Player.Exceptions;
 using TelraVan.Player.PlayableScript;
 using TelraVan.Utils;
-using TelraVan.WebRecorder.Analyzer;
 using TelraVan.WebRecorder.Model;
 using PlayerLogic.Interfaces.WebPlayer;
-using PlayerLogic.StepsExecute.Operations.WebSelectors;
-using PlayerLogic.WebPlayer.HealingProviders;
-using PlayerLogic.WebPlayer.Interfaces;
-using PlayerLogic.WebPlayer.SelectorCheckers;
 using PlayerLogic.WebPlayer.WebSelectors;
-using PlayerLogic.WebPlayer.WebSelectors.FindTableRowHealingHandlers;
-using PlayerLogic.WebPlayer.WebSelectors.Handlers.Healing;
-using PlayerLogic.WebPlayer.WebSelectors.Interfaces;
-using PlayerLogic.WebPlayer.WebSelectors.Mouse;
-using PlayerLogic.WebPlayer.WebSelectors.RuntimeFinders;
-using PlayerLogic.WebPlayer.WebSelectors.Wrappers;
-using PlayerLogic.WebPlayer.WebSelectors.WebExceptions;
-using PlayerLogic.WebPlayer.WebSelectors.WebManagers;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -48,7 +29,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using WebRecorderUtils.Common;
 using IWebElement = OpenQA.Selenium.IWebElement;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 
@@ -206,13 +186,13 @@ namespace PlayerLogic.WebPlayer
 
                     InstructionIndicationQueue.Enqueue(new InstructionIndication(webInstruction.Uid, $"Scrolling..."));
 
-                    // Scrolling stops after at most 20 scroll steps. A null result means the
-                    // target word never appeared in the container.
+                    // Scrolling stops after at most 20 scroll steps per direction. A null result
+                    // means the target word never appeared in the container.
                     scrolledElement = await RuleDrivenPreparation.ScrollToValueAsync(
                         scrollInfo.ScrollContainerXpath, scrollInfo.TargetWordXpathTemplate,
                         targetWord!, scrollInfo.Direction ?? "vertical",
                         webAutomationIntegrator, token,
-                        maxScrolls: 20);
+                        maxScrollsPerDirection: 20);
                 }
 
                 string? scrollbarHandleXpath = null;
@@ -472,9 +452,9 @@ namespace PlayerLogic.WebPlayer
         /// </summary>
         private static bool IsRecordedElementText(PlayableScriptWebInstruction webInstruction, string value)
         {
-            string? normalizedValue = NormalizeText(value);
+            string? normalizedValue = CollapseText(value);
             return new[] { webInstruction.DomElementText, webInstruction.SelectedValue }
-                .Select(NormalizeText)
+                .Select(CollapseText)
                 .Any(text => text.Length > 0 &&
                              string.Equals(text, normalizedValue, StringComparison.OrdinalIgnoreCase));
         }

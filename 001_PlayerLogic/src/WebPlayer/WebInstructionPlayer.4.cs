@@ -1,51 +1,17 @@
-using Infra.Infra.Log;
-using Cyvovel.Infra.CrossCutting.Debug;
-using Cyvovel.Infra.CrossCutting.Retry;
 using Cyvovel.Infra.Data;
 using Cyvovel.Infra.Data.Enums;
-using Cyvovel.Infra.Exceptions;
 using Cyvovel.Infra.Log;
-using CyvovelAI.Constants;
 using TelraVan;
-using TelraVan.Model;
 using TelraVan.Player;
-using TelraVan.Player.AIActions;
 using TelraVan.Player.PlayableScript;
 using TelraVan.Utils;
-using PlayerLogic.WebPlayer.AI;
-using PlayerLogic.WebPlayer.Constants;
-using PlayerLogic.WebPlayer.SelectorBuildingBlocks;
 using PlayerLogic.WebPlayer.WebSelectors;
-using static CyvovelAI.Enums.FeatureTypeEnum;
-using PlayerLogic.WebPlayer.NotTimedouts;
-using PlayerLogic.WebPlayer.Prediction;
-using CyvovelGuiCommon.Model.UIElements.React;
-using PlayerLogic.GenericSelectors;
-using WebRecorder.Automation;
-using WebRecorder.Common.Constants;
 using WebRecorder.Common.Context;
-using WebRecorder.Common.Models;
 using OpenQA.Selenium;
 using Newtonsoft.Json;
-using CyvovelGuiCommon.Model.UIElements;
 using CyvovelAI;
-using CyvovelAI.Enums;
-using PlayerLogic.Exceptions;
 using PlayerLogic.Interfaces.WebPlayer;
-using PlayerLogic.WebPlayer.CustomAction;
-using PlayerLogic.WebPlayer.PlayerCallBack;
 using PlayerLogic.WebPlayer.Playwright;
-using PlayerLogic.WebPlayer.Popups;
-using PlayerLogic.WebPlayer.Scrolling;
-using RUNNER_PATH = CyvovelCrossRun.PlayerRunner.WebPlayerRunner;
-using PlayerLogic.WebPlayer.Runner.Converted;
-using PlayerLogic.WebPlayer.Runner.Converted.ActionTree;
-using CyvovelCrossRun.PlayerRunner;
-using CyvovelCrossRun.PlayerRunner.WebPlayerRunner;
-using CyvovelCrossRun.TwoProcessCrossRun;
-using CyvovelInfra.Web.Common.Enums;
-using TelraVan.Utils.Disposables;
-using CyvovelInfra.Web;
 
 namespace PlayerLogic.WebPlayer
 {
@@ -100,7 +66,7 @@ namespace PlayerLogic.WebPlayer
         /// so a unique hit can be drawn apart from an ambiguous one.
         /// </summary>
         public async Task<HighlightElementByLocatorRunResult> HighlightElementsByLocator(PlayableScriptWebInstruction webInstruction,
-            WebSelector selector, bool switchToFrameAndShadowDom, CancellationToken token)
+            WebSelector selector, bool isUiHighlightMode, CancellationToken token)
         {
             IWebAutomationIntegrator webAutomationIntegrator =
               await webAutomationIntegratorsRepository.GetIntegrator(webInstruction, cancellationToken: token);

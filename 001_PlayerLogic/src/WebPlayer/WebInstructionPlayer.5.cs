@@ -2,40 +2,22 @@ using System.Diagnostics;
 using System.Text.Json;
 using TelraVan.Player;
 using Microsoft.Playwright;
-using Cyvovel.Infra.Data.Utilities.Pagination;
-using CyvovelAI.LocatorAPI.Model;
-using CyvovelAI.LocatorAPI;
 using Cyvovel.Infra;
 using Cyvovel.Gui.Common;
-using Cyvovel.Gui.Common.ExtensionMethods;
 using Cyvovel.Gui.Common.Localization;
-using Cyvovel.Gui.Common.Utils;
-using Cyvovel.Gui.Common.ViewModels;
-using Cyvovel.Infra.Aspire;
-using Cyvovel.Infra.Data.DataNetCore;
 using Cyvovel.Infra.Data.Enums;
-using Cyvovel.Infra.Enums;
 using Cyvovel.Infra.Interfaces;
 using Cyvovel.Infra.Log;
 using Cyvovel.Infra.Utils;
-using TelraVan.Enums;
-using TelraVan.Interfaces.CyvovelApp;
-using TelraVan.Player.Player2;
 using TelraVan.Player.PlayableScript;
-using TelraVan.Player.XPathCalculation;
 using TelraVan.Utils;
 using TelraVan.WebRecorder.Context;
 using TelraVan.WebRecorder.Model;
-using TelraVan.WebRecorder.Model.DtoModel;
-using TelraVan.WebRecorder.Utils.TableUtils;
 using NLog;
 using OpenQA.Selenium;
 using PlayerLogic.Interfaces.WebPlayer;
-using PlayerLogic.TableUtils;
-using PlayerLogic.UtilsReflection;
 using PlayerLogic.WebPlayer.Playwright;
 using PlayerLogic.WebPlayer.Selenium;
-using WebAutomationUtils.Playwright;
 
 namespace PlayerLogic.WebPlayer
 {
@@ -326,8 +308,8 @@ namespace PlayerLogic.WebPlayer
 				{
 					string findRowStrategyIndication = webInstruction.TableData.FindRowStrategy switch
 					{
-						FindRowStrategy.FindByKeyColumn => "FINDING_TABLE_BY_KEY_COLUMN",
-						FindRowStrategy.FindyByRowNumber => "FINDING_TABLE_BY_ROW_NUMBER",
+						FindRowStrategy.ByKeyColumn => "FINDING_TABLE_BY_KEY_COLUMN",
+						FindRowStrategy.ByRowNumber => "FINDING_TABLE_BY_ROW_NUMBER",
 						_ => "FINDING_TABLE_BY_MATCHING_VALUES",
 					};
 					this.InstructionIndicationQueue.Enqueue(new InstructionIndication(webInstruction.Uid, findRowStrategyIndication));
@@ -349,8 +331,8 @@ namespace PlayerLogic.WebPlayer
 						string indication = isTableActionType
 							? webInstruction.TableData.FindRowStrategy switch
 							{
-								FindRowStrategy.FindByKeyColumn => "FINDING_TABLE_BY_KEY_COLUMN",
-								FindRowStrategy.FindyByRowNumber => "FINDING_TABLE_BY_ROW_NUMBER",
+								FindRowStrategy.ByKeyColumn => "FINDING_TABLE_BY_KEY_COLUMN",
+								FindRowStrategy.ByRowNumber => "FINDING_TABLE_BY_ROW_NUMBER",
 								_ => "FINDING_TABLE_BY_MATCHING_VALUES",
 							}
 							: "FINDING_ELEMENT";
@@ -462,9 +444,8 @@ namespace PlayerLogic.WebPlayer
 
         public async Task ResetShadowDomAndFrame(PlayableScriptWebInstruction webInstruction, CancellationToken? token)
 		{
-            // forceRefresh makes sure the shadow DOM reset acts on the integrator currently bound
-            // to this instruction.
-            IWebAutomationIntegrator webAutomationIntegrator = await this.webAutomationIntegratorsRepository.GetIntegrator(webInstruction, forceRefresh: true, token);
+            // The shadow DOM reset acts on the integrator currently bound to this instruction.
+            IWebAutomationIntegrator webAutomationIntegrator = await this.webAutomationIntegratorsRepository.GetIntegrator(webInstruction, true, token);
             webAutomationIntegrator.ResetShadowDom();
         }
 

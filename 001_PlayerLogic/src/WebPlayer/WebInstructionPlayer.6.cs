@@ -8,28 +8,17 @@ using NLog;
 using OpenQA.Selenium;
 using OpenQA.Selenium.Support.Extensions;
 using PlayerLogic.WebPlayer.Selenium;
-using Cyvovel.Guicommon.TestServer.Controllers.Ribbon;
-using Cyvovel.Infra.Communication.Commands.TestServer;
 using Cyvovel.Infra.Data.Enums;
 using Cyvovel.Infra.Log;
 using Cyvovel.Infra.Utils;
 using Cyvovel.Infra.Utils.win;
 using TelraVan;
-using TelraVan.JsFuncLib;
-using TelraVan.Model;
-using TelraVan.Model.HtmlTransferModel;
-using TelraVan.Models.KnownToolBrowser;
 using TelraVan.Player;
 using TelraVan.Player.PlayableScript;
-using TelraVan.UiElements;
 using TelraVan.Utils;
 using TelraVan.WebRecorder.Model;
-using TelraVan.WebRecorder.Model.TestData;
-using PlayerLogic.Interfaces.Data;
 using PlayerLogic.Interfaces.WebPlayer;
-using PlayerLogic.WebPlayer.WebRecorder;
 using PlayerLogic.WebPlayer.WebSelectors;
-using WebDriverManager;
 
 #endregion
 
@@ -246,8 +235,8 @@ public partial class WebInstructionPlayer
             direction, containerXpath, handleXpath, targetXpath, targetText, webAutomationIntegrator);
         var valueResult = await RuleDrivenPreparation.ScrollToValueAsync(
             containerXpath, targetXpath, targetText ?? string.Empty, valueAxis, webAutomationIntegrator, token,
-            handleXpath, trackXpath, verifyDisplayed: true,
-            maxScrolls: webInstruction.ScrollMaxScrolls ?? 30);
+            handleXpath, trackXpath, resolveCapturedScrollbar: true,
+            maxScrollsPerDirection: webInstruction.ScrollMaxScrolls ?? 30);
         if (valueResult != null)
         {
             logger.Info(LogCyvovelContext.WebPlayer, "[ScrollToValue] Target found after scrolling");

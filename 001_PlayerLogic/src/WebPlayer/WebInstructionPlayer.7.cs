@@ -10,14 +10,12 @@ using TelraVan.Player.PlayableScript;
 using TelraVan.Utils;
 using PlayerLogic.Interfaces;
 using PlayerLogic.Interfaces.WebPlayer;
-using PlayerLogic.Logger;
 using NLog;
 using Cyvovel.Infra.Text;
 using Cyvovel.Infra.Utils;
 using System.Text.Json;
 using System.Threading;
 using WebRecorder.Common.Context;
-using WebRecorder.Common.Utils;
 
 namespace PlayerLogic.WebPlayer
 {
@@ -30,7 +28,7 @@ namespace PlayerLogic.WebPlayer
             if (IsVariableResolverRequired(webInstruction))
             {
                 var result = variablesResolver.Resolve(webInstruction);
-                if (result.Status == ExpressionResultStatus.ResolveError)
+                if (result.Status == ExpressionResultStatus.Failed)
                 {
                     logger.Error(LogCyvovelContext.LogCyvovelContextInstance, $"Error occurred while trying to resolve instruction variables. Instruction - {webInstruction}");
                     var errorResult = InstructionExecutePluginResult.BuildErrorResult(
@@ -497,11 +495,11 @@ namespace PlayerLogic.WebPlayer
                     propertyList.Add(new ElementPropertyInfo { Name = propertyName, Value = propertyValue, Origin = CssHeading });
                 }
 
-                // Properties for which abs is false come first, followed by those for which it is
-                // true. Each group is sorted by name, then by origin, so an HTML and a CSS entry
-                // with the same name appear HTML first.
-                var commonProperties = propertyList.Where(p => abs(p)).OrderBy(p => p.Name).ThenBy(p => p.Origin).ToList();
-                var remainingProperties = propertyList.Where(p => !abs(p)).OrderBy(p => p.Name).ThenBy(p => p.Origin).ToList();
+                // Ordinary properties come first, followed by CSS custom properties. Each group is
+                // sorted by name, then by origin, so an HTML and a CSS entry with the same name
+                // appear HTML first.
+                var commonProperties = propertyList.Where(p => IsCustomCssVariable(p)).OrderBy(p => p.Name).ThenBy(p => p.Origin).ToList();
+                var remainingProperties = propertyList.Where(p => !IsCustomCssVariable(p)).OrderBy(p => p.Name).ThenBy(p => p.Origin).ToList();
                 propertyList = remainingProperties;
                 propertyList.AddRange(commonProperties);
 

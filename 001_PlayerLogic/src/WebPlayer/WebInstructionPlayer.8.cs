@@ -9,7 +9,6 @@ using PlayerLogic.WebPlayer.WebSelectors;
 using PlayerLogic.Interfaces.WebPlayer;
 using TelraVan.Player;
 using TelraVan.Interfaces;
-using PlayerLogic.v2.Controller;
 using Cyvovel.Infra.Interfaces;
 using TelraVan.Player.PlayableScript;
 using Cyvovel.Infra.Log;
@@ -250,8 +249,8 @@ namespace PlayerLogic.WebPlayer
                 case PlayableScriptInstructionSubType.AiPromptAction:
                     // Handle ambiguous prompts that need multi-step execution
                     var screenshot = await TakeScreenshot(webInstruction, webAutomationIntegrator, token, true, true);
-                    // This path always marks the prompt as ambiguous, unlike the single-step
-                    // branch below.
+                    // This path always asks the AI for click coordinates on the screenshot, unlike
+                    // the single-step branch below.
                     return await ExecuteAIPromptActionOrAIFallback(webInstruction, webAutomationIntegrator, instructionConfiguration, token, false, screenshot, true, parameters);
                 case PlayableScriptInstructionSubType.AIPromptInfoRetriever:
                     // Handle ambiguous prompts that need multi-step execution
@@ -268,7 +267,7 @@ namespace PlayerLogic.WebPlayer
                     {
                         // If it's not ambiguous handle it like a regular ai prompt action
                         var screenShot = await TakeScreenshot(webInstruction, webAutomationIntegrator, token, true, true);
-                        return await ExecuteAIPromptActionOrAIFallback(webInstruction, webAutomationIntegrator, instructionConfiguration, token, false, screenShot, isAmbiguousPrompt: false, parameters);
+                        return await ExecuteAIPromptActionOrAIFallback(webInstruction, webAutomationIntegrator, instructionConfiguration, token, false, screenShot, runWithScreenshot: false, parameters);
                     }
                     else
                     {
@@ -335,7 +334,7 @@ namespace PlayerLogic.WebPlayer
                     // prompt sent to the AI.
                     actionVariable.Value = action;
                     var screenshot = await TakeScreenshot(webInstruction, webAutomationIntegrator, CancellationToken.None, true, true);
-                    instructionResult = await ExecuteAIPromptActionOrAIFallback(singleStepInstruction, webAutomationIntegrator, instructionConfiguration, token, false, screenshot, isAmbiguousPrompt: false);
+                    instructionResult = await ExecuteAIPromptActionOrAIFallback(singleStepInstruction, webAutomationIntegrator, instructionConfiguration, token, false, screenshot, runWithScreenshot: false);
 
                     // A pass that ended on timeout with a warning still lets the next step run.
                     // Any other status stops the sequence.
@@ -385,7 +384,7 @@ namespace PlayerLogic.WebPlayer
                 // with a screenshot and the AI text as the reason.
                 if (aiResponse.ErrorCode != AiErrorCode.None)
                 {
-                    findElementResult = new FindElementResult(FindElementResultStatus.FailedGeneral, element: null, xPathCountResults: null, elementFinder: "");
+                    findElementResult = new FindElementResult(FindElementResultStatus.FailedGeneral, null, null, "");
                     var screenshot = await TakeScreenshot(webInstruction, webAutomationIntegrator, CancellationToken.None, instructionConfiguration.ShouldTakeScreenshots ,  true);
 
                     instructionResult = ConvertFindElementResultToPlayerResult(findElementResult);
@@ -464,7 +463,7 @@ namespace PlayerLogic.WebPlayer
             {
                 logger.Error(ex, LogCyvovelContext.Play, "Error finding an AI Js Locator");
 
-                findElementResult = new FindElementResult(FindElementResultStatus.FailedGeneral, element: null, xPathCountResults: null, elementFinder: "");
+                findElementResult = new FindElementResult(FindElementResultStatus.FailedGeneral, null, null, "");
 
                 // Any exception, including one from frame switching or from the action, ends as
                 // element not found with a screenshot.

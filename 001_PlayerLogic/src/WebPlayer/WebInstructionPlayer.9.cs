@@ -106,7 +106,7 @@ public partial class WebInstructionPlayer
             // The passed screenshot may be out of date after the failure, so a new one is taken;
             // CancellationToken.None lets it complete even after a cancel.
             screenshot = await TakeScreenshot(webInstruction, webAutomationIntegrator, CancellationToken.None,
-                instructionConfiguration.ShouldTakeScreenshots, onlyIfChanged: true);
+                instructionConfiguration.ShouldTakeScreenshots);
             stepResult = ConvertFindElementResultToPlayerResult(findElementResultWithoutXPath);
             stepResult.ImproveText = aiImprovedText;
             stepResult.ErrorCode = ErrorCodes.NoElementFound;
@@ -279,7 +279,7 @@ public partial class WebInstructionPlayer
                     // A new screenshot is taken after the click so the second AI request sees the
                     // changed page. It is always taken, whatever ShouldTakeScreenshots says.
                     screenshot = await TakeScreenshot(webInstruction, webAutomationIntegrator, CancellationToken.None,
-                        true, onlyIfChanged: true);
+                        true);
                     (xpathRequestResponse, healedWebSelectorInfo, responseFromAi) =
                         await webInstructionAiPlayer.GetInstructionImmidiateXpathWithAI(webInstruction, screenshot,
                             token, instructionConfiguration);
@@ -472,7 +472,7 @@ public partial class WebInstructionPlayer
         }
 
         var screenshot = await TakeScreenshot(webInstruction, webAutomationIntegrator, token,
-            instructionConfiguration.ShouldTakeScreenshots, onlyIfChanged: true);
+            instructionConfiguration.ShouldTakeScreenshots);
         var stepResult = ConvertFindElementResultToPlayerResult(findElementResult);
         stepResult.ErrorCode = isAI ? ErrorCodes.NoElementFoundByAI : ErrorCodes.NoElementFound;
         stepResult.ErrorMessage = errorFromAi ?? ElementNotFoundByAi;

@@ -21,7 +21,7 @@ public interface IWebAutomationIntegratorsRepository
     /// <summary>
     /// Gets the integrator depending on the instruction
     /// </summary>
-    Task<IWebAutomationIntegrator> GetIntegrator(PlayableScriptWebInstruction currentInstruction, bool chromeExtensionKeepAlive, CancellationToken? token);
+    Task<IWebAutomationIntegrator> GetIntegrator(PlayableScriptWebInstruction currentInstruction, bool chromeExtensionKeepAlive = true, CancellationToken? cancellationToken = null);
 
     /// <summary>
     /// Returns whether the Selenium Remote Webdriver is started.
@@ -38,7 +38,7 @@ public interface IWebAutomationIntegratorsRepository
     /// Starts the browser when needed, unlike the WithoutStarting variant, which only returns an
     /// already existing integrator.
     /// </summary>
-    Task<IWebAutomationIntegrator> GetChromeOrEdgeIntegrator(bool chromeExtensionKeepAlive, CancellationToken? token);
+    Task<IWebAutomationIntegrator> GetChromeOrEdgeIntegrator(bool chromeExtensionKeepAlive = true, CancellationToken? token = null);
 
     /// <summary>
     /// This method should be used by webservice activity (AddNewTab, CloseTab, etc.)

@@ -1,5 +1,4 @@
 using Microsoft.Playwright;
-using TelraVan.ConfigurationFile;
 using TelraVan.Player.PlayableScript;
 using TelraVan.WebRecorder;
 using PlayerLogic.WebPlayer.Playwright;

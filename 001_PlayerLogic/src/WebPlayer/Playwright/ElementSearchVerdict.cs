@@ -1,5 +1,3 @@
-using TelraVan.Player.WebPlayer;
-
 namespace PlayerLogic.WebPlayer.Playwright;
 
 /// <summary>Overall outcome of one element-search attempt.</summary>

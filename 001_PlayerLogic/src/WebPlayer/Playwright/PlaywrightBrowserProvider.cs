@@ -56,7 +56,7 @@ namespace PlayerLogic.WebPlayer.Playwright
                 await DisposeInternalsAsync();
             }
 
-            var plan = PlaywrightLaunchPlan.For(browserType, isPlayer: false, automationMode: AutomationMode.IsEnabled);
+            var plan = PlaywrightLaunchPlan.For(browserType, enableWebpageNotifications: false, automationMode: AutomationMode.IsEnabled);
             Logger.Info(LogCyvovelContext.None, $"[PlaywrightBrowserProvider] Launching: {plan}");
 
             _playwright = await Microsoft.Playwright.Playwright.CreateAsync();

@@ -48,7 +48,7 @@ internal sealed class PlaywrightElementFinder(PlaywrightWebAutomationIntegrator 
     /// <remarks>
     ///     The pass is a single resolution by the integrator; its status, columns and healing outcome all come out of it.
     /// </remarks>
-    public Task<(LocatorsRunResult Result, bool IsRowNotExist, bool HasDuplicates, Dictionary<string, Dictionary<string, ColumnMismatchInfo>> ColumnMismatches)> Find(
+    public Task<(LocatorsRunResult ElementFinderResult, bool IsFriendlyElement, bool IsBypassedElement, Dictionary<string, Dictionary<string, ColumnMismatchInfo>> columnMismatches)> Find(
         PlayableScriptWebInstruction instruction,
         IWebAutomationIntegrator webAutomationIntegrator,
         CancellationToken token,

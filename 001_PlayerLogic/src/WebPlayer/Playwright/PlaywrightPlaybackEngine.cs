@@ -304,7 +304,7 @@ namespace PlayerLogic.WebPlayer.Playwright
                 ["bounds"] = bounds
             });
 
-        public async Task<(double innerWidth, double innerHeight, double devicePixelRatio)> GetViewportAsync(
+        public async Task<(double X, double Y, double Zoom)> GetViewportAsync(
             CancellationToken token = default)
         {
             var page = RequireStarted();

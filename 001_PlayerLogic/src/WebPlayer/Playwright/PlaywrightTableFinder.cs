@@ -6,7 +6,6 @@ using TelraVan.Player.PlayableScript;
 using TelraVan.Utils;
 using PlayerLogic.WebPlayer.Tables;
 using WebRecorder.Common.Context;
-using WebRecorder.Common.UIElements;
 
 namespace PlayerLogic.WebPlayer.Playwright;
 

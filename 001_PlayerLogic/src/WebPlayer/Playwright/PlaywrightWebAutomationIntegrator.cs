@@ -650,7 +650,7 @@ public sealed partial class PlaywrightWebAutomationIntegrator : IWebAutomationIn
                 continue;
             }
 
-            if (translation.Kind != PlaywrightSelectorKind.Css)
+            if (translation.Kind != PlaywrightSelectorKind.Locator)
             {
                 continue;
             }
@@ -3062,7 +3062,7 @@ public sealed partial class PlaywrightWebAutomationIntegrator : IWebAutomationIn
     // ---- Viewport / hwnd -------------------------------------------------
 
     /// <inheritdoc />
-    public (int Width, int Height, float Dpr) GetBrowserViewportSize()
+    public (int width, int height, float zoom) GetBrowserViewportSize()
     {
         var (width, height, dpr) = _engine.GetViewportAsync().GetAwaiter().GetResult();
         return ((int)width, (int)height, (float)dpr);

@@ -324,7 +324,7 @@ namespace PlayerLogic.WebPlayer.Selenium
         /// Gets the browser viewport size
         /// </summary>
         /// <returns>Tuple containing width, height, and zoom level</returns>
-        public (int width, int height, float zoomLevel) GetBrowserViewportSize()
+        public (int width, int height, float zoom) GetBrowserViewportSize()
         {
             try
             {
@@ -762,7 +762,7 @@ namespace PlayerLogic.WebPlayer.Selenium
 
         #endregion
 
-        public async Task<(bool isSucceed, object localsDictionary, string stateToString, IDictionary<string, string> cyvovelVars)> ExecuteCSharpCode(string code, IDictionary<string, string> cyvovelVariables)
+        public async Task<(bool success, object returnVariables, string errorMessage, IDictionary<string, string> additionalVariables)> ExecuteCSharpCode(string code, IDictionary<string, string> cyvovelVariables)
         {
             // Snippets are cancelled after 60 seconds through this token. The source is disposed
             // when the method returns.

@@ -15,7 +15,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace PlayerLogic.WebPlayer.Selenium
 {
@@ -601,12 +600,12 @@ namespace PlayerLogic.WebPlayer.Selenium
                 }
             }
 
-            var sendKey_ctrl0 = @"^{0}";
+            string[] sendKey_ctrl0 = ["ctrl", "0"];
             // Ctrl+0 is sent only when the screen ratio is not 1. It goes to whichever window is
             // currently foreground, so the focus steps above must come first.
             if (screenRatio != 1)
             {
-                SendKeys.SendWait(sendKey_ctrl0);
+                SendKeysToForegroundWindow(sendKey_ctrl0);
                 currentZoomRatio = GetScreenRatio();
 
                 LoggerExtensions.Debug(Logger, LogCyvovelContext.General, $" zoom after trying to set to 100%: {currentZoomRatio}");
@@ -640,7 +639,7 @@ namespace PlayerLogic.WebPlayer.Selenium
                             
                                     if (screenRatio != 1)
                                     {
-                                        SendKeys.SendWait(sendKey_ctrl0);
+                                        SendKeysToForegroundWindow(sendKey_ctrl0);
                                         currentZoomRatio = GetScreenRatio();
                                         LoggerExtensions.Debug(Logger, LogCyvovelContext.General, $" zoom after trying to set to 100%: {currentZoomRatio}");
                                     }

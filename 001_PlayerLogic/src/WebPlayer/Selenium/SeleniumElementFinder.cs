@@ -1,6 +1,5 @@
 using NLog;
 using OpenQA.Selenium;
-using CyvovelAI.Core;
 using TelraVan.Player.PlayableScript;
 using TelraVan.Utils;
 using PlayerLogic.Interfaces.WebPlayer;
@@ -51,7 +50,7 @@ namespace PlayerLogic.WebPlayer.Selenium
             this.rules = rules;
         }
 
-        public async Task<(LocatorsRunResult, bool foundBadLocationStatus, bool seleniumTimeout, Dictionary<string, Dictionary<string, ColumnMismatchInfo>> mismatchColumnInTable)> Find(PlayableScriptWebInstruction instruction, IWebAutomationIntegrator webAutomationIntegrator, CancellationToken token, Guid? specificSelectorId, bool? onlyOneChance = false, bool? takeFirstInCaseOfMultipleResults=false)
+        public async Task<(LocatorsRunResult ElementFinderResult, bool IsFriendlyElement, bool IsBypassedElement, Dictionary<string, Dictionary<string, ColumnMismatchInfo>> columnMismatches)> Find(PlayableScriptWebInstruction instruction, IWebAutomationIntegrator webAutomationIntegrator, CancellationToken token, Guid? specificSelectorId, bool? onlyOneChance = false, bool? takeFirstInCaseOfMultipleResults=false)
         {
             // Setup gets CancellationToken.None, so filter preparation runs to completion even
             // when the caller's token is already cancelled.
@@ -1012,7 +1011,7 @@ namespace PlayerLogic.WebPlayer.Selenium
                 handleXpath: customHandle ? gx(customHandle) : null,
                 trackXpath: customHandle && customHandle.parentElement ? gx(customHandle.parentElement) : null,
                 direction: direction
-            });", element)?.ToString();
+            });", new SeleniumElementWrapper(element))?.ToString();
 
                 if (string.IsNullOrEmpty(result))
                 {
@@ -1110,7 +1109,7 @@ namespace PlayerLogic.WebPlayer.Selenium
                 }
                 else
                 {
-                    var isThereRowWithOneMismatchColumn = mismatchColumnsInTable?.FirstOrDefault(row => row.Value.Count == 1)?.Value?.FirstOrDefault().Value?.ColumnName != null;
+                    var isThereRowWithOneMismatchColumn = mismatchColumnsInTable?.FirstOrDefault(row => row.Value.Count == 1).Value?.FirstOrDefault().Value?.ColumnName != null;
                     // Without mismatch data an empty table result means several rows matched. A
                     // row that differs by one named column is reported as a mismatch instead of an
                     // ambiguous result.

@@ -31,7 +31,7 @@ namespace PlayerLogic.WebPlayer.Tables
         /// <summary>
         /// Find a cell in the table
         /// </summary>
-        public override async Task<(List<ITableElementHandle> tableElements, Dictionary<string, Dictionary<string, ColumnMismatchInfo>> columnMismatchInfo, bool isCellFoundByIndex,bool isPlayer5)> FindCellInTable(List<ITableElementHandle> tableElements, CancellationToken token)
+        public override async Task<(List<ITableElementHandle> tableElements, Dictionary<string, Dictionary<string, ColumnMismatchInfo>> columnMismatchInfo, bool isInaccuratePlayback, bool isActionKey)> FindCellInTable(List<ITableElementHandle> tableElements, CancellationToken token)
         {
             // When set, the first matching cell is returned at once; otherwise every matching row
             // is collected, keyed by row index.

@@ -4,7 +4,6 @@ using CyvovelAI;
 using TelraVan;
 using TelraVan.Player.PlayableScript;
 using TelraVan.Utils;
-using CyvovelGuiCommon.PowerBuilder.Controls;
 using PlayerLogic.WebPlayer.Exceptions;
 using PlayerLogic.WebPlayer.Selenium;
 using WebRecorder.Common.Context;
@@ -13,14 +12,9 @@ using Cyvovel.Infra.Interfaces;
 using Cyvovel.Infra.Log;
 using System.Linq;
 using Cyvovel.Infra.Utils.Task;
-using WebRecorder.Common.Context.Player;
 using Cyvovel.Infra.Utils;
 using NLog;
-using Interfaces.Object;
 using Microsoft.Playwright;
-using Cyvovel.Infra.AI.Services.TextSimilarity.Dto;
-using Cyvovel.Infra.Web.Playable.Rules;
-using Cyvovel.Infra.Web.Playable.Rules.Web;
 using ILogger = NLog.ILogger;
 
 namespace PlayerLogic.WebPlayer.Tables
@@ -65,7 +59,7 @@ namespace PlayerLogic.WebPlayer.Tables
                 {
                     if (_tableData.ElementInsideCellXpath.Equals(".//input") || _tableData.ElementInsideCellXpath.Equals(".//span[contains(@class,'sapMSelectListItemText')]"))
                     {
-                        _ = logger.Info(LogCyvovelContext.EmptyContext, "Fixing ElementInsideCellXpath");
+                        logger.Info(LogCyvovelContext.EmptyContext, "Fixing ElementInsideCellXpath");
                         _tableData.ElementInsideCellXpath = ".//div[contains(@class,'sapMSltWithArrow')]";
                     }
                 }
@@ -94,7 +88,7 @@ namespace PlayerLogic.WebPlayer.Tables
         /// <param name="tableElements">web table elements</param>
         /// <param name="token"></param>
         /// <returns></returns>
-        public override async Task<(List<ITableElementHandle> clickCellsElements, Dictionary<string, Dictionary<string, ColumnMismatchInfo>>, bool isRecordedRow, bool isInnerElementNotFound)> FindCellInTable(List<ITableElementHandle> tableElements, CancellationToken token)
+        public override async Task<(List<ITableElementHandle> tableElements, Dictionary<string, Dictionary<string, ColumnMismatchInfo>> columnMismatchInfo, bool isInaccuratePlayback, bool isActionKey)> FindCellInTable(List<ITableElementHandle> tableElements, CancellationToken token)
         {
             // Reset on every call, because GetCountRows clears it when the attribute is missing
             // from the live table.
@@ -114,7 +108,7 @@ namespace PlayerLogic.WebPlayer.Tables
                 // also lands here.
                 if (recordRowData == null || recordRowData.Count == 0)
                 {
-                    _ = logger.Error(LogCyvovelContext.EmptyContext, "Failed to play instruction as Instruction.TableRowData is empty");
+                    logger.Error(LogCyvovelContext.EmptyContext, "Failed to play instruction as Instruction.TableRowData is empty");
                     return (clickCellsElements, null, false, false);
                 }
 
@@ -478,7 +472,7 @@ namespace PlayerLogic.WebPlayer.Tables
                                 // full time.
                                 if (!isRecordedRow && _ruleId == "9f8c47e7-9b23-4674-b45b-899c2f765690" && !_useTableDataForRemoveHiddenChildren)
                                 {
-                                    _ = logger.Info(LogCyvovelContext.EmptyContext, "Row not found with rule RemoveHiddenChildren, trying fallback with TableData RemoveHiddenChildren");
+                                    logger.Info(LogCyvovelContext.EmptyContext, "Row not found with rule RemoveHiddenChildren, trying fallback with TableData RemoveHiddenChildren");
                                     _useTableDataForRemoveHiddenChildren = true;
                                     if (_instructionExecuteManager != null)
                                     {
@@ -493,7 +487,7 @@ namespace PlayerLogic.WebPlayer.Tables
             }
             catch (Exception ex)
             {
-                _ = logger.Error(ex, LogCyvovelContext.EmptyContext, "error playing table instruction");
+                logger.Error(ex, LogCyvovelContext.EmptyContext, "error playing table instruction");
             }
 
             // Mismatches are reported only when no row was returned earlier; the early returns

@@ -1,3 +1,4 @@
+using PlayerLogic.Interfaces.WebPlayer;
 using TelraVan.WebRecorder.Context;
 using Cyvovel.Infra.Data.Enums;
 

@@ -31,15 +31,15 @@ namespace PlayerLogic.WebPlayer.ConvertVideoSmartReport.Agents
             string originalUserAction = "",
             IReadOnlyList<PlaywrightCommand> executedHistory = null,
             CancellationToken token = default,
-            bool isPageOpen = true,
+            bool openPageAvailable = true,
             string screenshot = null,
             int timeoutSeconds = 0,
-            string recentPageMessages = "")
+            string platformHints = "")
         {
             var hasScreenshot = !string.IsNullOrEmpty(screenshot);
             var parts = new List<AiMessageContent>
             {
-                AiMessageContent.Text(BuildUserMessage(userPrompt, snapshot, originalUserAction, executedHistory, isPageOpen, hasScreenshot, recentPageMessages))
+                AiMessageContent.Text(BuildUserMessage(userPrompt, snapshot, originalUserAction, executedHistory, openPageAvailable, hasScreenshot, platformHints))
             };
 
             if (hasScreenshot)

@@ -32,11 +32,11 @@ namespace PlayerLogic.WebPlayer.ConvertVideoSmartReport.Browser
         public static async Task<BrowserSession> CreateAsync()
         {
             var integratorsRepo = IocContainer.Resolve<IWebAutomationIntegratorsRepository>();
-            var integrator = await integratorsRepo.GetChromeOrEdgeIntegrator(launchIfNoCyvovelBrowserIsRunning: true);
+            var integrator = await integratorsRepo.GetChromeOrEdgeIntegrator(true);
             var debuggerAddress = integrator.GetDebuggerAddress();
 
             var session = new BrowserSession();
-            session._pw = await Playwright.CreateAsync();
+            session._pw = await Microsoft.Playwright.Playwright.CreateAsync();
             session._browser = await session._pw.Chromium.ConnectOverCDPAsync("http://" + debuggerAddress);
             // Uses the browser's first existing context and first page; this throws if the
             // attached browser has no open page.

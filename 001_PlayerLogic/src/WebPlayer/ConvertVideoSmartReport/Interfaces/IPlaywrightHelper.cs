@@ -10,8 +10,8 @@ public interface IPlaywrightHelper
     /// <summary>
     /// Checks if Playwright is installed on the system.
     /// </summary>
-    /// <returns>A tuple indicating if Playwright is installed and the Playwright version.</returns>
-    (bool isInstalled, string version) IsPlaywrightIsInstalled();
+    /// <returns>A tuple indicating if Playwright is installed and a message (the error when it is not).</returns>
+    (bool isInstalled, string message) IsPlaywrightIsInstalled();
 
     /// <summary>
     /// Executes a user file, returning both success status and the running JSON command plays.

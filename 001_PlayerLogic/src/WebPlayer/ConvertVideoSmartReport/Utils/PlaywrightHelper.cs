@@ -172,7 +172,7 @@ public class PlaywrightHelper : IPlaywrightHelper
 						originalUserAction,
 						executedHistory,
 						token,
-						screenshotBytes: browserScriptTool.Screenshot,
+						screenshot: browserScriptTool.Screenshot,
 						timeoutSeconds: timeoutSeconds);
 
 					logger.Info($"AI Response:{Environment.NewLine}{response}{Environment.NewLine}");

@@ -146,7 +146,7 @@ namespace PlayerLogic.WebPlayer.ConvertVideoSmartReport.Utils
         #region public story methods
 
         /// <summary>Opens a fresh browser session if one is not already open. Idempotent.</summary>
-        public async Task<(bool Success, string? Error)> OpenSessionAsync(CancellationToken token)
+        public async Task<(bool isConnected, string? errorMessage)> OpenSessionAsync(CancellationToken token)
         {
             await _lock.WaitAsync(token);
             try
@@ -469,7 +469,7 @@ namespace PlayerLogic.WebPlayer.ConvertVideoSmartReport.Utils
                 // ExecuteAsync can remove commands from the batch it is given, so an empty
                 // Commands array after a reported success still means the open did not happen.
                 if (!openResult.Success || openBatch.Commands.Length == 0)
-                    return UserActionResult.Failed(!openResult.Success ? openResult.Error ?? "Failed to open URL" : $"Failed to open URL '{leadingUrl}'");
+                    return UserActionResult.Failed(!openResult.Success ? openResult.Message ?? "Failed to open URL" : $"Failed to open URL '{leadingUrl}'");
 
                 var step = new ExecutionStep
                 {

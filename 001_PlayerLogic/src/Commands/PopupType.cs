@@ -1,0 +1,7 @@
+namespace PlayerLogic.Commands;
+
+public enum PopupType
+{
+    MessageBox,
+    ConfirmDialog
+}

@@ -1,0 +1,8 @@
+namespace Cyvovel.Infra.Data.Enums;
+
+public enum EnvironmentVariableType
+{
+    Create,
+    UseExisting,
+    Delete
+}

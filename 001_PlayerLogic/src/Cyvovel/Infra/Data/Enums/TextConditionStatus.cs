@@ -1,0 +1,11 @@
+namespace Cyvovel.Infra.Data.Enums;
+
+public enum TextConditionStatus
+{
+    NotDefined,
+    Found,
+    Matched,
+    NotApplied,
+    NotFound,
+    NotMatched
+}

@@ -1,0 +1,7 @@
+namespace Cyvovel.Infra.ExpressionResolver.Cyvovel;
+
+public enum ExpressionResultStatus
+{
+    Passed,
+    Failed
+}

@@ -1,0 +1,8 @@
+using Cyvovel.Infra.Config;
+
+namespace Cyvovel.Infra.Interfaces;
+
+public interface IPlayerSettingsProvider
+{
+    PlayerSettings GetSettings();
+}

@@ -1,0 +1,38 @@
+namespace Cyvovel.Infra.Log;
+
+public enum LogCyvovelContext
+{
+    None,
+    AI,
+    AI_Allatec_AutomationRecorderProvider,
+    AiGeneral,
+    Browser,
+    CrossComponent,
+    CyvovelLog,
+    DefaultGui,
+    Driver,
+    EXECUTOR,
+    EmptyContext,
+    ExecutableInstruction,
+    Execute,
+    ExecuteWebInstruction,
+    Extern,
+    General,
+    LogCyvovelContextInstance,
+    Navigation,
+    Play,
+    Player,
+    PlayerEngine,
+    PlayerExecutionLogContext,
+    PlayerLogic,
+    PlayerRunner,
+    PlayingExecutionStatusLogContext,
+    RecorderControl,
+    RunCycle,
+    Runner,
+    RunnerV3,
+    TabsManagement,
+    WEB_PLAYER,
+    Web,
+    WebPlayer
+}

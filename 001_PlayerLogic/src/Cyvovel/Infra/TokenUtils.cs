@@ -1,0 +1,9 @@
+namespace Cyvovel.Infra;
+
+public static class TokenUtils
+{
+    public static void ThrowIfCancellationRequested(CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+    }
+}

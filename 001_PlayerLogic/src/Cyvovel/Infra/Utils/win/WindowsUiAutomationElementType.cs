@@ -1,0 +1,8 @@
+namespace Cyvovel.Infra.Utils.win;
+
+public enum WindowsUiAutomationElementType
+{
+    Button,
+    Checkbox,
+    Combobox
+}

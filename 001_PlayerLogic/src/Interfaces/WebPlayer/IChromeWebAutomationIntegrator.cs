@@ -1,0 +1,8 @@
+namespace PlayerLogic.Interfaces.WebPlayer;
+
+/// <summary>
+/// The integrator that drives Chrome through Selenium.
+/// </summary>
+public interface IChromeWebAutomationIntegrator : IWebAutomationIntegrator
+{
+}

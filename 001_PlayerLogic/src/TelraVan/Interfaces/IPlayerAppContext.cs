@@ -1,0 +1,6 @@
+namespace TelraVan.Interfaces;
+
+public interface IPlayerAppContext
+{
+    PlayerAppContext GetInstance();
+}

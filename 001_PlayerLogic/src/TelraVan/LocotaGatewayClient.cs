@@ -1,0 +1,5 @@
+namespace TelraVan;
+
+public class LocotaGatewayClient
+{
+}

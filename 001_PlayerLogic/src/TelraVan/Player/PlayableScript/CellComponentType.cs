@@ -1,0 +1,9 @@
+namespace TelraVan.Player.PlayableScript;
+
+public enum CellComponentType
+{
+    unknown,
+    Link,
+    button,
+    checkGrid
+}

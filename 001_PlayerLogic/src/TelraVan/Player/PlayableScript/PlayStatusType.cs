@@ -1,0 +1,10 @@
+namespace TelraVan.Player.PlayableScript;
+
+public enum PlayStatusType
+{
+    Active,
+    Success,
+    Failed,
+    Failure,
+    Deleted
+}

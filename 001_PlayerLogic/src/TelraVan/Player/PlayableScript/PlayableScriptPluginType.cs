@@ -1,0 +1,8 @@
+namespace TelraVan.Player.PlayableScript;
+
+public enum PlayableScriptPluginType
+{
+    Web,
+    Sap,
+    Command
+}

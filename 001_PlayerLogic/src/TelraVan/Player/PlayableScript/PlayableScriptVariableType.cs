@@ -1,0 +1,8 @@
+namespace TelraVan.Player.PlayableScript;
+
+public enum PlayableScriptVariableType
+{
+    String,
+    Int,
+    Bool
+}

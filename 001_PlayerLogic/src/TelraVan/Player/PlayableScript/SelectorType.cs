@@ -1,0 +1,12 @@
+namespace TelraVan.Player.PlayableScript;
+
+public enum SelectorType
+{
+    XPath,
+    Xpath,
+    WebXPath,
+    Css,
+    Javascript,
+    Location,
+    TableCellById
+}

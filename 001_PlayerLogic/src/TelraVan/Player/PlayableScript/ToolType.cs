@@ -1,0 +1,6 @@
+namespace TelraVan.Player.PlayableScript;
+
+public enum ToolType
+{
+    Win32
+}

@@ -1,0 +1,7 @@
+namespace TelraVan.Player.PlayableScript;
+
+public enum ValidateElementPropertyType
+{
+    HTML,
+    CSS
+}

@@ -1,0 +1,8 @@
+namespace TelraVan.Player.PlayableScript;
+
+public enum WaitTimeMode
+{
+    None,
+    Enabled_AndFailIfNetworkNotReady,
+    Enabled
+}

@@ -1,0 +1,5 @@
+namespace TelraVan.Recorder;
+
+public class RecordedAction
+{
+}

@@ -1,0 +1,6 @@
+namespace TelraVan.WebRecorder;
+
+public interface IWebRecorder
+{
+    bool IsRecording { get; }
+}
