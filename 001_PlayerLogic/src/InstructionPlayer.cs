@@ -73,8 +73,9 @@ public class InstructionPlayer : IInstructionPlayer
 
         if (instruction is PlayableScriptCommandInstruction commandInstruction)
         {
-            return commandInstruction.CommandTypeAsEnum != CommandTypes.FunctionLibraryFunctionDefinition
-                && commandInstruction.CommandTypeAsEnum != CommandTypes.FormDefinition;
+            // An unknown command type resolves too; the commands factory gives it the "no command found" result.
+            return !Enum.TryParse(commandInstruction.CommandType, out CommandTypes commandType)
+                || (commandType != CommandTypes.FunctionLibraryFunctionDefinition && commandType != CommandTypes.FormDefinition);
         }
 
         return true;

@@ -1,15 +1,22 @@
 using Cyvovel.Infra.PlayerData;
+using TelraVan.Interfaces;
 
 namespace TelraVan;
 
 /// <summary>
-/// Process-wide state of the player application.
+/// Process-wide state of the player application; as an <see cref="IPlayerAppContext"/> it hands out
+/// the same instance.
 /// </summary>
-public class PlayerAppContext
+public class PlayerAppContext : IPlayerAppContext
 {
     private static readonly PlayerAppContext Instance = new PlayerAppContext();
 
     public static PlayerAppContext GetInstance()
+    {
+        return Instance;
+    }
+
+    PlayerAppContext IPlayerAppContext.GetInstance()
     {
         return Instance;
     }

@@ -1,0 +1,110 @@
+using Cyvovel.Infra.Data.Enums;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using PlayerLogic.Interfaces;
+using TelraVan.Player;
+using TelraVan.Player.PlayableScript;
+
+namespace PlayScript;
+
+/// <summary>
+/// PlayScript &lt;script.json&gt;: plays the instructions of a script file in order and prints one line
+/// for each: its number, status, and actual value or error.
+/// </summary>
+public static class Program
+{
+    private static readonly InstructionRunStatus[] FailedStatuses =
+    {
+        InstructionRunStatus.Error, InstructionRunStatus.Failed, InstructionRunStatus.Failure,
+        InstructionRunStatus.Blocked, InstructionRunStatus.NeedsUserAction
+    };
+
+    public static async Task<int> Main(string[] args)
+    {
+        if (args.Length == 0)
+        {
+            Console.WriteLine("Usage: PlayScript <script.json>");
+            return 1;
+        }
+
+        return await Play(args[0], Console.Out, CancellationToken.None) ? 0 : 1;
+    }
+
+    /// <summary>
+    /// Plays the script file with the program's composition; true when every instruction passed.
+    /// </summary>
+    public static async Task<bool> Play(string scriptPath, TextWriter output, CancellationToken token)
+    {
+        var instructions = ReadScript(scriptPath);
+        await using var services = Composition.Build();
+        var instructionPlayer = services.GetRequiredService<IInstructionPlayer>();
+        var variables = new Dictionary<string, string>();
+        var allPassed = true;
+        try
+        {
+            for (var index = 0; index < instructions.Count; index++)
+            {
+                var instruction = instructions[index];
+                AddVariables(variables, instruction.CyvovelVariables);
+                instruction.CyvovelVariables = variables;
+                InstructionExecutePluginResult result;
+                try
+                {
+                    result = (await instructionPlayer.Play(instruction, token)).ExecutionResult;
+                }
+                catch (Exception exception) when (exception is not OperationCanceledException)
+                {
+                    // An instruction that throws is an error of its own; the script plays on.
+                    result = InstructionExecutePluginResult.BuildErrorResult(exception.Message.Split('\n')[0].Trim());
+                }
+
+                AddVariables(variables, result.CyvovelVariables);
+                var passed = !FailedStatuses.Contains(result.Status);
+                allPassed &= passed;
+                output.WriteLine(passed
+                    ? $"{instruction.Number} {result.Status} {result.ActualValue}".TrimEnd()
+                    : $"{instruction.Number} {result.Status} {result.ErrorMessage}".TrimEnd());
+                if (result.SkipNextInstruction && ++index < instructions.Count)
+                {
+                    output.WriteLine($"{instructions[index].Number} Skipped");
+                }
+            }
+        }
+        finally
+        {
+            services.GetRequiredService<IPlayRunner>().PostScript(new HashSet<PlayableScriptPluginType>(Enum.GetValues<PlayableScriptPluginType>()));
+        }
+
+        return allPassed;
+    }
+
+    /// <summary>
+    /// A command may hand back the run's own variables, so they are copied before they are added.
+    /// </summary>
+    private static void AddVariables(IDictionary<string, string> variables, IDictionary<string, string> added)
+    {
+        foreach (var variable in added?.ToList() ?? new List<KeyValuePair<string, string>>())
+        {
+            variables[variable.Key] = variable.Value;
+        }
+    }
+
+    /// <summary>
+    /// A script file is a JSON array of instructions; each instruction's "Kind" names its class:
+    /// Command, Web, WebCaptureElement or WebSystemMessage. Instructions without a number are
+    /// numbered by their place.
+    /// </summary>
+    private static List<PlayableScriptBaseInstruction> ReadScript(string scriptPath)
+    {
+        var instructions = new List<PlayableScriptBaseInstruction>();
+        foreach (JObject item in JArray.Parse(File.ReadAllText(scriptPath)))
+        {
+            var type = typeof(PlayableScriptBaseInstruction).Assembly.GetType($"TelraVan.Player.PlayableScript.PlayableScript{item["Kind"]}Instruction", true);
+            var instruction = (PlayableScriptBaseInstruction)item.ToObject(type);
+            instruction.Number = instruction.Number == 0 ? instructions.Count + 1 : instruction.Number;
+            instructions.Add(instruction);
+        }
+
+        return instructions;
+    }
+}
