@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using PlayerLogic;
 using PlayerLogic.Commands;
 using PlayerLogic.Interfaces;
+using PlayerLogic.Interfaces.DriverWizard;
 using PlayerLogic.Interfaces.PlayerPlugins;
 using PlayerLogic.Interfaces.Sap;
 using PlayerLogic.Interfaces.Utils;
@@ -21,6 +22,7 @@ using PlayerLogic.Utils;
 using PlayerLogic.WebPlayer;
 using PlayerLogic.WebPlayer.ConvertVideoSmartReport.Interfaces;
 using PlayerLogic.WebPlayer.ConvertVideoSmartReport.Utils;
+using PlayerLogic.WebPlayer.DriverWizard;
 using PlayerLogic.WebPlayer.Playwright;
 using PlayerLogic.WebPlayer.Selenium;
 using PlayerLogic.WebPlayer.WebSelectors;
@@ -39,16 +41,16 @@ namespace PlayScript;
 
 /// <summary>
 /// The composition root: the classes the players and commands need, one of each for a run, with
-/// the settings of playersettings.json beside the program.
+/// the settings of the given settings file or of playersettings.json beside the program.
 /// </summary>
 public static class Composition
 {
-    public static ServiceProvider Build()
+    public static ServiceProvider Build(string settingsPath = null)
     {
         var services = new ServiceCollection();
 
         // Settings, the run's parameters and expressions.
-        services.AddSingleton<IPlayerSettingsProvider>(new PlayerSettingsProvider(Path.Combine(AppContext.BaseDirectory, "playersettings.json")));
+        services.AddSingleton<IPlayerSettingsProvider>(new PlayerSettingsProvider(settingsPath ?? Path.Combine(AppContext.BaseDirectory, "playersettings.json")));
         services.AddSingleton<IFeatureFlagService, FeatureFlagService>();
         services.AddSingleton<IPlayerAppContext>(PlayerAppContext.GetInstance());
         services.AddSingleton<IPlayParameters, PlayParameters>();
@@ -88,6 +90,17 @@ public static class Composition
             provider.GetRequiredService<IPlayerAppContext>(), null, provider.GetRequiredService<ICyvovelJavascriptHelper>(),
             provider.GetRequiredService<IDynamicWebProxy>(), provider.GetRequiredService<ICSharpUtils>()));
         services.AddSingleton<IWebAutomationIntegratorsRepository, SeleniumIntegratorsRepository>();
+        // The Selenium drivers the deployer finds in its driver folder; this program downloads no
+        // Chrome for Testing, so the deployer gets no downloader.
+        services.AddSingleton<IFileSystemHelper, FileSystemHelper>();
+        services.AddSingleton<ISeleniumWebDriverHelper, SeleniumWebDriverHelper>();
+        services.AddSingleton<IPatchVersionHelper, PatchVersionHelper>();
+        services.AddSingleton<IBaseDriverWizard, BaseDriverWizard>();
+        services.AddSingleton<IChromeDriverWizard, ChromeDriverWizard>();
+        services.AddSingleton<IEdgeDriverWizard, EdgeDriverWizard>();
+        services.AddSingleton<ISeleniumWebDriversDeployer>(provider => new SeleniumWebDriversDeployer(provider.GetRequiredService<IPlayerSettingsProvider>(),
+            provider.GetRequiredService<IBaseDriverWizard>(), provider.GetRequiredService<IChromeDriverWizard>(), provider.GetRequiredService<IEdgeDriverWizard>(),
+            provider.GetRequiredService<IPatchVersionHelper>(), null));
 
         // Web player.
         services.AddSingleton<IWebRecorder, PlayOnlyWebRecorder>();

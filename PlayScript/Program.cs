@@ -23,56 +23,72 @@ public static class Program
     {
         if (args.Length == 0)
         {
-            Console.WriteLine("Usage: PlayScript <script.json>");
+            Console.WriteLine("Usage: PlayScript <script.json> [settings.json]");
             return 1;
         }
 
-        return await Play(args[0], Console.Out, CancellationToken.None) ? 0 : 1;
+        return await Play(args[0], Console.Out, CancellationToken.None, args.ElementAtOrDefault(1)) ? 0 : 1;
     }
 
     /// <summary>
-    /// Plays the script file with the program's composition; true when every instruction passed.
+    /// Plays the script file with the program's composition, with the settings file given or the one
+    /// beside the program; true when every instruction passed.
     /// </summary>
-    public static async Task<bool> Play(string scriptPath, TextWriter output, CancellationToken token)
+    public static async Task<bool> Play(string scriptPath, TextWriter output, CancellationToken token, string settingsPath = null)
     {
         var instructions = ReadScript(scriptPath);
-        await using var services = Composition.Build();
-        var instructionPlayer = services.GetRequiredService<IInstructionPlayer>();
-        var variables = new Dictionary<string, string>();
-        var allPassed = true;
+        await using var services = Composition.Build(settingsPath);
+        await services.GetRequiredService<IPlayRunner>().Init(new HashSet<PlayableScriptPluginType>(Enum.GetValues<PlayableScriptPluginType>()), token);
         try
         {
-            for (var index = 0; index < instructions.Count; index++)
-            {
-                var instruction = instructions[index];
-                AddVariables(variables, instruction.CyvovelVariables);
-                instruction.CyvovelVariables = variables;
-                InstructionExecutePluginResult result;
-                try
-                {
-                    result = (await instructionPlayer.Play(instruction, token)).ExecutionResult;
-                }
-                catch (Exception exception) when (exception is not OperationCanceledException)
-                {
-                    // An instruction that throws is an error of its own; the script plays on.
-                    result = InstructionExecutePluginResult.BuildErrorResult(exception.Message.Split('\n')[0].Trim());
-                }
-
-                AddVariables(variables, result.CyvovelVariables);
-                var passed = !FailedStatuses.Contains(result.Status);
-                allPassed &= passed;
-                output.WriteLine(passed
-                    ? $"{instruction.Number} {result.Status} {result.ActualValue}".TrimEnd()
-                    : $"{instruction.Number} {result.Status} {result.ErrorMessage}".TrimEnd());
-                if (result.SkipNextInstruction && ++index < instructions.Count)
-                {
-                    output.WriteLine($"{instructions[index].Number} Skipped");
-                }
-            }
+            return await Play(services, instructions, output, token);
         }
         finally
         {
             services.GetRequiredService<IPlayRunner>().PostScript(new HashSet<PlayableScriptPluginType>(Enum.GetValues<PlayableScriptPluginType>()));
+        }
+    }
+
+    /// <summary>
+    /// Plays the script file's instructions with the services given, which stay as they are after it
+    /// (a browser stays open for the next script); true when every instruction passed.
+    /// </summary>
+    public static Task<bool> Play(IServiceProvider services, string scriptPath, TextWriter output, CancellationToken token)
+    {
+        return Play(services, ReadScript(scriptPath), output, token);
+    }
+
+    private static async Task<bool> Play(IServiceProvider services, List<PlayableScriptBaseInstruction> instructions, TextWriter output, CancellationToken token)
+    {
+        var instructionPlayer = services.GetRequiredService<IInstructionPlayer>();
+        var variables = new Dictionary<string, string>();
+        var allPassed = true;
+        for (var index = 0; index < instructions.Count; index++)
+        {
+            var instruction = instructions[index];
+            AddVariables(variables, instruction.CyvovelVariables);
+            instruction.CyvovelVariables = variables;
+            InstructionExecutePluginResult result;
+            try
+            {
+                result = (await instructionPlayer.Play(instruction, token)).ExecutionResult;
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                // An instruction that throws is an error of its own; the script plays on.
+                result = InstructionExecutePluginResult.BuildErrorResult(exception.Message.Split('\n')[0].Trim());
+            }
+
+            AddVariables(variables, result.CyvovelVariables);
+            var passed = !FailedStatuses.Contains(result.Status);
+            allPassed &= passed;
+            output.WriteLine(passed
+                ? $"{instruction.Number} {result.Status} {result.ActualValue}".TrimEnd()
+                : $"{instruction.Number} {result.Status} {result.ErrorMessage?.Split('\n')[0]}".TrimEnd());
+            if (result.SkipNextInstruction && ++index < instructions.Count)
+            {
+                output.WriteLine($"{instructions[index].Number} Skipped");
+            }
         }
 
         return allPassed;
@@ -92,7 +108,8 @@ public static class Program
     /// <summary>
     /// A script file is a JSON array of instructions; each instruction's "Kind" names its class:
     /// Command, Web, WebCaptureElement or WebSystemMessage. Instructions without a number are
-    /// numbered by their place.
+    /// numbered by their place, those without a uid get a new one, and
+    /// those without variables an empty list.
     /// </summary>
     private static List<PlayableScriptBaseInstruction> ReadScript(string scriptPath)
     {
@@ -102,6 +119,8 @@ public static class Program
             var type = typeof(PlayableScriptBaseInstruction).Assembly.GetType($"TelraVan.Player.PlayableScript.PlayableScript{item["Kind"]}Instruction", true);
             var instruction = (PlayableScriptBaseInstruction)item.ToObject(type);
             instruction.Number = instruction.Number == 0 ? instructions.Count + 1 : instruction.Number;
+            instruction.Uid ??= Guid.NewGuid().ToString();
+            instruction.Variables ??= new List<PlayableScriptVariable>();
             instructions.Add(instruction);
         }
 

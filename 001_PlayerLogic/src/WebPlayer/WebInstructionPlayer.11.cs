@@ -208,7 +208,7 @@ namespace PlayerLogic.WebPlayer
                     instructionResult.ActualXpath = ShouldOverrideActualXPath(webInstruction)? findElementResult.ActualXpath : instructionResult.ActualXpath;
                     instructionResult.MismatchColumns = findElementResult.MismatchColumns;
 
-                    if (instructionResult.Status == InstructionRunStatus.Success || instructionResult.Status == InstructionRunStatus.PartiallySuccessful)
+                    if (instructionResult.Status is InstructionRunStatus.Success or InstructionRunStatus.Passed or InstructionRunStatus.PartiallySuccessful)
                     {
                         // Rule updates are reported only for instructions not enriched, since
                         // enriched ones are updated through the enrichment request.

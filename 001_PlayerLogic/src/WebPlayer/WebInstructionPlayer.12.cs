@@ -147,6 +147,7 @@ namespace PlayerLogic.WebPlayer
                     break;
 
                 case PlayableScriptWebActionType.MouseAction:
+                case PlayableScriptWebActionType.DoubleClick:
 
                     screenshot = await ScreenshotFromExtension(webAutomationIntegrator);
 
@@ -214,6 +215,7 @@ namespace PlayerLogic.WebPlayer
                     errorMsg = await actionExecutor.PlayMouseAction(webInstruction, token);
                     break;
                 case PlayableScriptWebActionType.DragScrollElementInDirection:
+                case PlayableScriptWebActionType.Drag:
                 case PlayableScriptWebActionType.DragAndDrop:
                     // Drag and drag-scroll run the action before capturing, so the screenshot
                     // shows the state after the move. Every other action type captures first and

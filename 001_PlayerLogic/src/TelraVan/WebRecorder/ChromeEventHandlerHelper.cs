@@ -18,8 +18,8 @@ namespace TelraVan.WebRecorder;
 //   extension -> player: {"id": "<the request id>", "type": "screenshot", "data": "<PNG as base64>"}
 //     a data URL ("data:image/png;base64,...") is accepted as data too;
 //     or {"id": "<the request id>", "type": "screenshot", "error": "<why there is no screenshot>"}.
-// Messages whose id belongs to no waiting request are ignored.
-public class ChromeEventHandlerHelper : IChromeEventHandlerHelper
+// Messages whose id belongs to no waiting request are ignored. Disposing the helper frees the port.
+public class ChromeEventHandlerHelper : IChromeEventHandlerHelper, IDisposable
 {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
@@ -27,6 +27,7 @@ public class ChromeEventHandlerHelper : IChromeEventHandlerHelper
 
     private readonly ConcurrentDictionary<string, TaskCompletionSource<string>> _waitingRequests = new();
     private readonly SemaphoreSlim _sendLock = new(1, 1);
+    private readonly HttpListener _listener = new();
     private WebSocket _extensionSocket;
 
     /// <summary>
@@ -35,13 +36,12 @@ public class ChromeEventHandlerHelper : IChromeEventHandlerHelper
     public ChromeEventHandlerHelper(IPlayerSettingsProvider playerSettingsProvider)
     {
         var prefix = $"http://127.0.0.1:{playerSettingsProvider.GetSettings().ExtensionWebSocketPort}/";
-        var listener = new HttpListener();
-        listener.Prefixes.Add(prefix);
+        _listener.Prefixes.Add(prefix);
         try
         {
-            listener.Start();
+            _listener.Start();
             Logger.Info($"Listening for the browser extension on {prefix}");
-            _ = AcceptConnectionsAsync(listener);
+            _ = AcceptConnectionsAsync(_listener);
         }
         catch (HttpListenerException ex)
         {
@@ -101,6 +101,12 @@ public class ChromeEventHandlerHelper : IChromeEventHandlerHelper
         }
     }
 
+    public void Dispose()
+    {
+        _extensionSocket?.Abort();
+        _listener.Close();
+    }
+
     private async Task AcceptConnectionsAsync(HttpListener listener)
     {
         while (listener.IsListening)
@@ -120,7 +126,8 @@ public class ChromeEventHandlerHelper : IChromeEventHandlerHelper
                 Logger.Info("The browser extension connected");
                 _ = ReceiveRepliesAsync(socket);
             }
-            catch (Exception ex) when (ex is HttpListenerException or WebSocketException)
+            // A listener closed by Dispose ends the loop quietly.
+            catch (Exception ex) when ((ex is HttpListenerException or WebSocketException or ObjectDisposedException) && listener.IsListening)
             {
                 Logger.Error(ex, "Accepting a browser extension connection failed");
             }

@@ -59,11 +59,14 @@ namespace PlayerLogic.WebPlayer.Playwright
             var plan = PlaywrightLaunchPlan.For(browserType, enableWebpageNotifications: false, automationMode: AutomationMode.IsEnabled);
             Logger.Info(LogCyvovelContext.None, $"[PlaywrightBrowserProvider] Launching: {plan}");
 
+            var settings = _playerSettingsProvider.GetSettings();
             _playwright = await Microsoft.Playwright.Playwright.CreateAsync();
             _browser = await _playwright.Chromium.LaunchAsync(new Microsoft.Playwright.BrowserTypeLaunchOptions
             {
-                Channel = plan.Channel,
-                Headless = false,
+                // A browser program named in the settings is launched as it is, in place of the channel.
+                Channel = string.IsNullOrEmpty(settings.BrowserExecutablePath) ? plan.Channel : null,
+                ExecutablePath = string.IsNullOrEmpty(settings.BrowserExecutablePath) ? null : settings.BrowserExecutablePath,
+                Headless = settings.Headless || Environment.GetEnvironmentVariable("HEADLESS") is "true" or "1",
                 Args = plan.Args
             });
 

@@ -2207,7 +2207,8 @@ public sealed partial class PlaywrightWebAutomationIntegrator : IWebAutomationIn
     }
 
     /// <summary>
-    /// Plays one mouse action: double click, right click, hover, or a click by default.
+    /// Plays one mouse action: double click, right click, hover, the press and release of a drag,
+    /// or a click by default.
     /// </summary>
     private Task ExecuteMouseActionAsync(ILocator locator, PlayableScriptWebActionType actionType)
         => ActAndSettleAsync(async () =>
@@ -2215,6 +2216,7 @@ public sealed partial class PlaywrightWebAutomationIntegrator : IWebAutomationIn
             switch (actionType)
             {
                 case PlayableScriptWebActionType.DBLCLICK:
+                case PlayableScriptWebActionType.DoubleClick:
                     await _engine.ClickPastAnythingOnTopAsync(locator, force => locator.DblClickAsync(
                         new LocatorDblClickOptions { Timeout = ActionTimeoutMs, NoWaitAfter = true, Force = force }));
                     break;
@@ -2229,7 +2231,18 @@ public sealed partial class PlaywrightWebAutomationIntegrator : IWebAutomationIn
                         }));
                     break;
                 case PlayableScriptWebActionType.HOVER:
+                case PlayableScriptWebActionType.MouseHover:
                     await locator.HoverAsync(new LocatorHoverOptions { Timeout = ActionTimeoutMs });
+                    break;
+                // A drag is recorded as two steps: the mouse is pressed on the dragged element and
+                // released on the element it is dropped on.
+                case PlayableScriptWebActionType.Drag:
+                    await locator.HoverAsync(new LocatorHoverOptions { Timeout = ActionTimeoutMs });
+                    await _engine.Page.Mouse.DownAsync();
+                    break;
+                case PlayableScriptWebActionType.DragAndDrop:
+                    await locator.HoverAsync(new LocatorHoverOptions { Timeout = ActionTimeoutMs });
+                    await _engine.Page.Mouse.UpAsync();
                     break;
                 default:
                     await _engine.ClickPastAnythingOnTopAsync(locator, force => locator.ClickAsync(

@@ -458,6 +458,7 @@ public class ChromeSeleniumIntegrator : ChromiumSeleniumIntegrator, IChromeWebAu
         options.AddArgument("--v=1");
         options.AddArgument("--start-maximized");
         options.AddArgument("--allow-file-access-from-files");    
+        AddHostOptions(options);
 
         // Chrome debug mode
         options.SetLoggingPreference(LogType.Browser, OpenQA.Selenium.LogLevel.All); // Enables console logs

@@ -547,6 +547,12 @@ namespace PlayerLogic.WebPlayer.Selenium
 
         public IntPtr FocusOnWebDriverWindowAndSetZoomTo100()
         {
+            // Focus and zoom go through the Windows desktop; elsewhere the window stays as it is.
+            if (!OperatingSystem.IsWindows())
+            {
+                return IntPtr.Zero;
+            }
+
             double screenRatio = GetScreenRatio();
             double currentZoomRatio = screenRatio;
             LoggerExtensions.Debug(Logger, LogCyvovelContext.General, $"initial zoom: {screenRatio}");

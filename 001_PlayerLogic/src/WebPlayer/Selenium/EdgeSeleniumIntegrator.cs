@@ -426,6 +426,7 @@ namespace PlayerLogic.WebPlayer.Selenium
             options.AddArgument("--v=1");
             options.AddArgument("--start-maximized");
             options.AddArgument("--allow-file-access-from-files");
+            AddHostOptions(options);
 
             options.SetLoggingPreference(LogType.Browser, OpenQA.Selenium.LogLevel.All);
             // Both driver log levels are set for LogType.Driver, and the second call is the one

@@ -660,6 +660,7 @@ namespace PlayerLogic.WebPlayer.Selenium
             }
             catch (Exception ex)
             {
+                Logger.Error(ex, LogCyvovelContext.Player, "Error init driver");
                 throw new WebDriverFailedToInitializeException("Failed to initialize edge selenium web driver", ex);
             }
         }

@@ -11,11 +11,27 @@ public class PlayerSettings
 
     public bool UseChromeForTesting { get; set; }
 
+    /// <summary>
+    /// The browser program the Playwright engine launches (e.g. /usr/bin/chromium); empty launches
+    /// the build the browser type names.
+    /// </summary>
+    public string BrowserExecutablePath { get; set; }
+
+    /// <summary>
+    /// Runs the browser without a window; so does the environment variable HEADLESS set to true or 1.
+    /// </summary>
+    public bool Headless { get; set; }
+
     public bool UseOldViewportLogic { get; set; }
 
     public string SeleniumChromeDriverVersion { get; set; }
 
     public string SeleniumEdgeDriverVersion { get; set; }
+
+    /// <summary>
+    /// Chrome on the Selenium engine gets the browser extension installed through WebDriver BiDi.
+    /// </summary>
+    public bool UseBiDiChrome { get; set; }
 
     /// <summary>
     /// Address of the AI service, e.g. http://127.0.0.1:5059; requests go to its /ask and /prompt routes.

@@ -1,5 +1,7 @@
 using Microsoft.Playwright;
 using CyvovelAI.Interfaces;
+using Cyvovel.Infra.Interfaces;
+using Cyvovel.Infra.IoC;
 using PlayerLogic.WebPlayer.ConvertVideoSmartReport.Agents;
 using PlayerLogic.WebPlayer.ConvertVideoSmartReport.Browser;
 using PlayerLogic.WebPlayer.ConvertVideoSmartReport.Interfaces;
@@ -45,6 +47,12 @@ public class PlaywrightHelper : IPlaywrightHelper
 	{
 		bool isInstalled = false;
 		string message = string.Empty;
+
+		// A browser program named in the settings is there already: nothing is downloaded.
+		if (File.Exists(IocContainer.Resolve<IPlayerSettingsProvider>().GetSettings().BrowserExecutablePath))
+		{
+			return (true, message);
+		}
 
 		try
 		{

@@ -44,10 +44,8 @@ public enum FindElementResultStatus
     InvalidSelector,
     LastCellInRowNotFound,
     MoreThanOneElementFound,
-    MultipleElement,
     MultipleElements,
     MultipleResultAndCannotSelectByTable,
-    MultipleResults,
     MultipleResultsFoundByTable,
     MultipleValuesFoundInTable,
     NoCellInSpecifiedRowWasFound,
@@ -86,5 +84,9 @@ public enum FindElementResultStatus
     TablelocatorTargetLocatorNotFound,
     TextNotMatch,
     TimeoutCancelled,
-    TimeoutOccured
+    TimeoutOccured,
+
+    // The finders' names for several matches are the one the error messages read.
+    MultipleElement = MoreThanOneElementFound,
+    MultipleResults = MoreThanOneElementFound
 }

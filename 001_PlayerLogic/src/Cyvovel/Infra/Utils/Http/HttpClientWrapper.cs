@@ -64,7 +64,8 @@ public class HttpClientWrapper : IHttpClientWrapper
         IDictionary<string, string> headers, CancellationToken token)
     {
         var request = new HttpRequestMessage(method, url) { Content = content };
-        foreach (var header in headers ?? new Dictionary<string, string>())
+        // "UsingSensitiveData" is the caller's note that the values are sensitive, not a header to send.
+        foreach (var header in (headers ?? new Dictionary<string, string>()).Where(header => header.Key != "UsingSensitiveData"))
         {
             if (request.Headers.TryAddWithoutValidation(header.Key, header.Value))
             {

@@ -1,0 +1,275 @@
+// Stand-in for the AI service (a large language model behind a server) that the player's AI client
+// calls; the model is not rebuilt. This file answers a request from what it holds, by a few small
+// rules in place of the model: a value is what follows the query's words in the given text, page or
+// image; a validation holds when the given source (or, with none, the statement's own values)
+// supports the statement; a created value is computed as the query says (arithmetic, or a date
+// counted from today in the given date format); an XPath names the page element whose text or label
+// holds the query's words. Where nothing in the request supports an answer, the answer is an error.
+using System.Data;
+using System.Globalization;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using HtmlAgilityPack;
+
+namespace AiServiceStandIn;
+
+/// <summary>The answer on the wire: the text, or the error code (an AiErrorCode name) and message.</summary>
+public sealed record AiAnswer(string Response, string ErrorCode = null, string ErrorMessage = null)
+{
+    public static AiAnswer NoAnswer(string message) => new(null, "XPathValueUnavailable", message);
+}
+
+public static class Answers
+{
+    private static readonly HashSet<string> StopWords = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "a", "an", "the", "of", "in", "on", "at", "from", "for", "to", "into", "and", "with", "by", "this", "that",
+        "is", "are", "what", "which", "please", "me", "give", "get", "find", "capture", "extract", "read", "return",
+        "value", "file", "document", "page", "screen", "screenshot", "image", "picture", "shown", "show", "shows",
+        "displayed", "there", "click", "press", "enter", "type", "select", "choose", "button", "link", "field"
+    };
+
+    // Longer forms first, so that "is greater than" is not read as "is".
+    private static readonly (string Word, string Op)[] Operators =
+    {
+        ("is not equal to", "!="), ("is greater than or equal to", ">="), ("is less than or equal to", "<="),
+        ("is greater than", ">"), ("is more than", ">"), ("is after", ">"), ("is less than", "<"), ("is before", "<"),
+        ("does not contain", "!contains"), ("contains", "contains"), ("starts with", "starts"), ("ends with", "ends"),
+        ("is equal to", "=="), ("equals", "=="), ("!=", "!="), ("==", "=="), (">=", ">="), ("<=", "<="),
+        (">", ">"), ("<", "<"), ("=", "=="), ("is not", "!="), ("is", "==")
+    };
+
+    public static AiAnswer Answer(AiRequestContent request) => request.Kind switch
+    {
+        "CaptureValueFromFileAi" or "ExtractValueFromScreenshot" or "AiExtractValueFromDomRequest" => FindValue(request),
+        "AnalyzeFile" or "ValidateExpression" => Validate(request, "True", "False"),
+        "Validate" or "AiValidateDomRequest" => Validate(request, "Yes", "No"),
+        "Value" => CreateValue(request),
+        "XpathGeneration" => FindXpath(request, xpath => xpath),
+        "ActionToXpath" or "EditableTextAction_to_Xpath" => FindXpath(request, xpath => JsonSerializer.Serialize(new { xpath })),
+        _ => AiAnswer.NoAnswer($"The stand-in has no rule for requests of kind {request.Kind}")
+    };
+
+    private static AiAnswer FindValue(AiRequestContent request)
+    {
+        if (request.Lines.Count == 0)
+        {
+            return AiAnswer.NoAnswer("The request holds no readable text to find the value in");
+        }
+        var words = KeyWords(request.Question);
+        var value = words.Count > 0 ? ValueFor(words, request.Lines) : null;
+        return value != null ? new AiAnswer(value) : AiAnswer.NoAnswer($"No value for '{request.Question}' in the given text");
+    }
+
+    /// <summary>
+    /// The text after the words on the first line holding them all, or the next line where nothing
+    /// follows them (a label above or beside its value); null when no line holds them all.
+    /// </summary>
+    private static string ValueFor(List<string> words, List<string> lines)
+    {
+        for (var index = 0; index < lines.Count; index++)
+        {
+            var matches = words.Select(word => WordPattern(word).Match(lines[index])).ToList();
+            if (matches.All(match => match.Success))
+            {
+                var rest = lines[index][matches.Max(match => match.Index + match.Length)..].Trim(' ', '\t', ':', '=', '-', '|');
+                return rest.Length > 0 ? rest : lines.Skip(index + 1).FirstOrDefault();
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// With a source: the value the statement names (by the words before its operator) is compared
+    /// with the value after it; a statement without operator holds when the source has all its words.
+    /// Without a source: both sides are compared as numbers (arithmetic allowed), dates, or quoted texts.
+    /// </summary>
+    private static AiAnswer Validate(AiRequestContent request, string yes, string no)
+    {
+        var statement = request.Question ?? string.Empty;
+        if (request.HasSource && request.Lines.Count == 0)
+        {
+            return AiAnswer.NoAnswer("The request holds no readable text to validate the statement against");
+        }
+        var (left, op, right) = Split(statement);
+        bool? holds;
+        if (!request.HasSource)
+        {
+            holds = op == null ? null : Compare(Literal(left), op, Literal(right));
+        }
+        else if (op == null)
+        {
+            var text = string.Join("\n", request.Lines);
+            var words = KeyWords(statement);
+            holds = words.Count == 0 ? null : words.All(word => WordPattern(word).IsMatch(text));
+        }
+        else
+        {
+            // A statement about the source itself ("the file contains ...") compares its whole text.
+            var subject = KeyWords(left);
+            var value = subject.Count == 0 ? string.Join("\n", request.Lines) : ValueFor(subject, request.Lines);
+            holds = value == null ? false : Compare(Literal(value), op, Literal(right)) ?? Compare(value, op, Unquote(right));
+        }
+        return holds == null
+            ? AiAnswer.NoAnswer($"Nothing in the request tells whether '{statement}' holds")
+            : new AiAnswer(holds.Value ? yes : no);
+    }
+
+    private static (string Left, string Op, string Right) Split(string statement)
+    {
+        foreach (var (word, op) in Operators)
+        {
+            var match = Regex.Match(statement, char.IsLetter(word[0]) ? $@"(?<!\w){word}(?!\w)" : Regex.Escape(word), RegexOptions.IgnoreCase);
+            if (match.Success)
+            {
+                return (statement[..match.Index].Trim(), op, statement[(match.Index + match.Length)..].Trim().TrimEnd('.', '?'));
+            }
+        }
+        return (statement, null, null);
+    }
+
+    /// <summary>A number (an arithmetic expression is computed), a date, or a quoted text; otherwise null.</summary>
+    private static object Literal(string text)
+    {
+        // A date has two like separators (2024-01-31, 31/12/1999) or a month name; it is no arithmetic.
+        if (Regex.IsMatch(text, @"\d+([-/.])\d+\1\d+|[A-Za-z]{3}") && DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
+        {
+            return date;
+        }
+        if (Regex.IsMatch(text, @"^[\d\s.+\-*/()]+$") && Regex.IsMatch(text, @"\d"))
+        {
+            try
+            {
+                return Convert.ToDecimal(new DataTable().Compute(text, null), CultureInfo.InvariantCulture);
+            }
+            catch (Exception exception) when (exception is EvaluateException or SyntaxErrorException or FormatException or OverflowException)
+            {
+            }
+        }
+        var unquoted = Unquote(text);
+        return unquoted != text ? unquoted : null;
+    }
+
+    private static string Unquote(string text) => Regex.Match(text, @"^\s*(['""])(.*)\1\s*$") is { Success: true } quoted ? quoted.Groups[2].Value : text;
+
+    private static bool? Compare(object left, string op, object right)
+    {
+        if (left == null || right == null || (left.GetType() != right.GetType()))
+        {
+            return null;
+        }
+        if (left is string leftText)
+        {
+            var rightText = (string)right;
+            return op switch
+            {
+                "contains" => leftText.Contains(rightText, StringComparison.OrdinalIgnoreCase),
+                "!contains" => !leftText.Contains(rightText, StringComparison.OrdinalIgnoreCase),
+                "starts" => leftText.StartsWith(rightText, StringComparison.OrdinalIgnoreCase),
+                "ends" => leftText.EndsWith(rightText, StringComparison.OrdinalIgnoreCase),
+                "==" => string.Equals(leftText.Trim(), rightText.Trim(), StringComparison.OrdinalIgnoreCase),
+                "!=" => !string.Equals(leftText.Trim(), rightText.Trim(), StringComparison.OrdinalIgnoreCase),
+                _ => null
+            };
+        }
+        var order = ((IComparable)left).CompareTo(right);
+        return op switch
+        {
+            "==" => order == 0,
+            "!=" => order != 0,
+            ">" => order > 0,
+            ">=" => order >= 0,
+            "<" => order < 0,
+            "<=" => order <= 0,
+            _ => null
+        };
+    }
+
+    /// <summary>
+    /// A date counted from today ("today", "tomorrow", "yesterday", "3 days ago", "in 2 weeks", "5 days from
+    /// today") in the date format of the defaults, or the value of an arithmetic expression in the request
+    /// ("plus", "minus", "times", "divided by" read as operators).
+    /// </summary>
+    private static AiAnswer CreateValue(AiRequestContent request)
+    {
+        var query = request.Question ?? string.Empty;
+        var format = Regex.Match(request.Block("defaults") ?? string.Empty, @"Date format[^']*'([^']+)'").Groups[1].Value;
+        var date = Regex.Match(query, @"\b(today|tomorrow|yesterday)\b|\bin (\d+) (day|week|month|year)s?\b|\b(\d+) (day|week|month|year)s? (ago|before today|from (?:now|today)|after today|later)\b", RegexOptions.IgnoreCase);
+        if (date.Success)
+        {
+            var day = date.Groups[1].Value.ToLowerInvariant() switch
+            {
+                "today" => DateTime.Today,
+                "tomorrow" => DateTime.Today.AddDays(1),
+                "yesterday" => DateTime.Today.AddDays(-1),
+                _ when date.Groups[2].Success => Add(date.Groups[3].Value, int.Parse(date.Groups[2].Value)),
+                _ => Add(date.Groups[5].Value, date.Groups[6].Value.ToLowerInvariant() is "ago" or "before today" ? -int.Parse(date.Groups[4].Value) : int.Parse(date.Groups[4].Value))
+            };
+            return new AiAnswer(day.ToString(format.Length > 0 ? format : "yyyy-MM-dd", CultureInfo.InvariantCulture));
+        }
+
+        var arithmetic = Regex.Replace(query, @"\bplus\b", "+", RegexOptions.IgnoreCase);
+        arithmetic = Regex.Replace(arithmetic, @"\bminus\b", "-", RegexOptions.IgnoreCase);
+        arithmetic = Regex.Replace(arithmetic, @"\b(times|multiplied by)\b", "*", RegexOptions.IgnoreCase);
+        arithmetic = Regex.Replace(arithmetic, @"\bdivided by\b", "/", RegexOptions.IgnoreCase);
+        var expression = Regex.Match(arithmetic, @"[(\s]*-?\d+(\.\d+)?[)\s]*([-+*/][(\s]*-?\d+(\.\d+)?[)\s]*)+");
+        if (expression.Success && Literal(expression.Value.Trim()) is decimal number)
+        {
+            return new AiAnswer(number.ToString("0.##########", CultureInfo.InvariantCulture));
+        }
+        return AiAnswer.NoAnswer($"The request '{query}' says no way to create a value");
+    }
+
+    private static DateTime Add(string unit, int count) => unit.ToLowerInvariant() switch
+    {
+        "day" => DateTime.Today.AddDays(count),
+        "week" => DateTime.Today.AddDays(7 * count),
+        "month" => DateTime.Today.AddMonths(count),
+        _ => DateTime.Today.AddYears(count)
+    };
+
+    /// <summary>
+    /// The innermost element whose text, or one of its labelling attributes, holds all the words:
+    /// by its id, else by its tag and text, else by its tag and that attribute.
+    /// </summary>
+    private static AiAnswer FindXpath(AiRequestContent request, Func<string, string> shape)
+    {
+        var words = KeyWords(request.Question);
+        foreach (var html in words.Count > 0 ? request.Htmls : new List<string>())
+        {
+            var document = new HtmlDocument();
+            document.LoadHtml(html);
+            var found = document.DocumentNode.Descendants()
+                .Where(node => node.NodeType == HtmlNodeType.Element && node.Name is not ("script" or "style" or "html" or "body"))
+                .Where(node => words.All(word => WordPattern(word).IsMatch(Label(node))))
+                .ToList();
+            var element = found.FirstOrDefault(node => !node.Descendants().Intersect(found).Any());
+            if (element != null)
+            {
+                var text = Regex.Replace(HtmlEntity.DeEntitize(element.InnerText), @"\s+", " ").Trim();
+                var attribute = element.Attributes.FirstOrDefault(a => a.Name != "id" && words.All(word => WordPattern(word).IsMatch(a.Value)));
+                var xpath = element.Id.Length > 0 ? $"//*[@id='{element.Id}']"
+                    : text.Length > 0 && !text.Contains('\'') ? $"//{element.Name}[normalize-space(.)='{text}']"
+                    : attribute != null && !attribute.Value.Contains('\'') ? $"//{element.Name}[@{attribute.Name}='{attribute.Value}']"
+                    : element.XPath;
+                return new AiAnswer(shape(xpath));
+            }
+        }
+        return AiAnswer.NoAnswer($"No element for '{request.Question}' in the given HTML");
+    }
+
+    private static string Label(HtmlNode node) => string.Join(" ", new[] { HtmlEntity.DeEntitize(node.InnerText) }
+        .Concat(new[] { "aria-label", "placeholder", "title", "value", "name", "alt", "id" }.Select(name => node.GetAttributeValue(name, string.Empty))));
+
+    /// <summary>The quoted phrases and the other words of the text, without the words every request has.</summary>
+    private static List<string> KeyWords(string text)
+    {
+        text ??= string.Empty;
+        var phrases = Regex.Matches(text, @"['""]([^'""]+)['""]").Select(match => match.Groups[1].Value).ToList();
+        var rest = Regex.Replace(text, @"['""][^'""]+['""]", " ");
+        return phrases.Concat(Regex.Matches(rest, @"[\w][\w.\-]*").Select(match => match.Value.TrimEnd('.', '-'))
+            .Where(word => !StopWords.Contains(word))).ToList();
+    }
+
+    private static Regex WordPattern(string word) => new($@"(?<!\w){Regex.Escape(word)}(?!\w)", RegexOptions.IgnoreCase);
+}

@@ -1,0 +1,186 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using PlayerLogic.Interfaces;
+using PlayScript;
+using TelraVan.Player.PlayableScript;
+using Xunit;
+
+namespace PlayerLogic.Tests.PlayScript;
+
+/// <summary>
+/// Web jobs played from script files through PlayScript's composition on the Playwright engine, in
+/// Debian's Chromium, headless, on a page served on 127.0.0.1.
+/// </summary>
+public class PlaywrightWebJobsTests(PlaywrightSite site) : IClassFixture<PlaywrightSite>
+{
+    private const string Page = """
+        <!DOCTYPE html><html><head><title>Jobs</title><script>function hit(what) { fetch('/hit?' + what); }</script></head><body>
+        <section><div><div></div><div><div><span><button onclick="hit('deep')">Deep</button></span></div></div></div></section>
+        <button id="go" onclick="hit('go')">Go</button>
+        <button class="twin" onclick="hit('twin')">Twin</button><button class="twin" onclick="hit('twin')">Twin</button>
+        <input id="name" onkeydown="if (event.key === 'Enter') hit('typed=' + this.value)">
+        <select id="color" onchange="hit('selected=' + this.value)"><option value="r">Red</option><option value="g">Green</option></select>
+        <div id="hover" onmouseover="hit('hovered')" onclick="hit('hover-clicked')">Hover</div>
+        <div id="dbl" ondblclick="hit('doubled')">Double</div>
+        <div id="src" draggable="true" ondragstart="event.dataTransfer.setData('text', 'x')">Drag</div>
+        <div id="dst" style="height: 40px" ondragover="event.preventDefault()" ondrop="hit('dropped')">Drop</div>
+        </body></html>
+        """;
+
+    [Fact]
+    public async Task NavigateOpensThePageAndRefreshLoadsItAgain()
+    {
+        Assert.Equal(["1 Success", "2 Passed"], await site.Play(Navigate(), Element("Refresh", "body")));
+        Assert.True(await site.Saw("/jobs", "/jobs"));
+    }
+
+    [Theory]
+    [InlineData("go", "//button[@id='go']")]
+    [InlineData("go", "#gone | #go")]
+    [InlineData("go", ".twin | #go")]
+    [InlineData("deep", "/html[1]/body[1]/div[1]/div[2]/div[1]/span[1]/button[1]")]
+    public async Task ClickFindsItsElementByTheFirstRecordedSelectorThatFindsOneOrByTheRules(string clicked, string selectors)
+    {
+        Assert.Equal(["1 Success", "2 Passed"], await site.Play(Navigate(), Element("MouseAction", selectors)));
+        Assert.True(await site.Saw(clicked));
+        Assert.Equal([clicked], site.Hits.Where(hit => !hit.StartsWith('/')));
+    }
+
+    [Fact]
+    public async Task TypeThenPressAKeyAndSelectAnOption()
+    {
+        Assert.Equal(["1 Success", "2 Passed", "3 Passed", "4 Passed"], await site.Play(Navigate(),
+            Element("PressKey", "#name", new { SendKeys = "hello" }),
+            Element("PressSimpleKey", "#name", new { SendKeys = "Enter" }),
+            Element("Select", "#color", new { SelectedValue = "Green" })));
+        Assert.True(await site.Saw("typed=hello", "selected=g"));
+    }
+
+    [Fact]
+    public async Task HoverDoubleClickAndDragActOnTheirElements()
+    {
+        Assert.Equal(["1 Success", "2 Passed", "3 Passed", "4 Passed", "5 Passed"], await site.Play(Navigate(),
+            Element("MouseHover", "#hover"), Element("DoubleClick", "#dbl"), Element("Drag", "#src"), Element("DragAndDrop", "#dst")));
+        Assert.True(await site.Saw("hovered", "doubled", "dropped"));
+        Assert.DoesNotContain("hover-clicked", site.Hits);
+    }
+
+    [Theory]
+    [InlineData("#missing", "Element could not be found")]
+    [InlineData(".twin", "Multiple elements found")]
+    public async Task AnElementNotFoundGivesItsErrorAfterItsWaitAndTheScriptPlaysOn(string selectors, string error)
+    {
+        var stopwatch = Stopwatch.StartNew();
+        Assert.Equal(["1 Success", $"2 Failure {error}", "3 Passed"],
+            await site.Play(Navigate(), Element("MouseAction", selectors, new { TimeoutSeconds = 2 }), Element("MouseAction", "#go")));
+        Assert.InRange(stopwatch.Elapsed, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(30));
+    }
+
+    private JObject Navigate() => new() { ["Kind"] = "Web", ["WebNavigation"] = true, ["NavigationUrl"] = site.Serve("/jobs", Page), ["TimeoutSeconds"] = 10 };
+
+    /// <summary>
+    /// An action on the element found by the selectors, written "first | second"; a selector that
+    /// starts with "/" is an XPath, any other CSS. A recorded absolute XPath is also the element's own.
+    /// </summary>
+    private static JObject Element(string actionType, string selectors, object recorded = null)
+    {
+        var values = selectors.Split(" | ");
+        var element = new JObject
+        {
+            ["Kind"] = "Web", ["ActionType"] = actionType, ["DomElementHtml"] = "<element>", ["TimeoutSeconds"] = 5,
+            ["DomElementXpath"] = values.FirstOrDefault(value => value.StartsWith("/html")),
+            ["Selectors"] = new JArray(values.Select(value => new JObject { ["MustBeRunWith"] = value.StartsWith('/') ? "XPath" : "CSS", ["Value"] = value }))
+        };
+        element.Merge(JObject.FromObject(recorded ?? new { }));
+        return element;
+    }
+}
+
+/// <summary>
+/// One headless Chromium for a test class, driven through PlayScript's composition with the
+/// settings beside the tests (Playwright, /usr/bin/chromium), and the pages it plays on, served on
+/// 127.0.0.1 at a port the OS chose. Every request is recorded: a page's path, or for /hit?what
+/// (a page's report of what happened on it) the what.
+/// </summary>
+public sealed class PlaywrightSite : IDisposable
+{
+    private readonly HttpListener listener;
+    private readonly ServiceProvider services;
+    private readonly ConcurrentDictionary<string, string> pages = new();
+    private readonly string url;
+
+    public PlaywrightSite()
+    {
+        Environment.SetEnvironmentVariable("HEADLESS", "1");
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        listener = new HttpListener { Prefixes = { url + "/" } };
+        listener.Start();
+        _ = Task.Run(Answer);
+        services = Composition.Build();
+    }
+
+    public ConcurrentQueue<string> Hits { get; } = new();
+
+    /// <summary>The page's address, serving the html at the path.</summary>
+    public string Serve(string path, string html)
+    {
+        pages[path] = html;
+        return url + path;
+    }
+
+    /// <summary>Plays the instructions as a script file, in this class's browser; the lines it printed.</summary>
+    public async Task<string[]> Play(params JObject[] instructions)
+    {
+        Hits.Clear();
+        var script = Path.GetTempFileName();
+        await File.WriteAllTextAsync(script, new JArray(instructions).ToString());
+        var output = new StringWriter();
+        await Program.Play(services, script, output, CancellationToken.None);
+        File.Delete(script);
+        return output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+    }
+
+    /// <summary>Whether every request expected (as often as it is named) arrives within 5 seconds.</summary>
+    public async Task<bool> Saw(params string[] expected)
+    {
+        for (var waited = 0; waited < 5000; waited += 100)
+        {
+            if (expected.GroupBy(hit => hit).All(hit => Hits.Count(seen => seen == hit.Key) >= hit.Count()))
+            {
+                return true;
+            }
+
+            await Task.Delay(100);
+        }
+
+        return false;
+    }
+
+    private async Task Answer()
+    {
+        while (listener.IsListening)
+        {
+            var context = await listener.GetContextAsync();
+            var path = context.Request.Url!.AbsolutePath;
+            Hits.Enqueue(path == "/hit" ? Uri.UnescapeDataString(context.Request.Url.Query.TrimStart('?')) : path);
+            context.Response.ContentType = "text/html";
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(pages.GetValueOrDefault(path, string.Empty)));
+            context.Response.Close();
+        }
+    }
+
+    public void Dispose()
+    {
+        services.GetRequiredService<IPlayRunner>().PostScript([.. Enum.GetValues<PlayableScriptPluginType>()]);
+        services.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        listener.Close();
+    }
+}
