@@ -62,6 +62,8 @@ public class WebPlayerPlugin : PlayerPlugin
     {
         // The instruction's time budget starts here: the player looks for its element until it ends.
         var budget = instructionExecuteManager.RestartExecution(instruction.Uid, instruction.GetTimeout());
+        // The settings say whether a run may heal with AI; the instruction and the user's access decide too.
+        instructionCfg.UseAiFallback |= playerSettingsProvider.GetSettings().UseAiFallback;
         using var run = CancellationTokenSource.CreateLinkedTokenSource(token, budget);
         var webResult = await webPlayer.ExecuteInstruction((PlayableScriptWebInstruction)instruction, instructionCfg, run.Token, parameters);
         var result = new InstructionExecutePluginResult(webResult);

@@ -16,6 +16,9 @@ public sealed class AiRequestContent
     private static readonly Regex BlockPattern = new(@"<<<(\w+)\s*(.*?)\s*\1>>>", RegexOptions.Singleline);
     private static readonly Regex TagBlockPattern = new(@"^<(\w+)>\r?$\s*(.*?)\s*^</\1>\r?$", RegexOptions.Singleline | RegexOptions.Multiline);
     private static readonly string[] QuestionBlocks = { "Request", "Statement", "Query", "Sentence", "Instruction", "user_request" };
+    // The XPath prompt sends "Action Description: '...'" and "HTML: ..."; the planner "User action: ..." and, last, "Page ARIA snapshot:".
+    private static readonly Regex ActionHtmlPattern = new(@"^Action Description: '(?<Instruction>.*?)'\r?\nHTML: (?<Html>.*)$", RegexOptions.Singleline);
+    private static readonly Regex PlannerPattern = new(@"^User action: (?<Request>[^\r\n]*).*?^Page ARIA snapshot:\r?\n(?<Snapshot>.*)$", RegexOptions.Singleline | RegexOptions.Multiline);
 
     private readonly Dictionary<string, string> _blocks = new(StringComparer.OrdinalIgnoreCase);
 
@@ -29,6 +32,9 @@ public sealed class AiRequestContent
 
     /// <summary>The text lines of every source: page HTML, text files and images.</summary>
     public List<string> Lines { get; } = new();
+
+    /// <summary>The words read on the images, each with its box in pixels.</summary>
+    public List<(string Text, int Left, int Top, int Width, int Height)> ImageWords { get; } = new();
 
     /// <summary>Whether the request gave a page, a file or an image to read, readable or not.</summary>
     public bool HasSource { get; private set; }
@@ -61,7 +67,7 @@ public sealed class AiRequestContent
                 content.HasSource = true;
                 if (type == "image" || mimeType.StartsWith("image/"))
                 {
-                    content.AddText(await ReadImageTextAsync(Convert.FromBase64String(data)));
+                    content.AddImageText(await ReadImageTextAsync(Convert.FromBase64String(data)));
                 }
                 else if (mimeType == "text/html")
                 {
@@ -77,8 +83,13 @@ public sealed class AiRequestContent
         var rest = new StringBuilder();
         foreach (var text in texts)
         {
-            var outside = BlockPattern.Replace(text, match => content.AddBlock(match));
-            rest.AppendLine(TagBlockPattern.Replace(outside, match => content.AddBlock(match)).Trim());
+            var labelled = new[] { ActionHtmlPattern, PlannerPattern }.Select(pattern => pattern.Match(text)).FirstOrDefault(match => match.Success);
+            foreach (var group in labelled?.Groups.Values.Skip(1) ?? [])
+            {
+                content.AddBlock(group.Name, group.Value.Trim());
+            }
+            var outside = BlockPattern.Replace(labelled == null ? text : string.Empty, match => content.AddBlock(match.Groups[1].Value, match.Groups[2].Value));
+            rest.AppendLine(TagBlockPattern.Replace(outside, match => content.AddBlock(match.Groups[1].Value, match.Groups[2].Value)).Trim());
         }
 
         content.Question = QuestionBlocks.Select(content.Block).FirstOrDefault(question => question != null)
@@ -91,9 +102,8 @@ public sealed class AiRequestContent
         return content;
     }
 
-    private string AddBlock(Match match)
+    private string AddBlock(string name, string value)
     {
-        var (name, value) = (match.Groups[1].Value, match.Groups[2].Value);
         if (name is "Html" or "Htmls")
         {
             HasSource = true;
@@ -106,6 +116,23 @@ public sealed class AiRequestContent
     private void AddText(string text)
     {
         Lines.AddRange(text.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0));
+    }
+
+    /// <summary>
+    /// The words of tesseract's TSV output (level 5 rows: left, top, width, height, confidence, text)
+    /// with their boxes; the words of one text line make one line.
+    /// </summary>
+    private void AddImageText(string tsv)
+    {
+        var lines = new Dictionary<string, List<string>>();
+        foreach (var row in tsv.Split('\n').Select(row => row.TrimEnd('\r').Split('\t')).Where(row => row.Length == 12 && row[0] == "5" && row[11].Trim().Length > 0))
+        {
+            var (left, top, width, height) = (int.Parse(row[6]), int.Parse(row[7]), int.Parse(row[8]), int.Parse(row[9]));
+            ImageWords.Add((row[11].Trim(), left, top, width, height));
+            var line = $"{row[1]}.{row[2]}.{row[3]}.{row[4]}";
+            (lines.TryGetValue(line, out var words) ? words : lines[line] = new List<string>()).Add(row[11].Trim());
+        }
+        AddText(string.Join("\n", lines.Values.Select(words => string.Join(" ", words))));
     }
 
     /// <summary>Each piece of text of the page is a line; so is an input's value or placeholder.</summary>
@@ -126,14 +153,14 @@ public sealed class AiRequestContent
         }
     }
 
-    /// <summary>The text of an image, read by the tesseract command (Debian package tesseract-ocr).</summary>
+    /// <summary>The words of an image with their boxes, read by the tesseract command (Debian package tesseract-ocr).</summary>
     private static async Task<string> ReadImageTextAsync(byte[] image)
     {
         var path = Path.GetTempFileName();
         try
         {
             await File.WriteAllBytesAsync(path, image);
-            var start = new ProcessStartInfo("tesseract", $"\"{path}\" stdout") { RedirectStandardOutput = true, RedirectStandardError = true };
+            var start = new ProcessStartInfo("tesseract", $"\"{path}\" stdout tsv") { RedirectStandardOutput = true, RedirectStandardError = true };
             // One thread: tesseract's own threads make it many times slower on a busy machine.
             start.Environment["OMP_THREAD_LIMIT"] = "1";
             using var ocr = Process.Start(start);

@@ -4,7 +4,10 @@
 // image; a validation holds when the given source (or, with none, the statement's own values)
 // supports the statement; a created value is computed as the query says (arithmetic, or a date
 // counted from today in the given date format); an XPath names the page element whose text or label
-// holds the query's words. Where nothing in the request supports an answer, the answer is an error.
+// holds the query's words; the words to look for are the request's quoted phrase or its key words, and
+// the point to click is the middle of those words where the screenshot shows them; the browser commands
+// for a user action click the element of the page's ARIA snapshot whose name holds them, or ask for a URL
+// when no page is open. Where nothing in the request supports an answer, the answer is an error.
 using System.Data;
 using System.Globalization;
 using System.Text.Json;
@@ -47,8 +50,79 @@ public static class Answers
         "Value" => CreateValue(request),
         "XpathGeneration" => FindXpath(request, xpath => xpath),
         "ActionToXpath" or "EditableTextAction_to_Xpath" => FindXpath(request, xpath => JsonSerializer.Serialize(new { xpath })),
+        "AIPrompt" or "GetAction" => Answered(Target(request.Question), "The request names nothing to look for"),
+        "AbstractionLayer_LocotaValidateDom" => Answered(Target(Split(request.Question ?? string.Empty) is { Op: not null } split ? split.Left : request.Question),
+            "The question names nothing to look for"),
+        "KeywordExtraction" => FindShownWord(request),
+        "BackendInitiated" => FindPoint(request),
+        "ConvertManualScriptToLocotaTest" => Plan(request),
         _ => AiAnswer.NoAnswer($"The stand-in has no rule for requests of kind {request.Kind}")
     };
+
+    private static AiAnswer Answered(string answer, string noAnswer) => answer != null ? new AiAnswer(answer) : AiAnswer.NoAnswer(noAnswer);
+
+    /// <summary>What the words point at: their first quoted phrase, else their key words; null when they have none.</summary>
+    private static string Target(string text)
+    {
+        var phrase = Regex.Match(text ?? string.Empty, @"['""]([^'""]+)['""]");
+        return phrase.Success ? phrase.Groups[1].Value : KeyWords(text) is { Count: > 0 } words ? string.Join(" ", words) : null;
+    }
+
+    /// <summary>The target of the sentence, when the screenshot shows it.</summary>
+    private static AiAnswer FindShownWord(AiRequestContent request)
+    {
+        var word = Target(request.Question);
+        return word != null && request.Lines.Any(line => WordPattern(word).IsMatch(line))
+            ? new AiAnswer(JsonSerializer.Serialize(new { success = "true", wordFound = word, explanation = $"'{word}' is shown on the screenshot" }))
+            : AiAnswer.NoAnswer($"The screenshot shows nothing the sentence '{request.Question}' names");
+    }
+
+    /// <summary>The middle of the words of the sentence's target as the screenshot shows them, one after another.</summary>
+    private static AiAnswer FindPoint(AiRequestContent request)
+    {
+        var tokens = (Target(request.Question) ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var shown = request.ImageWords;
+        for (var first = 0; tokens.Length > 0 && first + tokens.Length <= shown.Count; first++)
+        {
+            var run = shown.Skip(first).Take(tokens.Length).ToList();
+            if (run.Zip(tokens).All(pair => string.Equals(Regex.Replace(pair.First.Text, @"^\W+|\W+$", string.Empty), pair.Second, StringComparison.OrdinalIgnoreCase)))
+            {
+                var (left, top) = (run.Min(word => word.Left), run.Min(word => word.Top));
+                var (right, bottom) = (run.Max(word => word.Left + word.Width), run.Max(word => word.Top + word.Height));
+                return new AiAnswer($"coordinates: {(left + right) / 2}, {(top + bottom) / 2}");
+            }
+        }
+        return AiAnswer.NoAnswer($"The screenshot shows nothing the sentence '{request.Question}' names");
+    }
+
+    /// <summary>
+    /// The browser commands for the user action on the page its ARIA snapshot describes: with no page
+    /// open, the action's own URL is opened, or the user is asked for one; otherwise the element whose
+    /// role and name hold the action's target is clicked.
+    /// </summary>
+    private static AiAnswer Plan(AiRequestContent request)
+    {
+        var action = request.Question ?? string.Empty;
+        var snapshot = request.Block("Snapshot") ?? string.Empty;
+        if (Regex.IsMatch(snapshot, @"^URL: (about:|\s*$)", RegexOptions.Multiline))
+        {
+            var url = Regex.Match(action, @"(https?|file)://[^\s'""]+").Value;
+            return new AiAnswer(url.Length > 0
+                ? JsonSerializer.Serialize(new { commands = new[] { new { command = "open", arguments = new[] { url } } }, next_action = string.Empty })
+                : JsonSerializer.Serialize(new { commands = Array.Empty<object>(), needs_user_input = new { type = "missing_url", reason = "The action names no page to open" } }));
+        }
+
+        var target = Target(action);
+        var element = target == null ? null : Regex.Matches(snapshot, @"^\s*- (?<role>[\w-]+) ""(?<name>[^""]*)""", RegexOptions.Multiline)
+            .FirstOrDefault(line => WordPattern(target).IsMatch(line.Groups["name"].Value));
+        return element == null
+            ? AiAnswer.NoAnswer($"The page has no element for '{action}'")
+            : new AiAnswer(JsonSerializer.Serialize(new
+            {
+                commands = new[] { new { command = "click", arguments = new[] { $"internal:role={element.Groups["role"].Value}[name=\"{element.Groups["name"].Value}\"i]" } } },
+                next_action = string.Empty
+            }));
+    }
 
     private static AiAnswer FindValue(AiRequestContent request)
     {

@@ -1,7 +1,7 @@
 // Stands in for the service worker of the product's browser extension, whose source is not here.
-// It connects to the player's web socket (TelraVan.WebRecorder.ChromeEventHandlerHelper, at the
-// port of the player setting ExtensionWebSocketPort, 8765 by default) and answers each message the
-// player sends with the browser's own work:
+// It connects to the player's web socket (TelraVan.WebRecorder.ChromeEventHandlerHelper, on
+// 127.0.0.1 at 8765, the default of the player setting ExtensionWebSocketPort) and answers each
+// message the player sends with the browser's own work:
 //   {"id", "type": "screenshot"} -> {"id", "type": "screenshot", "data": PNG data URL of the active tab}
 //                                    or {"id", "type", "error"} when the tab cannot be captured.
 const PLAYER_SOCKET_URL = 'ws://127.0.0.1:8765/';

@@ -147,6 +147,8 @@ namespace PlayerLogic.WebPlayer
                     break;
 
                 case PlayableScriptWebActionType.MouseAction:
+                case PlayableScriptWebActionType.Click:
+                case PlayableScriptWebActionType.LEFT_CLICK:
                 case PlayableScriptWebActionType.DoubleClick:
 
                     screenshot = await ScreenshotFromExtension(webAutomationIntegrator);

@@ -65,6 +65,9 @@ namespace PlayerLogic.WebPlayer
 				return validationResult ?? WebInstructionPlayerResult.BuildErrorResult(string.Empty, "Invalid instruction syntax", ErrorCodes.UnHandledNotification);
 			}
 
+			// The recorded texts take their variables' values, now resolved.
+			FormatVariables(webInstruction);
+
 			// Handle tab switching
 			string screenshot = string.Empty;
 			if (webInstruction.IsSwitchTab)
@@ -408,12 +411,12 @@ namespace PlayerLogic.WebPlayer
                     instructionResult.EmbeddedDocumentsListRunStatuses = findElementResult.EmbeddedDocumentsListRunStatuses;
                     instructionResult.LocatorMessages = findElementResult.LocatorMessages;
                     instructionResult.ActualXpath = findElementResult.ActualXpath;
-                    // A success through an added selector is reported as Changed so the result
-                    // shows the instruction now depends on a new locator.
+                    // A success through an added selector is reported as Succeeded, with the
+                    // added locator in the message, so the result shows the instruction now
+                    // depends on a new locator.
                     if (instructionResult.Status != InstructionRunStatus.Error)
                     {
-                        // Any non-error status becomes changed
-                        instructionResult.Status = InstructionRunStatus.Changed;
+                        instructionResult.Status = InstructionRunStatus.Succeeded;
                         instructionResult.ErrorMessage = "Locator added: " + findElementResult.ActualXpath;
                         instructionResult.ErrorCode = ErrorCodes.InstructionChanged;
                     }

@@ -430,7 +430,7 @@ public partial class WebInstructionPlayer
             // Screenshots are forced on here whatever the run's screenshot setting, since taking
             // one is the purpose of this step.
             var base64 = await TakeScreenshot(webInstruction, webAutomationIntegrator, CancellationToken.None, true, true);
-            if (base64 != null)
+            if (!string.IsNullOrEmpty(base64))
                 return new WebInstructionPlayerResult(InstructionRunStatus.Success)
                 {
                     Screenshot = base64, ScreenshotId = Guid.NewGuid()

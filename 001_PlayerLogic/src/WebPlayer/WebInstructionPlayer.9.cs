@@ -406,7 +406,7 @@ public partial class WebInstructionPlayer
                     findElementResult.ElementFound, instructionConfiguration, CancellationToken.None);
                 // A successful run is downgraded to Warning with the caller's error code, so a
                 // step that passed only through an AI locator still shows up for review.
-                if (stepResult.Status == InstructionRunStatus.Success)
+                if (stepResult.Status == InstructionRunStatus.Passed)
                 {
                     //we want to stop in these case and place alert to user that the action is for info.
                     stepResult.Status = InstructionRunStatus.Warning;

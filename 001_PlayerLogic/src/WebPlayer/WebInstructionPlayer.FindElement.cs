@@ -48,9 +48,12 @@ namespace PlayerLogic.WebPlayer
                     await SwitchToFrame(webInstruction, webAutomationIntegrator, token);
                 }
 
-                var (locatorsRunResult, isMoreThanOneElementFound, wasIframeWorkarroundUsed, mismatchColumns) =
+                var (locatorsRunResult, isMoreThanOneElementFound, isBypassedElement, mismatchColumns) =
                     await FinderFor(webAutomationIntegrator).Find(webInstruction, webAutomationIntegrator, token,
                         addedSelectorIdToSelect, onlyActualSelector, takeFirstInCaseOfMultipleResults);
+                // The player's own (Selenium) finder sets that flag when its time ran out mid-search;
+                // only an integrator's own finder sets it for an iframe workaround.
+                var wasIframeWorkarroundUsed = isBypassedElement && webAutomationIntegrator.ElementFinder != null;
 
                 // A finder that does not report the documents it entered gets the statuses of the
                 // switch above.

@@ -488,7 +488,7 @@ namespace PlayerLogic.WebPlayer
             var aiFallbackResult = await RunWithAILocatorsFailed(
                 webInstruction, instructionConfiguration, webAutomationIntegrator, result, token);
 
-            if (aiFallbackResult != null && aiFallbackResult.Status == InstructionRunStatus.NeedsUserAction)
+            if (aiFallbackResult != null && aiFallbackResult.Status == InstructionRunStatus.Succeeded)
             {
                 if (aiFallbackResult.LocatorRunStatuses == null)
                 {

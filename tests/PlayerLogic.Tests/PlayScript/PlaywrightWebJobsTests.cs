@@ -16,7 +16,8 @@ namespace PlayerLogic.Tests.PlayScript;
 /// Web jobs played from script files through PlayScript's composition on the Playwright engine, in
 /// Debian's Chromium, headless, on a page served on 127.0.0.1.
 /// </summary>
-public class PlaywrightWebJobsTests(PlaywrightSite site) : IClassFixture<PlaywrightSite>
+[Collection(PlaywrightSite.Collection)]
+public class PlaywrightWebJobsTests(PlaywrightSite site)
 {
     private const string Page = """
         <!DOCTYPE html><html><head><title>Jobs</title><script>function hit(what) { fetch('/hit?' + what); }</script></head><body>
@@ -87,7 +88,7 @@ public class PlaywrightWebJobsTests(PlaywrightSite site) : IClassFixture<Playwri
     /// An action on the element found by the selectors, written "first | second"; a selector that
     /// starts with "/" is an XPath, any other CSS. A recorded absolute XPath is also the element's own.
     /// </summary>
-    private static JObject Element(string actionType, string selectors, object recorded = null)
+    internal static JObject Element(string actionType, string selectors, object recorded = null)
     {
         var values = selectors.Split(" | ");
         var element = new JObject
@@ -101,8 +102,12 @@ public class PlaywrightWebJobsTests(PlaywrightSite site) : IClassFixture<Playwri
     }
 }
 
+/// <summary>The web job classes share one browser and play one after another.</summary>
+[CollectionDefinition(PlaywrightSite.Collection)]
+public class PlaywrightCollection : ICollectionFixture<PlaywrightSite>;
+
 /// <summary>
-/// One headless Chromium for a test class, driven through PlayScript's composition with the
+/// One headless Chromium for the web job classes, driven through PlayScript's composition with the
 /// settings beside the tests (Playwright, /usr/bin/chromium), and the pages it plays on, served on
 /// 127.0.0.1 at a port the OS chose. Every request is recorded: a page's path, or for /hit?what
 /// (a page's report of what happened on it) the what.
@@ -127,7 +132,12 @@ public sealed class PlaywrightSite : IDisposable
         services = Composition.Build();
     }
 
+    public const string Collection = "Playwright";
+
     public ConcurrentQueue<string> Hits { get; } = new();
+
+    /// <summary>The composition the scripts play with, for the web player's own calls.</summary>
+    public IServiceProvider Services => services;
 
     /// <summary>The page's address, serving the html at the path.</summary>
     public string Serve(string path, string html)

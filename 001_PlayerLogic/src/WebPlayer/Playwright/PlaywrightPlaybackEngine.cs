@@ -601,8 +601,8 @@ namespace PlayerLogic.WebPlayer.Playwright
 
         /// <summary>
         /// A shadow-root step always speaks CSS. Otherwise a step with only one usable
-        /// selector speaks that one; a step with both speaks CSS when it matches in the
-        /// current scope and XPath when it does not.
+        /// selector speaks that one; a step with both speaks CSS when it matches exactly one
+        /// frame in the current scope and XPath when it does not.
         /// </summary>
         private string FrameSelectorOf(PlaywrightFrameChain.FrameStep step,
                                        ChainScope scope)
@@ -614,7 +614,7 @@ namespace PlayerLogic.WebPlayer.Playwright
 
             // Blocks on a count because LocatorIn is synchronous; a count that throws reads as 0
             // and so picks XPath.
-            return CountSync(scope, step.CssSelector) > 0 ? step.CssSelector : AsXPath(step);
+            return CountSync(scope, step.CssSelector) == 1 ? step.CssSelector : AsXPath(step);
         }
 
         private async Task<string> FrameSelectorOfAsync(PlaywrightFrameChain.FrameStep step,
@@ -623,7 +623,7 @@ namespace PlayerLogic.WebPlayer.Playwright
             if (step.IsShadowRoot) { return step.CssSelector; }
 
             var choice = TheOnlyChoice(step);
-            return choice ?? (await CountAsync(scope, step.CssSelector) > 0
+            return choice ?? (await CountAsync(scope, step.CssSelector) == 1
                 ? step.CssSelector : AsXPath(step));
         }
 

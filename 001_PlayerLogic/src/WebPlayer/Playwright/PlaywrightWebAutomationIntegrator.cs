@@ -3214,13 +3214,14 @@ public sealed partial class PlaywrightWebAutomationIntegrator : IWebAutomationIn
 
     /// <inheritdoc />
     public void HighlightElement(IElementWrapper elementWrapper, bool success)
-    {
-    }
+        => LocatorOf(elementWrapper)
+            .EvaluateAsync("(e, color) => { e.style.border = '1.5px solid ' + color; e.setAttribute('cyvovelAttribute', 'highlight'); }", success ? "green" : "red")
+            .GetAwaiter()
+            .GetResult();
 
     /// <inheritdoc />
     public void ClearHighlights(List<IElementWrapper> elements)
-    {
-    }
+        => elements.ForEach(element => LocatorOf(element).EvaluateAsync("e => { e.style.border = 'none'; }").GetAwaiter().GetResult());
 
     /// <inheritdoc />
     public void HighlightLocationPoint(int x, int y, int width, int height, float zoom)

@@ -677,6 +677,14 @@ namespace PlayerLogic.WebPlayer.Selenium
         }
 
         public NativeDomScope NativeDom { get; }
+
+        // Every command goes through the scope, which plans and swaps around element commands; the
+        // base constructor starts the session before the scope exists.
+        protected override Response Execute(string driverCommandToExecute, Dictionary<string, object> parameters) =>
+            NativeDom == null ? base.Execute(driverCommandToExecute, parameters) : NativeDom.Run(driverCommandToExecute, parameters, Execute, base.Execute);
+
+        protected override System.Threading.Tasks.Task<Response> ExecuteAsync(string driverCommandToExecute, Dictionary<string, object> parameters) =>
+            NativeDom == null ? base.ExecuteAsync(driverCommandToExecute, parameters) : NativeDom.RunAsync(driverCommandToExecute, parameters, Execute, base.ExecuteAsync);
     }
 
     /// <summary>EdgeDriver subclass that unwraps/restores page-replaced native DOM members around element commands.</summary>
@@ -689,5 +697,13 @@ namespace PlayerLogic.WebPlayer.Selenium
         }
 
         public NativeDomScope NativeDom { get; }
+
+        // Every command goes through the scope, which plans and swaps around element commands; the
+        // base constructor starts the session before the scope exists.
+        protected override Response Execute(string driverCommandToExecute, Dictionary<string, object> parameters) =>
+            NativeDom == null ? base.Execute(driverCommandToExecute, parameters) : NativeDom.Run(driverCommandToExecute, parameters, Execute, base.Execute);
+
+        protected override System.Threading.Tasks.Task<Response> ExecuteAsync(string driverCommandToExecute, Dictionary<string, object> parameters) =>
+            NativeDom == null ? base.ExecuteAsync(driverCommandToExecute, parameters) : NativeDom.RunAsync(driverCommandToExecute, parameters, Execute, base.ExecuteAsync);
     }
 }

@@ -89,7 +89,8 @@ namespace PlayerLogic.WebPlayer.Selenium
             var coordinateFinder = new CoordinateElementFinder(webAutomationIntegrator);
             var result = coordinateFinder.FindByLocationSelector(webSelector, instruction, token);
 
-            if (result.Status == FindElementResultStatus.Found && result.SeleniumElement != null)
+            // The coordinate finder reports a match as Success.
+            if (result.Status == FindElementResultStatus.Success && result.SeleniumElement != null)
             {
                 logger.Info(LogCyvovelContext.Player, "LOCATION selector found element successfully");
             }
@@ -425,7 +426,8 @@ namespace PlayerLogic.WebPlayer.Selenium
                 RecordedSelectorText.Resolve(webSelector, instruction);
                 logger.Info(LogCyvovelContext.Player, "final web selector value: " + webSelector.Value);
 
-                if (webSelector.MustBeRunWith == MustBeRunWith.Location && webSelector.LocationData != null)
+                // A LOCATION selector is told by its type, as the player makes it (with MustBeRunWith NA).
+                if (webSelector.Type == SelectorType.Location && webSelector.LocationData != null)
                 {
 
                     // Coordinate lookups are never attempted for warning instructions.
@@ -440,7 +442,7 @@ namespace PlayerLogic.WebPlayer.Selenium
 
                     // Handle LOCATION selector using coordinate-based finding
                     var locationResult = FindByLocationSelector(webSelector, instruction, webAutomationIntegrator, token);
-                    if (locationResult.Status == FindElementResultStatus.Found && locationResult.SeleniumElement != null)
+                    if (locationResult.Status == FindElementResultStatus.Success && locationResult.SeleniumElement != null)
                     {
                         // A found coordinate element joins the ordinary pipeline, so text, table
                         // and display filters still apply to it.
@@ -1224,7 +1226,8 @@ namespace PlayerLogic.WebPlayer.Selenium
         {
             // Ensure each run uses the latest instruction-specific rules so no leftovers carry over.
 
-            rules.TryGetValue(instruction.RuleId, out ruleObject);
+            // An instruction recorded without a rule reads as the rule "" (no rule), as in ExecuteWebInstruction.
+            rules.TryGetValue(instruction.RuleId ?? "", out ruleObject);
             // Rules are read before FixInstruction, because it takes the rule for this instruction
             // from ruleObject.
             skipValidateClass = FixInstruction(instruction);

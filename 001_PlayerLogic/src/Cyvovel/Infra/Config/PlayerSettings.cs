@@ -39,6 +39,12 @@ public class PlayerSettings
     public string AiServiceUrl { get; set; }
 
     /// <summary>
+    /// A web instruction whose element is not found is healed with AI when the instruction allows it
+    /// and the user has full AI access.
+    /// </summary>
+    public bool UseAiFallback { get; set; }
+
+    /// <summary>
     /// Names of the enabled features (members of TelraVan.Player.FeatureFlags.Feature), e.g. ["AutomationMode"].
     /// </summary>
     public List<string> Features { get; set; } = new();

@@ -15,7 +15,6 @@ public enum FindElementResultStatus
     CollapseAlreadyInState,
     DesiredValueNotFoundInTable,
     DropdownAlreadyInState,
-    ElementFound,
     ElementFoundButNotClickable,
     ElementFoundButValueIsDifferentThanExpected,
     ElementFoundOk,
@@ -24,7 +23,6 @@ public enum FindElementResultStatus
     ElementNotVisibleButFound,
     ElementToPerformActionNotFound,
     ElementWasAlreadyOpen,
-    ElementsFound,
     Error,
     ExpandAlreadyInState,
     Failed,
@@ -88,5 +86,9 @@ public enum FindElementResultStatus
 
     // The finders' names for several matches are the one the error messages read.
     MultipleElement = MoreThanOneElementFound,
-    MultipleResults = MoreThanOneElementFound
+    MultipleResults = MoreThanOneElementFound,
+
+    // The highlight and location lookups read the finders' one match and several matches by these names.
+    ElementFound = Found,
+    ElementsFound = MoreThanOneElementFound
 }

@@ -1,0 +1,241 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using AiServiceStandIn;
+using Cyvovel.Infra.Data.Enums;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using PlayerLogic.Interfaces;
+using PlayerLogic.WebPlayer;
+using PlayerLogic.WebPlayer.WebSelectors;
+using PlayScript;
+using TelraVan.Interfaces;
+using TelraVan.Player;
+using TelraVan.Player.PlayableScript;
+using UserAccount;
+using Xunit;
+
+namespace PlayerLogic.Tests.AI;
+
+/// <summary>
+/// The web AI jobs played through PlayScript's composition on the Playwright engine, in Debian's
+/// Chromium, headless, against the AI service stand-in, on pages served on 127.0.0.1.
+/// </summary>
+[Collection(AiWebSite.Collection)]
+public class AiWebJobsTests(AiWebSite site)
+{
+    private const string Page = """
+        <!DOCTYPE html><html><head><title>Order</title><script>function hit(what) { fetch('/hit?' + what); }</script></head>
+        <body style="font: 32px sans-serif">
+        <div class="container"><p>Order number: ORD-7731</p><p>Status: Shipped</p>
+        <button id="track" onclick="hit('track')">Track parcel</button></div>
+        </body></html>
+        """;
+
+    [Theory]
+    [InlineData("the order number", InstructionRunStatus.Pass, "ORD-7731", ErrorCodes.NoError)]
+    [InlineData("the invoice date", InstructionRunStatus.Error, null, ErrorCodes.NoElementFoundByAI)]
+    public async Task ExtractValueFromScreenshotPutsTheValueShownIntoItsParameter(string query, InstructionRunStatus status, string value, ErrorCodes errorCode)
+    {
+        await site.Open("/order", Page);
+        var result = await site.Play(Ai(PlayableScriptInstructionSubType.ExtractValueScreenshot, query));
+        Assert.Equal((status, value, errorCode), (result.Status, Found(result), result.ErrorCode));
+    }
+
+    [Theory]
+    [InlineData(Page, InstructionRunStatus.Pass, ErrorCodes.NoError)]
+    [InlineData("<html><body></body></html>", InstructionRunStatus.Error, ErrorCodes.NoElementFoundByAI)]
+    public async Task ValidateScreenshotPassesWhatThePageShows(string page, InstructionRunStatus status, ErrorCodes errorCode)
+    {
+        await site.Open("/validate", page);
+        var result = await site.Play(Ai(PlayableScriptInstructionSubType.CaptureScreenshot, "The status is Shipped"));
+        Assert.Equal((status, errorCode), (result.Status, result.ErrorCode));
+    }
+
+    [Theory]
+    [InlineData("the order number", InstructionRunStatus.Succeeded, "ORD-7731", ErrorCodes.NoError)]
+    [InlineData("the invoice date", InstructionRunStatus.Error, null, ErrorCodes.NoElementFoundByAI)]
+    public async Task ExtractValueFromTheDomPutsTheValueIntoItsParameter(string query, InstructionRunStatus status, string value, ErrorCodes errorCode)
+    {
+        await site.Open("/order", Page);
+        var result = await site.Play(Ai(PlayableScriptInstructionSubType.ExtractValueDom, query));
+        Assert.Equal((status, value, errorCode), (result.Status, Found(result), result.ErrorCode));
+    }
+
+    [Theory]
+    [InlineData("The status is Shipped", InstructionRunStatus.Pass, ErrorCodes.NoError)]
+    [InlineData("The status is Lost", InstructionRunStatus.Error, ErrorCodes.AI_ResponseEvaluatedAsFalse)]
+    [InlineData("The delivery date is today", InstructionRunStatus.Error, ErrorCodes.NoElementFoundByAI)]
+    public async Task ValidateTheDomPassesWhatThePageHolds(string query, InstructionRunStatus status, ErrorCodes errorCode)
+    {
+        await site.Open("/order", Page);
+        var result = await site.Play(Ai(PlayableScriptInstructionSubType.CaptureDom, query));
+        Assert.Equal((status, errorCode), (result.Status, result.ErrorCode));
+    }
+
+    [Theory]
+    [InlineData("Click on 'Track parcel'", InstructionRunStatus.Warning, ErrorCodes.AiActionNeeded)]
+    [InlineData("Click on 'Cancel order'", InstructionRunStatus.Error, ErrorCodes.NoElementFound)]
+    public async Task AiPromptActionClicksTheElementThePromptNames(string prompt, InstructionRunStatus status, ErrorCodes errorCode)
+    {
+        await site.Open("/order", Page);
+        var instruction = Ai(PlayableScriptInstructionSubType.AiPromptAction, prompt);
+        (instruction.DisplayText, instruction.ActionType) = (prompt, PlayableScriptWebActionType.Click);
+        var result = await site.Play(instruction);
+        Assert.Equal((status, errorCode), (result.Status, result.ErrorCode));
+        Assert.Equal(status == InstructionRunStatus.Warning, await site.Saw("track", status == InstructionRunStatus.Warning));
+    }
+
+    [Theory]
+    [InlineData("Track parcel", InstructionRunStatus.Succeeded, ErrorCodes.InstructionChanged, "//*[@id='track']")]
+    [InlineData("Cancel order", InstructionRunStatus.Failure, ErrorCodes.NoElementFound, null)]
+    public async Task SelfHealingClicksTheElementByTheXpathTheAiMadeAndReportsIt(string text, InstructionRunStatus status, ErrorCodes errorCode, string xpath)
+    {
+        ((UserAiAccessLevelStandIn)site.Services.GetRequiredService<IUserAiAccessLevel>()).GrantFullAccessForTest();
+        await site.Open("/order", Page);
+        var result = await site.Play(new PlayableScriptWebInstruction
+        {
+            ActionType = PlayableScriptWebActionType.LEFT_CLICK, DisplayText = $"Click on '{text}'", UseAiPlaybackSelfHealing = true, TimeoutSeconds = 2,
+            DomElementHtml = $"<button id=\"old\">{text}</button>",
+            Selectors = [new(SelectorType.Css, MustBeRunWith.CSS) { Value = "#old" }]
+        });
+        Assert.Equal((status, errorCode, xpath), (result.Status, result.ErrorCode, result.ActualXpath));
+        Assert.Equal(xpath != null, await site.Saw("track", xpath != null));
+    }
+
+    /// <summary>
+    /// With no page open the user is asked for one; the answer opens it and the click on what the user
+    /// named is played and becomes instructions; an element the page lacks ends the action with an error.
+    /// </summary>
+    [Fact]
+    public async Task TextToAutomationAsksForThePageThenClicksWhatTheUserNamed()
+    {
+        var url = await site.Open("/order", Page);
+        var instruction = Automate("Click 'Track parcel'");
+        var asked = await site.Play(instruction);
+        instruction.Variables.Add(new() { Name = "InterventionAnswer", Value = $"Open URL '{url}'\nClick 'Track parcel'" });
+        var converted = await site.Play(instruction);
+        var missing = await site.Play(Automate("Click 'Cancel order'"));
+
+        Assert.Equal((InstructionRunStatus.Error, ErrorCodes.UserInterventionRequired, "missingUrl"), (asked.Status, asked.ErrorCode, (string)JObject.Parse(asked.AiRawResponse)["type"]));
+        Assert.Equal(InstructionRunStatus.Passed, converted.Status);
+        Assert.Equal([url, "//*[@id='track']"], JArray.Parse(converted.AiRawResponse).Select(step => (string)step["NavigationUrl"] ?? (string)step["Selectors"][0]["Value"]));
+        Assert.True(await site.Saw("track", true));
+        Assert.Equal((InstructionRunStatus.Error, ErrorCodes.CommandFailedExecution), (missing.Status, missing.ErrorCode));
+    }
+
+    private static PlayableScriptCommandInstruction Automate(string text) => new()
+    {
+        CommandType = "TextToAutomateCommand", TimeoutSeconds = 30, Variables = [new() { Name = "Text", Value = text }]
+    };
+
+    private static string Found(InstructionExecutePluginResult result) => result.CyvovelVariables?.TryGetValue("Found", out var found) == true ? found : null;
+
+    /// <summary>An AI instruction of the sub type, asking the query, its value going to the parameter Found.</summary>
+    private static PlayableScriptWebInstruction Ai(PlayableScriptInstructionSubType subType, string query) => new()
+    {
+        SubType = subType, ActionType = PlayableScriptWebActionType.Validate, TimeoutSeconds = 30,
+        Variables = [new() { Name = "Query", Value = query }, new() { Name = "ParamName", Value = "Found" }]
+    };
+}
+
+/// <summary>
+/// One headless Chromium for the web AI jobs, driven through PlayScript's composition with the
+/// settings beside the tests and the address of an AI service stand-in started on a port the OS
+/// chose, and the pages it plays on, served on 127.0.0.1. Every /hit?what a page sends is recorded.
+/// The jobs run alone: the composition is the one the program's static container holds.
+/// </summary>
+public sealed class AiWebSite : IAsyncLifetime
+{
+    public const string Collection = "AiWeb";
+
+    private readonly HttpListener listener = new();
+    private readonly ConcurrentDictionary<string, string> pages = new();
+    private AiServer server;
+    private string settings;
+    private string url;
+    private string desktop;
+
+    public ServiceProvider Services { get; private set; }
+
+    public ConcurrentQueue<string> Hits { get; } = new();
+
+    public async Task InitializeAsync()
+    {
+        // Text to automation attaches to the player's browser over its debugging port, which the
+        // browser opens in automation mode: a settings file on the desktop, here a folder of the run.
+        desktop = Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR");
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Directory.CreateTempSubdirectory().FullName);
+        await File.WriteAllTextAsync(AutomationMode.SettingsFilePath, string.Empty);
+        server = await AiServer.StartAsync(0);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        listener.Prefixes.Add(url + "/");
+        listener.Start();
+        _ = Task.Run(Answer);
+        var settingsJson = JObject.Parse(await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "playersettings.json")));
+        settingsJson["AiServiceUrl"] = server.Url;
+        settingsJson["Headless"] = true;
+        settings = Path.GetTempFileName();
+        await File.WriteAllTextAsync(settings, settingsJson.ToString());
+        Services = Composition.Build(settings);
+    }
+
+    /// <summary>Serves the html at the path and opens it in the browser.</summary>
+    public async Task<string> Open(string path, string html)
+    {
+        pages[path] = html;
+        Hits.Clear();
+        var result = await Play(new PlayableScriptWebInstruction { WebNavigation = true, NavigationUrl = url + path, TimeoutSeconds = 10 });
+        Assert.Equal(InstructionRunStatus.Success, result.Status);
+        return url + path;
+    }
+
+    /// <summary>Whether the page reported what, waiting up to 5 seconds for it when it is expected.</summary>
+    public async Task<bool> Saw(string what, bool expected)
+    {
+        for (var waited = 0; expected && !Hits.Contains(what) && waited < 5000; waited += 100)
+        {
+            await Task.Delay(100);
+        }
+
+        return Hits.Contains(what);
+    }
+
+    public async Task<InstructionExecutePluginResult> Play(PlayableScriptBaseInstruction instruction)
+    {
+        instruction.Uid ??= Guid.NewGuid().ToString();
+        instruction.Variables ??= [];
+        return (await Services.GetRequiredService<IInstructionPlayer>().Play(instruction, CancellationToken.None)).ExecutionResult;
+    }
+
+    private async Task Answer()
+    {
+        while (listener.IsListening)
+        {
+            var context = await listener.GetContextAsync();
+            var path = context.Request.Url!.AbsolutePath;
+            Hits.Enqueue(path == "/hit" ? Uri.UnescapeDataString(context.Request.Url.Query.TrimStart('?')) : path);
+            context.Response.ContentType = "text/html";
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(pages.GetValueOrDefault(path, string.Empty)));
+            context.Response.Close();
+        }
+    }
+
+    public async Task DisposeAsync()
+    {
+        Services.GetRequiredService<IPlayRunner>().PostScript([.. Enum.GetValues<PlayableScriptPluginType>()]);
+        await Services.DisposeAsync();
+        await server.DisposeAsync();
+        listener.Close();
+        File.Delete(settings);
+        Directory.Delete(Path.GetDirectoryName(AutomationMode.SettingsFilePath)!, true);
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desktop);
+    }
+}
+
+[CollectionDefinition(AiWebSite.Collection, DisableParallelization = true)]
+public class AiWebCollection : ICollectionFixture<AiWebSite>;
