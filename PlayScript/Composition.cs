@@ -90,17 +90,18 @@ public static class Composition
             provider.GetRequiredService<IPlayerAppContext>(), null, provider.GetRequiredService<ICyvovelJavascriptHelper>(),
             provider.GetRequiredService<IDynamicWebProxy>(), provider.GetRequiredService<ICSharpUtils>()));
         services.AddSingleton<IWebAutomationIntegratorsRepository, SeleniumIntegratorsRepository>();
-        // The Selenium drivers the deployer finds in its driver folder; this program downloads no
-        // Chrome for Testing, so the deployer gets no downloader.
+        // The Selenium drivers the deployer finds in its driver folder, and Chrome for Testing when
+        // the settings ask for it.
         services.AddSingleton<IFileSystemHelper, FileSystemHelper>();
         services.AddSingleton<ISeleniumWebDriverHelper, SeleniumWebDriverHelper>();
         services.AddSingleton<IPatchVersionHelper, PatchVersionHelper>();
         services.AddSingleton<IBaseDriverWizard, BaseDriverWizard>();
         services.AddSingleton<IChromeDriverWizard, ChromeDriverWizard>();
         services.AddSingleton<IEdgeDriverWizard, EdgeDriverWizard>();
+        services.AddSingleton<IChromeForTestingDownloader, ChromeForTestingDownloader>();
         services.AddSingleton<ISeleniumWebDriversDeployer>(provider => new SeleniumWebDriversDeployer(provider.GetRequiredService<IPlayerSettingsProvider>(),
             provider.GetRequiredService<IBaseDriverWizard>(), provider.GetRequiredService<IChromeDriverWizard>(), provider.GetRequiredService<IEdgeDriverWizard>(),
-            provider.GetRequiredService<IPatchVersionHelper>(), null));
+            provider.GetRequiredService<IPatchVersionHelper>(), provider.GetRequiredService<IChromeForTestingDownloader>()));
 
         // Web player.
         services.AddSingleton<IWebRecorder, PlayOnlyWebRecorder>();

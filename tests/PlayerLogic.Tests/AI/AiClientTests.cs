@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Cyvovel.Infra.Config;
 using Cyvovel.Infra.Utils.Http;
 using CyvovelAI;
@@ -13,17 +12,6 @@ namespace PlayerLogic.Tests.AI;
 /// <summary>How the AI client turns what the AI service does into the error codes its callers check.</summary>
 public class AiClientTests
 {
-    private static (string Url, HttpListener Listener) Listen()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        var listener = new HttpListener { Prefixes = { url } };
-        listener.Start();
-        return (url, listener);
-    }
-
     private static AiService Client(string url)
     {
         var settingsFile = Path.GetTempFileName();
@@ -39,7 +27,7 @@ public class AiClientTests
     [InlineData(500, "", AiErrorCode.InternalError, null)]
     public async Task AnswerOfTheServiceGivesTheErrorCode(int status, string answer, AiErrorCode errorCode, string response)
     {
-        var (url, listener) = Listen();
+        var (url, listener) = LocalHttp.Listen();
         using var _ = listener;
         var ask = Client(url).AskAsync(new AiValidateDomRequest("Save", false, null) { Id = "1" }, CancellationToken.None, null);
 
@@ -58,7 +46,7 @@ public class AiClientTests
     [Fact]
     public async Task NoServiceGivesInternalErrorAndCallerCancellationThrows()
     {
-        var (url, listener) = Listen();
+        var (url, listener) = LocalHttp.Listen();
         listener.Stop();
         Assert.Equal(AiErrorCode.InternalError, (await Client(url).AskAsync(new AiValidateDomRequest("Save", false, null), CancellationToken.None, null)).ErrorCode);
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using AiServiceStandIn;
 using Cyvovel.Infra.Data.Enums;
@@ -150,7 +149,7 @@ public sealed class AiWebSite : IAsyncLifetime
 {
     public const string Collection = "AiWeb";
 
-    private readonly HttpListener listener = new();
+    private HttpListener listener;
     private readonly ConcurrentDictionary<string, string> pages = new();
     private AiServer server;
     private string settings;
@@ -169,12 +168,8 @@ public sealed class AiWebSite : IAsyncLifetime
         Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Directory.CreateTempSubdirectory().FullName);
         await File.WriteAllTextAsync(AutomationMode.SettingsFilePath, string.Empty);
         server = await AiServer.StartAsync(0);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        listener.Prefixes.Add(url + "/");
-        listener.Start();
+        (url, listener) = LocalHttp.Listen();
+        url = url.TrimEnd('/');
         _ = Task.Run(Answer);
         var settingsJson = JObject.Parse(await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "playersettings.json")));
         settingsJson["AiServiceUrl"] = server.Url;

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using ClosedXML.Excel;
 using Newtonsoft.Json.Linq;
 using PlayScript;
@@ -105,12 +104,8 @@ public class CommandJobs2Tests
     [Fact]
     public async Task ChooseFileToSaveSavesTheBrowsersDownload()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        using var listener = new HttpListener { Prefixes = { url } };
-        listener.Start();
+        var (url, listener) = LocalHttp.Listen();
+        using var serving = listener;
         _ = Task.Run(async () =>
         {
             while (listener.IsListening)

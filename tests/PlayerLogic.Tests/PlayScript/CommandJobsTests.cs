@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 using PlayScript;
@@ -65,12 +64,8 @@ public class CommandJobsTests
     [Fact]
     public async Task ApiCallSendsGetAndPostAndPutsResponseValuesIntoVariables()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        using var listener = new HttpListener { Prefixes = { url } };
-        listener.Start();
+        var (url, listener) = LocalHttp.Listen();
+        using var serving = listener;
         _ = Task.Run(async () =>
         {
             while (listener.IsListening)

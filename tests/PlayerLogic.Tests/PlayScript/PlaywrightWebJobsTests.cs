@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -122,12 +121,8 @@ public sealed class PlaywrightSite : IDisposable
     public PlaywrightSite()
     {
         Environment.SetEnvironmentVariable("HEADLESS", "1");
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        listener = new HttpListener { Prefixes = { url + "/" } };
-        listener.Start();
+        (url, listener) = LocalHttp.Listen();
+        url = url.TrimEnd('/');
         _ = Task.Run(Answer);
         services = Composition.Build();
     }

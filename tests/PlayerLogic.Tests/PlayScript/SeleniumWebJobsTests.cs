@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Cyvovel.Infra.Data.Enums;
 using Microsoft.Extensions.DependencyInjection;
@@ -253,12 +252,8 @@ public sealed class SeleniumSite : IDisposable
             Link(Path.Combine(drivers, "EdgeDriverTemp", (string)settings["SeleniumEdgeDriverVersion"], name), Path.Combine(AppContext.BaseDirectory, "MicrosoftEdge", "msedgedriver"));
         }
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        listener = new HttpListener { Prefixes = { url + "/" } };
-        listener.Start();
+        (url, listener) = LocalHttp.Listen();
+        url = url.TrimEnd('/');
         _ = Task.Run(Answer);
     }
 
