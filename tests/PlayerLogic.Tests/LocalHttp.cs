@@ -1,5 +1,7 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
 namespace PlayerLogic.Tests;
 
@@ -16,4 +18,62 @@ internal static class LocalHttp
         listener.Start();
         return (url, listener);
     }
+}
+
+/// <summary>
+/// Pages served on 127.0.0.1 at a port the system picks. Every request is recorded in Hits: a page's
+/// path, or for /hit?what (a page's report of what happened on it) the what.
+/// </summary>
+internal sealed class LocalPages : IDisposable
+{
+    private readonly HttpListener listener;
+    private readonly ConcurrentDictionary<string, string> pages = new();
+    private readonly string url;
+
+    public LocalPages()
+    {
+        (url, listener) = LocalHttp.Listen();
+        url = url.TrimEnd('/');
+        _ = Task.Run(Answer);
+    }
+
+    public ConcurrentQueue<string> Hits { get; } = new();
+
+    /// <summary>The page's address, serving the html at the path.</summary>
+    public string Serve(string path, string html)
+    {
+        pages[path] = html;
+        return url + path;
+    }
+
+    /// <summary>Whether every request expected (as often as it is named) arrives within 5 seconds.</summary>
+    public async Task<bool> Saw(params string[] expected)
+    {
+        for (var waited = 0; waited < 5000; waited += 100)
+        {
+            if (expected.GroupBy(hit => hit).All(hit => Hits.Count(seen => seen == hit.Key) >= hit.Count()))
+            {
+                return true;
+            }
+
+            await Task.Delay(100);
+        }
+
+        return false;
+    }
+
+    private async Task Answer()
+    {
+        while (listener.IsListening)
+        {
+            var context = await listener.GetContextAsync();
+            var path = context.Request.Url!.AbsolutePath;
+            Hits.Enqueue(path == "/hit" ? Uri.UnescapeDataString(context.Request.Url.Query.TrimStart('?')) : path);
+            context.Response.ContentType = "text/html";
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(pages.GetValueOrDefault(path, string.Empty)));
+            context.Response.Close();
+        }
+    }
+
+    public void Dispose() => listener.Close();
 }

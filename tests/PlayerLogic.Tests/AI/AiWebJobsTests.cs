@@ -149,16 +149,14 @@ public sealed class AiWebSite : IAsyncLifetime
 {
     public const string Collection = "AiWeb";
 
-    private HttpListener listener;
-    private readonly ConcurrentDictionary<string, string> pages = new();
+    private readonly LocalPages site = new();
     private AiServer server;
     private string settings;
-    private string url;
     private string desktop;
 
     public ServiceProvider Services { get; private set; }
 
-    public ConcurrentQueue<string> Hits { get; } = new();
+    public ConcurrentQueue<string> Hits => site.Hits;
 
     public async Task InitializeAsync()
     {
@@ -168,9 +166,6 @@ public sealed class AiWebSite : IAsyncLifetime
         Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Directory.CreateTempSubdirectory().FullName);
         await File.WriteAllTextAsync(AutomationMode.SettingsFilePath, string.Empty);
         server = await AiServer.StartAsync(0);
-        (url, listener) = LocalHttp.Listen();
-        url = url.TrimEnd('/');
-        _ = Task.Run(Answer);
         var settingsJson = JObject.Parse(await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "playersettings.json")));
         settingsJson["AiServiceUrl"] = server.Url;
         settingsJson["Headless"] = true;
@@ -182,11 +177,11 @@ public sealed class AiWebSite : IAsyncLifetime
     /// <summary>Serves the html at the path and opens it in the browser.</summary>
     public async Task<string> Open(string path, string html)
     {
-        pages[path] = html;
+        var url = site.Serve(path, html);
         Hits.Clear();
-        var result = await Play(new PlayableScriptWebInstruction { WebNavigation = true, NavigationUrl = url + path, TimeoutSeconds = 10 });
+        var result = await Play(new PlayableScriptWebInstruction { WebNavigation = true, NavigationUrl = url, TimeoutSeconds = 10 });
         Assert.Equal(InstructionRunStatus.Success, result.Status);
-        return url + path;
+        return url;
     }
 
     /// <summary>Whether the page reported what, waiting up to 5 seconds for it when it is expected.</summary>
@@ -207,25 +202,12 @@ public sealed class AiWebSite : IAsyncLifetime
         return (await Services.GetRequiredService<IInstructionPlayer>().Play(instruction, CancellationToken.None)).ExecutionResult;
     }
 
-    private async Task Answer()
-    {
-        while (listener.IsListening)
-        {
-            var context = await listener.GetContextAsync();
-            var path = context.Request.Url!.AbsolutePath;
-            Hits.Enqueue(path == "/hit" ? Uri.UnescapeDataString(context.Request.Url.Query.TrimStart('?')) : path);
-            context.Response.ContentType = "text/html";
-            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(pages.GetValueOrDefault(path, string.Empty)));
-            context.Response.Close();
-        }
-    }
-
     public async Task DisposeAsync()
     {
         Services.GetRequiredService<IPlayRunner>().PostScript([.. Enum.GetValues<PlayableScriptPluginType>()]);
         await Services.DisposeAsync();
         await server.DisposeAsync();
-        listener.Close();
+        site.Dispose();
         File.Delete(settings);
         Directory.Delete(Path.GetDirectoryName(AutomationMode.SettingsFilePath)!, true);
         Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desktop);

@@ -113,33 +113,24 @@ public class PlaywrightCollection : ICollectionFixture<PlaywrightSite>;
 /// </summary>
 public sealed class PlaywrightSite : IDisposable
 {
-    private readonly HttpListener listener;
+    private readonly LocalPages site = new();
     private readonly ServiceProvider services;
-    private readonly ConcurrentDictionary<string, string> pages = new();
-    private readonly string url;
 
     public PlaywrightSite()
     {
         Environment.SetEnvironmentVariable("HEADLESS", "1");
-        (url, listener) = LocalHttp.Listen();
-        url = url.TrimEnd('/');
-        _ = Task.Run(Answer);
         services = Composition.Build();
     }
 
     public const string Collection = "Playwright";
 
-    public ConcurrentQueue<string> Hits { get; } = new();
+    public ConcurrentQueue<string> Hits => site.Hits;
 
     /// <summary>The composition the scripts play with, for the web player's own calls.</summary>
     public IServiceProvider Services => services;
 
     /// <summary>The page's address, serving the html at the path.</summary>
-    public string Serve(string path, string html)
-    {
-        pages[path] = html;
-        return url + path;
-    }
+    public string Serve(string path, string html) => site.Serve(path, html);
 
     /// <summary>Plays the instructions as a script file, in this class's browser; the lines it printed.</summary>
     public async Task<string[]> Play(params JObject[] instructions)
@@ -154,38 +145,12 @@ public sealed class PlaywrightSite : IDisposable
     }
 
     /// <summary>Whether every request expected (as often as it is named) arrives within 5 seconds.</summary>
-    public async Task<bool> Saw(params string[] expected)
-    {
-        for (var waited = 0; waited < 5000; waited += 100)
-        {
-            if (expected.GroupBy(hit => hit).All(hit => Hits.Count(seen => seen == hit.Key) >= hit.Count()))
-            {
-                return true;
-            }
-
-            await Task.Delay(100);
-        }
-
-        return false;
-    }
-
-    private async Task Answer()
-    {
-        while (listener.IsListening)
-        {
-            var context = await listener.GetContextAsync();
-            var path = context.Request.Url!.AbsolutePath;
-            Hits.Enqueue(path == "/hit" ? Uri.UnescapeDataString(context.Request.Url.Query.TrimStart('?')) : path);
-            context.Response.ContentType = "text/html";
-            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(pages.GetValueOrDefault(path, string.Empty)));
-            context.Response.Close();
-        }
-    }
+    public Task<bool> Saw(params string[] expected) => site.Saw(expected);
 
     public void Dispose()
     {
         services.GetRequiredService<IPlayRunner>().PostScript([.. Enum.GetValues<PlayableScriptPluginType>()]);
         services.DisposeAsync().AsTask().GetAwaiter().GetResult();
-        listener.Close();
+        site.Dispose();
     }
 }

@@ -236,9 +236,7 @@ public sealed class SeleniumSite : IDisposable
 {
     public const string Collection = "Selenium";
 
-    private readonly HttpListener listener;
-    private readonly ConcurrentDictionary<string, string> pages = new();
-    private readonly string url;
+    private readonly LocalPages site = new();
 
     public SeleniumSite()
     {
@@ -250,21 +248,12 @@ public sealed class SeleniumSite : IDisposable
         foreach (var name in new[] { "msedgedriver.exe", "msedgedriver" })
         {
             Link(Path.Combine(drivers, "EdgeDriverTemp", (string)settings["SeleniumEdgeDriverVersion"], name), Path.Combine(AppContext.BaseDirectory, "MicrosoftEdge", "msedgedriver"));
-        }
+        }    }
 
-        (url, listener) = LocalHttp.Listen();
-        url = url.TrimEnd('/');
-        _ = Task.Run(Answer);
-    }
-
-    public ConcurrentQueue<string> Hits { get; } = new();
+    public ConcurrentQueue<string> Hits => site.Hits;
 
     /// <summary>The page's address, serving the html at the path.</summary>
-    public string Serve(string path, string html)
-    {
-        pages[path] = html;
-        return url + path;
-    }
+    public string Serve(string path, string html) => site.Serve(path, html);
 
     public Task<string[]> Play(string browser, params JObject[] instructions) => Play(browser, instructions, null);
 
@@ -303,20 +292,7 @@ public sealed class SeleniumSite : IDisposable
     }
 
     /// <summary>Whether every request expected (as often as it is named) arrives within 5 seconds.</summary>
-    public async Task<bool> Saw(params string[] expected)
-    {
-        for (var waited = 0; waited < 5000; waited += 100)
-        {
-            if (expected.GroupBy(hit => hit).All(hit => Hits.Count(seen => seen == hit.Key) >= hit.Count()))
-            {
-                return true;
-            }
-
-            await Task.Delay(100);
-        }
-
-        return false;
-    }
+    public Task<bool> Saw(params string[] expected) => site.Saw(expected);
 
     private static void Link(string path, string target)
     {
@@ -325,18 +301,5 @@ public sealed class SeleniumSite : IDisposable
         File.CreateSymbolicLink(path, target);
     }
 
-    private async Task Answer()
-    {
-        while (listener.IsListening)
-        {
-            var context = await listener.GetContextAsync();
-            var path = context.Request.Url!.AbsolutePath;
-            Hits.Enqueue(path == "/hit" ? Uri.UnescapeDataString(context.Request.Url.Query.TrimStart('?')) : path);
-            context.Response.ContentType = "text/html";
-            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(pages.GetValueOrDefault(path, string.Empty)));
-            context.Response.Close();
-        }
-    }
-
-    public void Dispose() => listener.Close();
+    public void Dispose() => site.Dispose();
 }
