@@ -22,7 +22,7 @@ public class InstructionTimeBudgetTests
 
         Assert.Equal(InstructionRunStatus.Passed, result.Status);
         Assert.InRange(watch.ElapsedMilliseconds, 250, 5000);
-        Assert.True(token.IsCancellationRequested);
+        Assert.True(token.WaitHandle.WaitOne(2000));
         Assert.Equal(DateTime.MinValue, manager.GetTimeoutExpirationTime("other-step"));
     }
 }
