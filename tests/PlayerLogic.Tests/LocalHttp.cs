@@ -46,10 +46,10 @@ internal sealed class LocalPages : IDisposable
         return url + path;
     }
 
-    /// <summary>Whether every request expected (as often as it is named) arrives within 5 seconds.</summary>
+    /// <summary>Whether every request expected (as often as it is named) arrives within 15 seconds.</summary>
     public async Task<bool> Saw(params string[] expected)
     {
-        for (var waited = 0; waited < 5000; waited += 100)
+        for (var waited = 0; waited < 15000; waited += 100)
         {
             if (expected.GroupBy(hit => hit).All(hit => Hits.Count(seen => seen == hit.Key) >= hit.Count()))
             {

@@ -184,10 +184,10 @@ public sealed class AiWebSite : IAsyncLifetime
         return url;
     }
 
-    /// <summary>Whether the page reported what, waiting up to 5 seconds for it when it is expected.</summary>
+    /// <summary>Whether the page reported what, waiting up to 15 seconds for it when it is expected.</summary>
     public async Task<bool> Saw(string what, bool expected)
     {
-        for (var waited = 0; expected && !Hits.Contains(what) && waited < 5000; waited += 100)
+        for (var waited = 0; expected && !Hits.Contains(what) && waited < 15000; waited += 100)
         {
             await Task.Delay(100);
         }

@@ -70,7 +70,7 @@ public class CommandJobs2Tests
         File.WriteAllText(Path.Combine(folder, "new.txt"), "new");
         var openedFile = Path.Combine(folder, "opened");
         var browser = Path.Combine(Directory.CreateTempSubdirectory().FullName, "browser.sh");
-        File.WriteAllText(browser, $"#!/bin/sh\necho \"$1\" > {openedFile}\n");
+        File.WriteAllText(browser, $"#!/bin/sh\necho \"$1\" > {openedFile}.part && mv {openedFile}.part {openedFile}\n");
         File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserExecute);
         Environment.SetEnvironmentVariable("BROWSER", browser);
 
