@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Cyvovel.Infra.Utils.win;
 using TelraVan.WebRecorder;
 
 namespace WebRecorderUtils;
@@ -12,15 +13,12 @@ public static class ExternalImports
     [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool ClientToScreen(nint hWnd, ref POINT lpPoint);
 
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern short VkKeyScan(char ch);
-
     /// <summary>
     /// The virtual-key code of the key that types the character on the current keyboard layout;
     /// the shift state in the high byte is dropped.
     /// </summary>
     public static uint ConvertCharToVirtualKey(char character)
     {
-        return (uint)(VkKeyScan(character) & 0xFF);
+        return (uint)(Win32Api.VkKeyScan(character) & 0xFF);
     }
 }

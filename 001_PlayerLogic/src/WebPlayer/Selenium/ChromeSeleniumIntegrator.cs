@@ -570,7 +570,7 @@ public class ChromeSeleniumIntegrator : ChromiumSeleniumIntegrator, IChromeWebAu
                 "CopyFileIfExists(sourcePreferencesFile, Path.Combine(targetDataDir, Path.GetFileName(sourceProfileDir), \"Preferences\"));");
             CopyFileIfExists(sourcePreferencesFile, targetPreferencesFile);
             // Remove old versions of the extension in case this extension is themed
-            DeleteAllExtensionsExceptPanayas(targetPreferencesFile, _activeChromeExtensionId);
+            ChromeProfileManager.DeleteAllExtensionsExceptPanayas(targetPreferencesFile, _activeChromeExtensionId);
 
             Logger.Info(LogCyvovelContext.Player,
                 "CopyFileIfExists(sourceSecurePreferencesFile, Path.Combine(targetDataDir, Path.GetFileName(sourceProfileDir), \"Secure Preferences\"));");

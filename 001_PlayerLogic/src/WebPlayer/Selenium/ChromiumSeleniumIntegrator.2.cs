@@ -5,6 +5,7 @@ using TelraVan.Player;
 using TelraVan.Player.PlayableScript;
 using Cyvovel.Infra.Log;
 using Cyvovel.Infra.Utils.Task;
+using static Cyvovel.Infra.Utils.win.Win32Api;
 
 namespace PlayerLogic.WebPlayer.Selenium;
 

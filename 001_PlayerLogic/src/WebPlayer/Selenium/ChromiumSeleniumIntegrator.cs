@@ -5,6 +5,7 @@ using OpenQA.Selenium.Chromium;
 using Cyvovel.Infra.Data.Enums;
 using Cyvovel.Infra.Log;
 using Cyvovel.Infra.Utils.Task;
+using static Cyvovel.Infra.Utils.win.Win32Api;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -553,7 +553,7 @@ namespace PlayerLogic.WebPlayer.Selenium
                 CopyFileIfExists(sourcePreferencesFile, targetPreferencesFile);
                 // The copied Preferences keep only the Cyvovel extension, so other extensions
                 // from the user's profile are not carried into the automated session.
-                DeleteAllExtensionsExceptPanayas(targetPreferencesFile, EdgeCyvovelExtensionId);
+                ChromeProfileManager.DeleteAllExtensionsExceptPanayas(targetPreferencesFile, EdgeCyvovelExtensionId);
 
                 Logger.Info(LogCyvovelContext.PlayingExecutionStatusLogContext, "CopyFileIfExists(sourceSecurePreferencesFile, Path.Combine(targetDataDir, Path.GetFileName(sourceProfileDir), \"Secure Preferences\"));");
                 // Clone over secure preferences
