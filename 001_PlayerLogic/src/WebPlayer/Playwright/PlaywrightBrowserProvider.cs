@@ -66,7 +66,7 @@ namespace PlayerLogic.WebPlayer.Playwright
                 // A browser program named in the settings is launched as it is, in place of the channel.
                 Channel = string.IsNullOrEmpty(settings.BrowserExecutablePath) ? plan.Channel : null,
                 ExecutablePath = string.IsNullOrEmpty(settings.BrowserExecutablePath) ? null : settings.BrowserExecutablePath,
-                Headless = settings.Headless || Environment.GetEnvironmentVariable("HEADLESS") is "true" or "1",
+                Headless = settings.Headless,
                 Args = plan.Args
             });
 

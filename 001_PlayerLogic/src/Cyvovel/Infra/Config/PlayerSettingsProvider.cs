@@ -18,11 +18,10 @@ public class PlayerSettingsProvider : IPlayerSettingsProvider
 
     public PlayerSettings GetSettings()
     {
-        if (!File.Exists(_settingsFilePath))
-        {
-            return new PlayerSettings();
-        }
-
-        return JsonConvert.DeserializeObject<PlayerSettings>(File.ReadAllText(_settingsFilePath)) ?? new PlayerSettings();
+        var settings = File.Exists(_settingsFilePath)
+            ? JsonConvert.DeserializeObject<PlayerSettings>(File.ReadAllText(_settingsFilePath)) ?? new PlayerSettings()
+            : new PlayerSettings();
+        settings.Headless |= Environment.GetEnvironmentVariable("HEADLESS") is "true" or "1";
+        return settings;
     }
 }
