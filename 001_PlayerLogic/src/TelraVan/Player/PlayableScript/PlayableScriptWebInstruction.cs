@@ -120,6 +120,7 @@ public class PlayableScriptWebInstruction : PlayableScriptBaseInstruction
             Value = variable.Value,
             TypeAsEnum = variable.TypeAsEnum,
             IsExpression = variable.IsExpression,
+            IsConfirmedExpression = variable.IsConfirmedExpression,
             IsAssignToParameter = variable.IsAssignToParameter,
             Editable = variable.Editable,
             Options = variable.Options,
