@@ -99,9 +99,7 @@ public static class Composition
         services.AddSingleton<IChromeDriverWizard, ChromeDriverWizard>();
         services.AddSingleton<IEdgeDriverWizard, EdgeDriverWizard>();
         services.AddSingleton<IChromeForTestingDownloader, ChromeForTestingDownloader>();
-        services.AddSingleton<ISeleniumWebDriversDeployer>(provider => new SeleniumWebDriversDeployer(provider.GetRequiredService<IPlayerSettingsProvider>(),
-            provider.GetRequiredService<IBaseDriverWizard>(), provider.GetRequiredService<IChromeDriverWizard>(), provider.GetRequiredService<IEdgeDriverWizard>(),
-            provider.GetRequiredService<IPatchVersionHelper>(), provider.GetRequiredService<IChromeForTestingDownloader>()));
+        services.AddSingleton<ISeleniumWebDriversDeployer, SeleniumWebDriversDeployer>();
 
         // Web player.
         services.AddSingleton<IWebRecorder, PlayOnlyWebRecorder>();

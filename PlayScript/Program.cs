@@ -38,14 +38,16 @@ public static class Program
     {
         var instructions = ReadScript(scriptPath);
         await using var services = Composition.Build(settingsPath);
-        await services.GetRequiredService<IPlayRunner>().Init(new HashSet<PlayableScriptPluginType>(Enum.GetValues<PlayableScriptPluginType>()), token);
+        var runner = services.GetRequiredService<IPlayRunner>();
+        var pluginTypes = new HashSet<PlayableScriptPluginType>(Enum.GetValues<PlayableScriptPluginType>());
+        await runner.Init(pluginTypes, token);
         try
         {
             return await Play(services, instructions, output, token);
         }
         finally
         {
-            services.GetRequiredService<IPlayRunner>().PostScript(new HashSet<PlayableScriptPluginType>(Enum.GetValues<PlayableScriptPluginType>()));
+            runner.PostScript(pluginTypes);
         }
     }
 

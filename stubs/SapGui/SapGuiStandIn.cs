@@ -9,7 +9,6 @@ public class SapGuiStandIn : ISapGuiApplication, ISapRecorderLogic
 {
     private const string SessionId = "/app/con[0]/ses[0]";
 
-    private bool _sapLogonOpen = true;
     private bool _sessionOpen = true;
 
     /// <summary>
@@ -22,7 +21,7 @@ public class SapGuiStandIn : ISapGuiApplication, ISapRecorderLogic
 
     public bool IsConnectedToSap()
     {
-        return _sapLogonOpen && _sessionOpen;
+        return _sessionOpen;
     }
 
     /// <summary>
@@ -38,7 +37,6 @@ public class SapGuiStandIn : ISapGuiApplication, ISapRecorderLogic
     /// </summary>
     public void CloseSapLogon()
     {
-        _sapLogonOpen = false;
         _sessionOpen = false;
     }
 }

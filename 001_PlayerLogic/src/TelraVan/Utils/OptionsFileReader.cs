@@ -1,4 +1,5 @@
 using NLog;
+using Cyvovel.Infra.Config;
 
 namespace TelraVan.Utils;
 
@@ -15,27 +16,19 @@ public static class OptionsFileReader
     /// </summary>
     public static int GetIntValue(string optionName, int defaultValue, ILogger logger)
     {
-        if (!File.Exists(OptionsFilePath))
+        string text = BackdoorConfig.GetPropertyValue(OptionsFilePath, optionName);
+        if (text == null)
         {
             return defaultValue;
         }
 
-        foreach (string line in File.ReadAllLines(OptionsFilePath))
+        if (int.TryParse(text.Trim(), out int value))
         {
-            string[] parts = line.Split('=', 2);
-            if (parts.Length == 2 && parts[0].Trim().Equals(optionName, StringComparison.OrdinalIgnoreCase))
-            {
-                if (int.TryParse(parts[1].Trim(), out int value))
-                {
-                    logger.Info($"Option {optionName} read from {OptionsFilePath}: {value}");
-                    return value;
-                }
-
-                logger.Warn($"Option {optionName} in {OptionsFilePath} is not a whole number: {parts[1]}");
-                return defaultValue;
-            }
+            logger.Info($"Option {optionName} read from {OptionsFilePath}: {value}");
+            return value;
         }
 
+        logger.Warn($"Option {optionName} in {OptionsFilePath} is not a whole number: {text}");
         return defaultValue;
     }
 }

@@ -15,20 +15,22 @@ public static class BackdoorConfig
     public static int GetPropertyIntValue(string propertyName, int defaultValue)
     {
         var filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), BackdoorFileName);
+        return int.TryParse(GetPropertyValue(filePath, propertyName)?.Trim(), out var value) ? value : defaultValue;
+    }
+
+    /// <summary>
+    /// The text after "=" on the first line of the "Name=Value" file that names the property, or null
+    /// when the file or the property is missing.
+    /// </summary>
+    public static string GetPropertyValue(string filePath, string propertyName)
+    {
         if (!File.Exists(filePath))
         {
-            return defaultValue;
+            return null;
         }
 
-        foreach (var line in File.ReadAllLines(filePath))
-        {
-            var parts = line.Split('=', 2);
-            if (parts.Length == 2 && parts[0].Trim().Equals(propertyName, StringComparison.OrdinalIgnoreCase))
-            {
-                return int.TryParse(parts[1].Trim(), out var value) ? value : defaultValue;
-            }
-        }
-
-        return defaultValue;
+        return File.ReadAllLines(filePath)
+            .Select(line => line.Split('=', 2))
+            .FirstOrDefault(parts => parts.Length == 2 && parts[0].Trim().Equals(propertyName, StringComparison.OrdinalIgnoreCase))?[1];
     }
 }

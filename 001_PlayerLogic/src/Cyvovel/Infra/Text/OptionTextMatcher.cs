@@ -44,9 +44,10 @@ public static class OptionTextMatcher
     /// </summary>
     public static int FindIndex(IList<string> texts, string pattern)
     {
+        var matcher = pattern == null ? null : WildcardMatcher.Create(pattern.Trim().ToLowerInvariant());
         for (int index = 0; index < texts.Count; index++)
         {
-            if (MatchesText(pattern, texts[index]))
+            if (matcher != null && texts[index] != null && matcher.IsMatch(texts[index].Trim().ToLowerInvariant()))
             {
                 return index;
             }

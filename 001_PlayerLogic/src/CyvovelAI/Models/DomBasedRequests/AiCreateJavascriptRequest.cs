@@ -1,3 +1,6 @@
+using CyvovelAI.Interfaces;
+using CyvovelAI.Prompts.Utils;
+
 namespace CyvovelAI.Models.DomBasedRequests;
 
 /// <summary>
@@ -14,6 +17,5 @@ public class AiCreateJavascriptRequest : AiDomBasedRequest
         BasedOnBrowserScreenshot = basedOnBrowserScreenshot;
     }
 
-    public override string QueryFormat =>
-        "Write JavaScript code that runs in the page and does the user's request. Answer with the code only; when the HTML has numbered contexts, add a line SELECTED_CONTEXT: <number> for the one the code belongs to.\r\n<<<Html\r\n{0}\r\nHtml>>>\r\n<<<Request\r\n{1}\r\nRequest>>>";
+    public override string QueryFormat => PromptRegistry.GetPrompt(AiRequestType.CreateJavascript).SystemPrompt + HtmlAndRequestBlocks;
 }

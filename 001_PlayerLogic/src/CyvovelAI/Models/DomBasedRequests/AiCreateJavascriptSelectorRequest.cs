@@ -11,5 +11,5 @@ public class AiCreateJavascriptSelectorRequest : AiDomBasedRequest
     }
 
     public override string QueryFormat =>
-        "Write JavaScript code that returns the element the user describes, using the page HTML below. Answer with the code only.\r\n<<<Html\r\n{0}\r\nHtml>>>\r\n<<<Request\r\n{1}\r\nRequest>>>";
+        "Write JavaScript code that returns the element the user describes, using the page HTML below. Answer with the code only." + HtmlAndRequestBlocks;
 }

@@ -20,6 +20,11 @@ public class AiDomBasedRequest : AiBaseRequest
     public string ActionType { get; set; }
     public bool FromRecording { get; set; }
 
+    /// <summary>
+    /// The blocks every query format ends with: the HTML as {0} and the user's request as {1}.
+    /// </summary>
+    protected const string HtmlAndRequestBlocks = "\r\n<<<Html\r\n{0}\r\nHtml>>>\r\n<<<Request\r\n{1}\r\nRequest>>>";
+
     public virtual string QueryFormat =>
-        "Use the HTML of the page below to answer the user's request.\r\n<<<Html\r\n{0}\r\nHtml>>>\r\n<<<Request\r\n{1}\r\nRequest>>>";
+        "Use the HTML of the page below to answer the user's request." + HtmlAndRequestBlocks;
 }

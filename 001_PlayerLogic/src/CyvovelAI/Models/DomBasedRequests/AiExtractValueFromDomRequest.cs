@@ -11,5 +11,5 @@ public class AiExtractValueFromDomRequest : AiDomBasedRequest
     }
 
     public override string QueryFormat =>
-        "Find the requested value in the page HTML below. Answer with the value only, or with nothing when it is not on the page.\r\n<<<Html\r\n{0}\r\nHtml>>>\r\n<<<Request\r\n{1}\r\nRequest>>>";
+        "Find the requested value in the page HTML below. Answer with the value only, or with nothing when it is not on the page." + HtmlAndRequestBlocks;
 }

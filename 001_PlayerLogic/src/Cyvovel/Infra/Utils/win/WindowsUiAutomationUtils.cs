@@ -14,23 +14,10 @@ public static class WindowsUiAutomationUtils
 
     public static async Task<(WindowsUiAutomationElement, string)> WaitForWindowByName(string windowTitle, int timeoutMs, CancellationToken token)
     {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (true)
-        {
-            token.ThrowIfCancellationRequested();
-            var window = FindTopLevelWindow(windowTitle);
-            if (window != IntPtr.Zero)
-            {
-                return (new WindowsUiAutomationElement(window, null), null);
-            }
-
-            if (DateTime.UtcNow >= deadline)
-            {
-                return (null, $"Window '{windowTitle}' was not found within {timeoutMs} ms");
-            }
-
-            await Task.Delay(PollIntervalMs, token);
-        }
+        var window = await PollUntilFound(() => FindTopLevelWindow(windowTitle), timeoutMs, token);
+        return window != IntPtr.Zero
+            ? (new WindowsUiAutomationElement(window, null), null)
+            : (null, $"Window '{windowTitle}' was not found within {timeoutMs} ms");
     }
 
     /// <summary>
@@ -40,23 +27,29 @@ public static class WindowsUiAutomationUtils
     public static async Task<(WindowsUiAutomationElement, string)> WaitForElementInFocusedWindow(string windowTitle, string elementName,
         WindowsUiAutomationElementType elementType, int timeoutMs, CancellationToken token)
     {
+        var control = await PollUntilFound(() =>
+        {
+            var window = Win32Api.GetForegroundWindow();
+            return window != IntPtr.Zero && TitleMatches(window, windowTitle) ? FindControl(window, elementName, elementType) : IntPtr.Zero;
+        }, timeoutMs, token);
+        return control != IntPtr.Zero
+            ? (new WindowsUiAutomationElement(control, elementType), null)
+            : (null, $"{elementType} '{elementName}' was not found in the focused window '{windowTitle}' within {timeoutMs} ms");
+    }
+
+    /// <summary>
+    /// Asks every 200 ms until a handle is found or the time is up; IntPtr.Zero when it is up.
+    /// </summary>
+    private static async Task<IntPtr> PollUntilFound(Func<IntPtr> find, int timeoutMs, CancellationToken token)
+    {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (true)
         {
             token.ThrowIfCancellationRequested();
-            var window = Win32Api.GetForegroundWindow();
-            if (window != IntPtr.Zero && TitleMatches(window, windowTitle))
+            var found = find();
+            if (found != IntPtr.Zero || DateTime.UtcNow >= deadline)
             {
-                var control = FindControl(window, elementName, elementType);
-                if (control != IntPtr.Zero)
-                {
-                    return (new WindowsUiAutomationElement(control, elementType), null);
-                }
-            }
-
-            if (DateTime.UtcNow >= deadline)
-            {
-                return (null, $"{elementType} '{elementName}' was not found in the focused window '{windowTitle}' within {timeoutMs} ms");
+                return found;
             }
 
             await Task.Delay(PollIntervalMs, token);
