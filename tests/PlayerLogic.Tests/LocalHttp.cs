@@ -18,6 +18,27 @@ internal static class LocalHttp
         listener.Start();
         return (url, listener);
     }
+
+    /// <summary>
+    /// A listener as <see cref="Listen"/> gives, answering every request it gets with the content type and
+    /// the UTF-8 text the answer gives for it, one request after another.
+    /// </summary>
+    public static (string Url, HttpListener Listener) Serve(Func<HttpListenerRequest, Task<(string ContentType, string Body)>> answer)
+    {
+        var (url, listener) = Listen();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                var (contentType, body) = await answer(context.Request);
+                context.Response.ContentType = contentType;
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
+                context.Response.Close();
+            }
+        });
+        return (url, listener);
+    }
 }
 
 /// <summary>
@@ -32,9 +53,8 @@ internal sealed class LocalPages : IDisposable
 
     public LocalPages()
     {
-        (url, listener) = LocalHttp.Listen();
+        (url, listener) = LocalHttp.Serve(Answer);
         url = url.TrimEnd('/');
-        _ = Task.Run(Answer);
     }
 
     public ConcurrentQueue<string> Hits { get; } = new();
@@ -62,17 +82,11 @@ internal sealed class LocalPages : IDisposable
         return false;
     }
 
-    private async Task Answer()
+    private Task<(string ContentType, string Body)> Answer(HttpListenerRequest request)
     {
-        while (listener.IsListening)
-        {
-            var context = await listener.GetContextAsync();
-            var path = context.Request.Url!.AbsolutePath;
-            Hits.Enqueue(path == "/hit" ? Uri.UnescapeDataString(context.Request.Url.Query.TrimStart('?')) : path);
-            context.Response.ContentType = "text/html";
-            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(pages.GetValueOrDefault(path, string.Empty)));
-            context.Response.Close();
-        }
+        var path = request.Url!.AbsolutePath;
+        Hits.Enqueue(path == "/hit" ? Uri.UnescapeDataString(request.Url.Query.TrimStart('?')) : path);
+        return Task.FromResult(("text/html", pages.GetValueOrDefault(path, string.Empty)));
     }
 
     public void Dispose() => listener.Close();

@@ -185,15 +185,7 @@ public sealed class AiWebSite : IAsyncLifetime
     }
 
     /// <summary>Whether the page reported what, waiting up to 15 seconds for it when it is expected.</summary>
-    public async Task<bool> Saw(string what, bool expected)
-    {
-        for (var waited = 0; expected && !Hits.Contains(what) && waited < 15000; waited += 100)
-        {
-            await Task.Delay(100);
-        }
-
-        return Hits.Contains(what);
-    }
+    public Task<bool> Saw(string what, bool expected) => expected ? site.Saw(what) : Task.FromResult(Hits.Contains(what));
 
     public async Task<InstructionExecutePluginResult> Play(PlayableScriptBaseInstruction instruction)
     {

@@ -1,9 +1,8 @@
 using System.Net;
 using ClosedXML.Excel;
 using Newtonsoft.Json.Linq;
-using PlayScript;
 using Xunit;
-using static PlayerLogic.Tests.PlayScript.CommandJobScripts2;
+using static PlayerLogic.Tests.PlayScript.CommandJobScripts;
 
 namespace PlayerLogic.Tests.PlayScript;
 
@@ -104,19 +103,10 @@ public class CommandJobs2Tests
     [Fact]
     public async Task ChooseFileToSaveSavesTheBrowsersDownload()
     {
-        var (url, listener) = LocalHttp.Listen();
+        var (url, listener) = LocalHttp.Serve(request => Task.FromResult(request.RawUrl == "/report.txt"
+            ? ("text/plain", "downloaded report")
+            : ("text/html", "<a id='save' href='report.txt' download>Save</a>")));
         using var serving = listener;
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                var context = await listener.GetContextAsync();
-                var page = context.Request.RawUrl == "/report.txt" ? "downloaded report" : "<a id='save' href='report.txt' download>Save</a>";
-                context.Response.ContentType = context.Request.RawUrl == "/report.txt" ? "text/plain" : "text/html";
-                await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(page));
-                context.Response.Close();
-            }
-        });
         var saved = Path.Combine(Directory.CreateTempSubdirectory().FullName, "saved.txt");
 
         var lines = await Play(
@@ -161,35 +151,5 @@ public class CommandJobs2Tests
     public async Task WindowsJobsGiveAnErrorResultHere(string commandType, string[] variables, string printed)
     {
         Assert.StartsWith(printed, (await Play(Command(commandType, variables))).Single());
-    }
-}
-
-/// <summary>Builds a script file of instructions, plays it with PlayScript and gives back the printed lines.</summary>
-internal static class CommandJobScripts2
-{
-    /// <summary>A command with its variables written "Name=Value", or "Name:Int=Value" / "Name:Bool=Value".</summary>
-    public static JObject Command(string commandType, params string[] variables) => new()
-    {
-        ["Kind"] = "Command", ["CommandType"] = commandType,
-        ["Variables"] = new JArray(variables.Select(variable => variable.Split('=', 2)).Select(variable => new JObject
-        {
-            ["Name"] = variable[0].Split(':')[0], ["Value"] = variable[1], ["TypeAsEnum"] = variable[0].Contains(':') ? variable[0].Split(':')[1] : "String"
-        }))
-    };
-
-    public static JObject Evaluate(string expression) => new()
-    {
-        ["Kind"] = "Command", ["CommandType"] = "EvaluateCommand",
-        ["Variables"] = new JArray(new JObject { ["Name"] = "Expression", ["Value"] = expression, ["TypeAsEnum"] = "String", ["IsExpression"] = true })
-    };
-
-    public static async Task<string[]> Play(params JObject[] instructions)
-    {
-        var script = Path.GetTempFileName();
-        await File.WriteAllTextAsync(script, new JArray(instructions).ToString());
-        var output = new StringWriter();
-        await Program.Play(script, output, CancellationToken.None);
-        File.Delete(script);
-        return output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
     }
 }

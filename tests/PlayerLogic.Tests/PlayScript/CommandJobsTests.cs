@@ -64,36 +64,29 @@ public class CommandJobsTests
     [Fact]
     public async Task ApiCallSendsGetAndPostAndPutsResponseValuesIntoVariables()
     {
-        var (url, listener) = LocalHttp.Listen();
-        using var serving = listener;
-        _ = Task.Run(async () =>
+        // Answers with what it received: method, path and query, the X-Token header and the JSON body.
+        var (url, listener) = LocalHttp.Serve(async request =>
         {
-            while (listener.IsListening)
+            var body = await new StreamReader(request.InputStream).ReadToEndAsync();
+            var answer = new JObject
             {
-                // Answers with what it received: method, path and query, the X-Token header and the JSON body.
-                var context = await listener.GetContextAsync();
-                var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-                var answer = new JObject
-                {
-                    ["method"] = context.Request.HttpMethod, ["path"] = context.Request.RawUrl, ["token"] = context.Request.Headers["X-Token"],
-                    ["contentType"] = context.Request.ContentType, ["body"] = body.Length > 0 ? JToken.Parse(body) : null
-                };
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(answer.ToString()));
-                context.Response.Close();
-            }
+                ["method"] = request.HttpMethod, ["path"] = request.RawUrl, ["token"] = request.Headers["X-Token"],
+                ["contentType"] = request.ContentType, ["body"] = body.Length > 0 ? JToken.Parse(body) : null
+            };
+            return ("application/json", answer.ToString());
         });
+        using var serving = listener;
 
         var lines = await Play(
             Command("ApiCallCommand", Variable("ApiUrl", url + "orders?id=7"), Variable("ApiHttpMethod", "GET"),
                 Variable("ApiHeaderX-Token", "abc"), Variable("ApiResponseParameterGetPath", "path"), Variable("ApiResponseParameterGetToken", "token")),
-            Command("EvaluateCommand", Variable("Expression", "GetPath + \" \" + GetToken", "String", true)),
+            Evaluate("GetPath + \" \" + GetToken"),
             Command("ApiCallCommand", Variable("ApiUrl", url + "orders"), Variable("ApiHttpMethod", "POST"),
                 Variable("ApiBodyType", "raw"), Variable("ApiBody", "{\"name\":\"Ada\",\"count\":2}"),
                 Variable("ApiHeaderContent-Type", "application/json"), Variable("ApiHeaderX-Token", "xyz"),
                 Variable("ApiResponseParameterPostName", "body.name"), Variable("ApiResponseParameterPostToken", "token"),
                 Variable("ApiResponseParameterPostType", "contentType"), Variable("ApiResponseParameterPostMethod", "method")),
-            Command("EvaluateCommand", Variable("Expression", "PostMethod + \" \" + PostName + \" \" + PostToken + \" \" + PostType", "String", true)),
+            Evaluate("PostMethod + \" \" + PostName + \" \" + PostToken + \" \" + PostType"),
             Command("ApiCallCommand", Variable("ApiUrl", url), Variable("ApiHttpMethod", "GET"),
                 Variable("ApiResponseParameterMissing", "no.such.value")));
 
@@ -107,7 +100,7 @@ public class CommandJobsTests
         var before = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
         var lines = await Play(
             Command("MfaCodeQrCommand", Variable("Secret", "GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ"), Variable("ParameterName", "Code")),
-            Command("EvaluateCommand", Variable("Expression", "Code", "String", true)),
+            Evaluate("Code"),
             Command("MfaCodeQrCommand", Variable("Secret", "not base32!"), Variable("ParameterName", "Code")));
         var after = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
 
@@ -139,14 +132,14 @@ public class CommandJobsTests
             Command("SkipInstructionCommand", Variable("Expression", "1 == 1", "Bool", true)),
             Command("WaitCommand", Variable("Seconds", "-1", "Int")),
             Command("SkipInstructionCommand", Variable("Expression", "1 == 2", "Bool", true)),
-            Command("EvaluateCommand", Variable("Expression", "\"played\"", "String", true)),
+            Evaluate("\"played\""),
             Command("SkipInstructionCommand", Variable("Expression", "maybe", "Bool")));
 
         Assert.Equal(["1 Passed", "2 Skipped", "3 Passed", "4 OK played", "5 Error Invalid SkipInstruction command parameters"], lines);
     }
 }
 
-/// <summary>Builds a script file of command instructions, plays it with PlayScript and gives back the printed lines.</summary>
+/// <summary>Builds a script file of instructions, plays it with PlayScript and gives back the printed lines.</summary>
 internal static class CommandJobScripts
 {
     public static JObject Variable(string name, string value, string type = "String", bool isExpression = false) =>
@@ -155,12 +148,28 @@ internal static class CommandJobScripts
     public static JObject Command(string commandType, params JObject[] variables) =>
         new() { ["Kind"] = "Command", ["CommandType"] = commandType, ["Variables"] = new JArray(variables) };
 
-    public static async Task<string[]> Play(params JObject[] instructions)
+    /// <summary>A command with its variables written "Name=Value", or "Name:Int=Value" / "Name:Bool=Value".</summary>
+    public static JObject Command(string commandType, params string[] variables) => new()
+    {
+        ["Kind"] = "Command", ["CommandType"] = commandType,
+        ["Variables"] = new JArray(variables.Select(variable => variable.Split('=', 2)).Select(variable => new JObject
+        {
+            ["Name"] = variable[0].Split(':')[0], ["Value"] = variable[1], ["TypeAsEnum"] = variable[0].Contains(':') ? variable[0].Split(':')[1] : "String"
+        }))
+    };
+
+    public static JObject Evaluate(string expression) => Command("EvaluateCommand", Variable("Expression", expression, "String", true));
+
+    public static Task<string[]> Play(params JObject[] instructions) =>
+        Play((script, output) => Program.Play(script, output, CancellationToken.None), instructions);
+
+    /// <summary>Writes the instructions to a script file, plays it with the play given and gives back the printed lines.</summary>
+    public static async Task<string[]> Play(Func<string, TextWriter, Task> play, params JObject[] instructions)
     {
         var script = Path.GetTempFileName();
         await File.WriteAllTextAsync(script, new JArray(instructions).ToString());
         var output = new StringWriter();
-        await Program.Play(script, output, CancellationToken.None);
+        await play(script, output);
         File.Delete(script);
         return output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
     }

@@ -5,7 +5,7 @@ using PlayerLogic.Interfaces;
 using PlayerLogic.Interfaces.WebPlayer;
 using TelraVan.Player.PlayableScript;
 using Xunit;
-using static PlayerLogic.Tests.PlayScript.CommandJobScripts2;
+using static PlayerLogic.Tests.PlayScript.CommandJobScripts;
 using static PlayerLogic.Tests.PlayScript.PlaywrightWebJobsTests;
 
 namespace PlayerLogic.Tests.PlayScript;
@@ -89,10 +89,10 @@ public class PlaywrightWebJobs2Tests(PlaywrightSite site)
         site.Serve("/second", "<!DOCTYPE html><html><head><title>Second</title></head><body>Second</body></html>");
         Assert.Equal(["1 Success", "2 Passed", "3 OK", "4 Passed", "5 OK Second", "6 Success", "7 Passed", "8 OK Jobs2"], await site.Play(Navigate(),
             Element("MouseAction", "#open"),
-            new JObject { ["Kind"] = "Web", ["IsSwitchTab"] = true, ["FindTabStrategy"] = "Title", ["FindTabParameter"] = "Second", ["TimeoutSeconds"] = 5 },
+            SwitchTab("Second"),
             WithoutElement("CaptureTabTitle", "CaptureTabTitle=TabTitle"),
             Evaluate("TabTitle"),
-            new JObject { ["Kind"] = "Web", ["SubType"] = "CloseTabByTitle", ["FindTabStrategy"] = "Title", ["FindTabParameter"] = "Second", ["TimeoutSeconds"] = 5 },
+            CloseTabByTitle("Second"),
             WithoutElement("CaptureTabTitle", "CaptureTabTitle=TabTitle"),
             Evaluate("TabTitle")));
     }
@@ -116,11 +116,9 @@ public class PlaywrightWebJobs2Tests(PlaywrightSite site)
     {
         Assert.Equal(["1 Success", "2 Error TakeScreenshot delay must be a whole number of seconds"],
             await site.Play(Navigate(), WithoutElement("TakeScreenshot", "Seconds=soon")));
-        var screenshot = WithoutElement("TakeScreenshot", "Seconds=1").ToObject<PlayableScriptWebInstruction>();
-        screenshot.Uid = Guid.NewGuid().ToString();
-        var result = (await site.Services.GetRequiredService<IInstructionPlayer>().Play(screenshot, CancellationToken.None)).ExecutionResult;
+        var result = (await site.Services.GetRequiredService<IInstructionPlayer>().Play(Instruction(WithoutElement("TakeScreenshot", "Seconds=1")), CancellationToken.None)).ExecutionResult;
         Assert.Equal(InstructionRunStatus.Success, result.Status);
-        Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], Convert.FromBase64String(result.Screenshot)[..4]);
+        AssertPng(result.Screenshot);
     }
 
     [Theory]
@@ -195,12 +193,5 @@ public class PlaywrightWebJobs2Tests(PlaywrightSite site)
         Assert.True(await site.Saw(code.Contains("Title") ? "title=Jobs2" : "title=none"));
     }
 
-    private JObject Navigate() => new() { ["Kind"] = "Web", ["WebNavigation"] = true, ["NavigationUrl"] = site.Serve("/jobs2", Page), ["TimeoutSeconds"] = 10 };
-
-    /// <summary>An instruction of a subtype that acts on no element, with its variables written "Name=Value".</summary>
-    private static JObject WithoutElement(string subType, params string[] variables) =>
-        new() { ["Kind"] = "Web", ["ActionType"] = "MouseAction", ["SubType"] = subType, ["TimeoutSeconds"] = 5, ["Variables"] = Variables(variables) };
-
-    private static JArray Variables(params string[] variables) =>
-        new(variables.Select(variable => variable.Split('=', 2)).Select(variable => new JObject { ["Name"] = variable[0], ["Value"] = variable[1] }));
+    private JObject Navigate() => NavigateTo(site.Serve("/jobs2", Page));
 }

@@ -81,7 +81,10 @@ public class PlaywrightWebJobsTests(PlaywrightSite site)
         Assert.InRange(stopwatch.Elapsed, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(30));
     }
 
-    private JObject Navigate() => new() { ["Kind"] = "Web", ["WebNavigation"] = true, ["NavigationUrl"] = site.Serve("/jobs", Page), ["TimeoutSeconds"] = 10 };
+    private JObject Navigate() => NavigateTo(site.Serve("/jobs", Page));
+
+    /// <summary>A navigation to the url.</summary>
+    internal static JObject NavigateTo(string url) => new() { ["Kind"] = "Web", ["WebNavigation"] = true, ["NavigationUrl"] = url, ["TimeoutSeconds"] = 10 };
 
     /// <summary>
     /// An action on the element found by the selectors, written "first | second"; a selector that
@@ -99,6 +102,29 @@ public class PlaywrightWebJobsTests(PlaywrightSite site)
         element.Merge(JObject.FromObject(recorded ?? new { }));
         return element;
     }
+
+    /// <summary>An instruction of a subtype that acts on no element, with its variables written "Name=Value".</summary>
+    internal static JObject WithoutElement(string subType, params string[] variables) =>
+        new() { ["Kind"] = "Web", ["ActionType"] = "MouseAction", ["SubType"] = subType, ["TimeoutSeconds"] = 5, ["Variables"] = Variables(variables) };
+
+    internal static JArray Variables(params string[] variables) =>
+        new(variables.Select(variable => variable.Split('=', 2)).Select(variable => new JObject { ["Name"] = variable[0], ["Value"] = variable[1] }));
+
+    internal static JObject SwitchTab(string title) =>
+        new() { ["Kind"] = "Web", ["IsSwitchTab"] = true, ["FindTabStrategy"] = "Title", ["FindTabParameter"] = title, ["TimeoutSeconds"] = 5 };
+
+    internal static JObject CloseTabByTitle(string title) =>
+        new() { ["Kind"] = "Web", ["SubType"] = "CloseTabByTitle", ["FindTabStrategy"] = "Title", ["FindTabParameter"] = title, ["TimeoutSeconds"] = 5 };
+
+    /// <summary>The instruction as the player plays it, with an id of its own.</summary>
+    internal static PlayableScriptWebInstruction Instruction(JObject instruction)
+    {
+        var played = instruction.ToObject<PlayableScriptWebInstruction>();
+        played.Uid = Guid.NewGuid().ToString();
+        return played;
+    }
+
+    internal static void AssertPng(string base64) => Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Convert.FromBase64String(base64)[..4]);
 }
 
 /// <summary>The web job classes share one browser and play one after another.</summary>
@@ -133,15 +159,10 @@ public sealed class PlaywrightSite : IDisposable
     public string Serve(string path, string html) => site.Serve(path, html);
 
     /// <summary>Plays the instructions as a script file, in this class's browser; the lines it printed.</summary>
-    public async Task<string[]> Play(params JObject[] instructions)
+    public Task<string[]> Play(params JObject[] instructions)
     {
         Hits.Clear();
-        var script = Path.GetTempFileName();
-        await File.WriteAllTextAsync(script, new JArray(instructions).ToString());
-        var output = new StringWriter();
-        await Program.Play(services, script, output, CancellationToken.None);
-        File.Delete(script);
-        return output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+        return CommandJobScripts.Play((script, output) => Program.Play(services, script, output, CancellationToken.None), instructions);
     }
 
     /// <summary>Whether every request expected (as often as it is named) arrives within 5 seconds.</summary>

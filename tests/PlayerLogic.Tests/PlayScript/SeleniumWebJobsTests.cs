@@ -10,7 +10,7 @@ using PlayScript;
 using TelraVan.Interfaces;
 using TelraVan.Player.PlayableScript;
 using Xunit;
-using static PlayerLogic.Tests.PlayScript.CommandJobScripts2;
+using static PlayerLogic.Tests.PlayScript.CommandJobScripts;
 using static PlayerLogic.Tests.PlayScript.PlaywrightWebJobsTests;
 
 namespace PlayerLogic.Tests.PlayScript;
@@ -79,7 +79,7 @@ public class SeleniumWebJobsTests(SeleniumSite site)
     {
         Assert.Equal(["1 Success", "2 Passed", "3 OK", "4 Passed", "5 OK Second", "6 Success", "7 Passed", "8 Passed", "9 Success"], await site.Play("Chrome", Navigate(),
             Element("MouseAction", "#open"), SwitchTab("Second"), WithoutElement("CaptureTabTitle", "CaptureTabTitle=TabTitle"), Evaluate("TabTitle"),
-            new JObject { ["Kind"] = "Web", ["SubType"] = "CloseTabByTitle", ["FindTabStrategy"] = "Title", ["FindTabParameter"] = "Second", ["TimeoutSeconds"] = 5 },
+            CloseTabByTitle("Second"),
             Element("MouseAction", "#framed", new { EmbeddedDocumentsList = new[] { new { Type = "iframe", Value = "#inner", XPath = "//iframe[@id='inner']" } } }),
             Element("MouseAction", "#shadowed", new { EmbeddedDocumentsList = new[] { new { Type = "shadowDom", Value = "#host", XPath = "//div[@id='host']" } } }),
             WithoutElement("SeleniumCode", "Code=Driver.FindElement(By.Id(\"go\")).Click();")));
@@ -125,7 +125,7 @@ public class SeleniumWebJobsTests(SeleniumSite site)
             Element("PressSimpleKey", "#name", new { SendKeys = "Enter" }), Element("Select", "#color", new { SelectedValue = "Green" }),
             Element("None", "#heading", new { Kind = "WebCaptureElement", ParameterName = "Heading" }),
             Element("MouseAction", "#open"), SwitchTab("Second"),
-            new JObject { ["Kind"] = "Web", ["SubType"] = "CloseTabByTitle", ["FindTabStrategy"] = "Title", ["FindTabParameter"] = "Second", ["TimeoutSeconds"] = 5 },
+            CloseTabByTitle("Second"),
             Element("MouseAction", "#shadowed", new { EmbeddedDocumentsList = new[] { new { Type = "shadowDom", Value = "#host", XPath = "//div[@id='host']" } } }),
             WithoutElement("SeleniumCode", "Code=Driver.FindElement(By.Id(\"go\")).Click();"), Element("MouseAction", "#missing", new { TimeoutSeconds = 2 })));
         Assert.True(await site.Saw("go", "typed=hello", "selected=g", "shadowed", "go"));
@@ -159,7 +159,7 @@ public class SeleniumWebJobsTests(SeleniumSite site)
             </script>
             """;
         Assert.Equal(["1 Success", "2 Passed"], await site.Play("Chrome",
-            new JObject { ["Kind"] = "Web", ["WebNavigation"] = true, ["NavigationUrl"] = site.Serve("/polyfilled", polyfill), ["TimeoutSeconds"] = 10 },
+            NavigateTo(site.Serve("/polyfilled", polyfill)),
             Element("MouseAction", "#go")));
         Assert.True(await site.Saw("polyfilled"));
     }
@@ -177,7 +177,7 @@ public class SeleniumWebJobsTests(SeleniumSite site)
             ["LocationData"] = JObject.FromObject(new { ElementX = 100, ElementY = 80, ElementWidth = 120, ElementHeight = 40, ScreenWidth = 1457, ScreenHeight = 980, BrowserZoomLevel = 1 })
         };
         var lines = await site.Play("Chrome",
-            new JObject { ["Kind"] = "Web", ["WebNavigation"] = true, ["NavigationUrl"] = site.Serve("/spot", spot), ["TimeoutSeconds"] = 10 },
+            NavigateTo(site.Serve("/spot", spot)),
             new JObject
             {
                 ["Kind"] = "Web", ["ActionType"] = "MouseAction", ["DomElementHtml"] = "<button>", ["DomElementTagName"] = "button", ["DomElementText"] = recordedText,
@@ -192,32 +192,13 @@ public class SeleniumWebJobsTests(SeleniumSite site)
     {
         site.Serve("/inner", "<button id='framed' onclick=\"fetch('/hit?framed')\">In frame</button>");
         site.Serve("/second", "<!DOCTYPE html><html><head><title>Second</title></head><body><button id='there' onclick=\"fetch('/hit?there')\">There</button></body></html>");
-        var navigate = new JObject { ["Kind"] = "Web", ["WebNavigation"] = true, ["NavigationUrl"] = site.Serve("/jobs", Page), ["TimeoutSeconds"] = 10 };
+        var navigate = NavigateTo(site.Serve("/jobs", Page));
         navigate.Merge(JObject.FromObject(recorded ?? new { }));
         return navigate;
     }
 
-    private static JObject SwitchTab(string title) =>
-        new() { ["Kind"] = "Web", ["IsSwitchTab"] = true, ["FindTabStrategy"] = "Title", ["FindTabParameter"] = title, ["TimeoutSeconds"] = 5 };
-
     private static JObject Script(string script) =>
         new() { ["Kind"] = "Web", ["IsExecuteScript"] = true, ["TimeoutSeconds"] = 5, ["Variables"] = Variables("JSScript=" + script) };
-
-    /// <summary>An instruction of a subtype that acts on no element, with its variables written "Name=Value".</summary>
-    private static JObject WithoutElement(string subType, params string[] variables) =>
-        new() { ["Kind"] = "Web", ["ActionType"] = "MouseAction", ["SubType"] = subType, ["TimeoutSeconds"] = 5, ["Variables"] = Variables(variables) };
-
-    private static JArray Variables(params string[] variables) =>
-        new(variables.Select(variable => variable.Split('=', 2)).Select(variable => new JObject { ["Name"] = variable[0], ["Value"] = variable[1] }));
-
-    private static PlayableScriptWebInstruction Instruction(JObject instruction)
-    {
-        var played = instruction.ToObject<PlayableScriptWebInstruction>();
-        played.Uid = Guid.NewGuid().ToString();
-        return played;
-    }
-
-    private static void AssertPng(string base64) => Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Convert.FromBase64String(base64)[..4]);
 }
 
 /// <summary>The Selenium job classes play one after another, apart from other classes: the player's extension port is one.</summary>
@@ -267,13 +248,11 @@ public sealed class SeleniumSite : IDisposable
         var settings = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seleniumsettings.json")));
         settings["WebPlayerBrowser"] = browser;
         var settingsPath = Path.GetTempFileName();
-        var script = Path.GetTempFileName();
         await File.WriteAllTextAsync(settingsPath, settings.ToString());
-        await File.WriteAllTextAsync(script, new JArray(instructions).ToString());
         var plugins = new HashSet<PlayableScriptPluginType>(Enum.GetValues<PlayableScriptPluginType>());
-        var output = new StringWriter();
-        await using (var services = Composition.Build(settingsPath))
+        var lines = await CommandJobScripts.Play(async (script, output) =>
         {
+            await using var services = Composition.Build(settingsPath);
             await services.GetRequiredService<IPlayRunner>().Init(plugins, CancellationToken.None);
             try
             {
@@ -284,11 +263,10 @@ public sealed class SeleniumSite : IDisposable
             {
                 services.GetRequiredService<IPlayRunner>().PostScript(plugins);
             }
-        }
+        }, instructions);
 
         File.Delete(settingsPath);
-        File.Delete(script);
-        return output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+        return lines;
     }
 
     /// <summary>Whether every request expected (as often as it is named) arrives within 5 seconds.</summary>
