@@ -165,7 +165,7 @@ public sealed class PlaywrightSite : IDisposable
         return CommandJobScripts.Play((script, output) => Program.Play(services, script, output, CancellationToken.None), instructions);
     }
 
-    /// <summary>Whether every request expected (as often as it is named) arrives within 5 seconds.</summary>
+    /// <summary>Whether every request expected (as often as it is named) arrives within 15 seconds.</summary>
     public Task<bool> Saw(params string[] expected) => site.Saw(expected);
 
     public void Dispose()

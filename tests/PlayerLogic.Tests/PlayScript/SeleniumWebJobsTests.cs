@@ -269,7 +269,7 @@ public sealed class SeleniumSite : IDisposable
         return lines;
     }
 
-    /// <summary>Whether every request expected (as often as it is named) arrives within 5 seconds.</summary>
+    /// <summary>Whether every request expected (as often as it is named) arrives within 15 seconds.</summary>
     public Task<bool> Saw(params string[] expected) => site.Saw(expected);
 
     private static void Link(string path, string target)
