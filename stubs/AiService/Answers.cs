@@ -4,7 +4,8 @@
 // image; a validation holds when the given source (or, with none, the statement's own values)
 // supports the statement; a created value is computed as the query says (arithmetic, or a date
 // counted from today in the given date format); an XPath names the page element whose text or label
-// holds the query's words; the words to look for are the request's quoted phrase or its key words, and
+// holds the query's words; a table cell is the one of the row holding the most recorded values whose text,
+// or its column's header, holds the instruction's target; the words to look for are the request's quoted phrase or its key words, and
 // the point to click is the middle of those words where the screenshot shows them; the browser commands
 // for a user action click the element of the page's ARIA snapshot whose name holds them, or ask for a URL
 // when no page is open. Where nothing in the request supports an answer, the answer is an error.
@@ -56,6 +57,7 @@ public static class Answers
         "KeywordExtraction" => FindShownWord(request),
         "BackendInitiated" => FindPoint(request),
         "ConvertManualScriptToLocotaTest" => Plan(request),
+        "ToIdentifyCellInTable" => FindCell(request),
         _ => AiAnswer.NoAnswer($"The stand-in has no rule for requests of kind {request.Kind}")
     };
 
@@ -122,6 +124,28 @@ public static class Answers
                 commands = new[] { new { command = "click", arguments = new[] { $"internal:role={element.Groups["role"].Value}[name=\"{element.Groups["name"].Value}\"i]" } } },
                 next_action = string.Empty
             }));
+    }
+
+    /// <summary>
+    /// The cell of the table row holding the most recorded values whose text, or its column's header, holds the
+    /// instruction's target, by the value of that row no other row holds; an error where no row or cell fits.
+    /// </summary>
+    private static AiAnswer FindCell(AiRequestContent request)
+    {
+        var document = new HtmlDocument();
+        document.LoadHtml(request.Block("Html") ?? string.Empty);
+        var recorded = JsonSerializer.Deserialize<Dictionary<string, string>>(request.Block("RowValues") ?? "{}").Values.Select(value => value.Trim()).ToList();
+        var rows = (document.DocumentNode.SelectNodes("//tr[td]") ?? Enumerable.Empty<HtmlNode>())
+            .Select(row => row.Elements("td").Select(cell => Regex.Replace(HtmlEntity.DeEntitize(cell.InnerText), @"\s+", " ").Trim()).ToList()).ToList();
+        var headers = (document.DocumentNode.SelectNodes("//tr[th][1]/th") ?? Enumerable.Empty<HtmlNode>()).Select(header => HtmlEntity.DeEntitize(header.InnerText)).ToList();
+        var row = rows.OrderByDescending(cells => cells.Count(text => recorded.Contains(text, StringComparer.OrdinalIgnoreCase))).FirstOrDefault();
+        var key = row?.FirstOrDefault(text => recorded.Contains(text, StringComparer.OrdinalIgnoreCase) && !text.Contains('\'') && rows.Count(cells => cells.Contains(text)) == 1);
+        var target = Target(request.Question);
+        var column = key == null || target == null ? -1 : row.FindIndex(text => WordPattern(target).IsMatch(text));
+        column = column >= 0 || target == null ? column : headers.FindIndex(header => WordPattern(target).IsMatch(header));
+        return column < 0 || column >= (row?.Count ?? 0)
+            ? AiAnswer.NoAnswer($"No cell of the table fits '{request.Question}'")
+            : new AiAnswer(JsonSerializer.Serialize(new { xpath = $"//tr[td[normalize-space(.)='{key}']]/td[{column + 1}]", confidence = "high", explanation = $"The row of '{key}'", error = string.Empty }));
     }
 
     private static AiAnswer FindValue(AiRequestContent request)

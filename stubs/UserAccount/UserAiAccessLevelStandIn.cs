@@ -11,4 +11,7 @@ public class UserAiAccessLevelStandIn : IUserAiAccessLevel
 
     /// <summary>For tests only: the user of this run has full AI access.</summary>
     public void GrantFullAccessForTest() => HasFullAccess = true;
+
+    /// <summary>For tests only: the access a test granted ends with it.</summary>
+    public void EndFullAccessForTest() => HasFullAccess = false;
 }

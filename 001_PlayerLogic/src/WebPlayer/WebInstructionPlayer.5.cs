@@ -375,9 +375,9 @@ namespace PlayerLogic.WebPlayer
 			}
 
 			string screenshot = instructionConfiguration.ShouldTakeScreenshots ? await TakeScreenshot(webInstruction, webAutomationIntegrator, CancellationToken.None, instructionConfiguration.ShouldTakeScreenshots) : string.Empty;
-			// The final screenshot replaces the stored one only for failed results; OK and Changed
-			// results keep the screenshot taken during execution.
-			if (instructionResult != null && instructionResult.Status != InstructionRunStatus.OK && instructionResult.Status != InstructionRunStatus.Changed && !string.IsNullOrEmpty(screenshot))
+			// The final screenshot replaces the stored one only for failed results; OK and Succeeded
+			// (healed) results keep the screenshot taken during execution.
+			if (instructionResult != null && instructionResult.Status != InstructionRunStatus.OK && instructionResult.Status != InstructionRunStatus.Succeeded && !string.IsNullOrEmpty(screenshot))
 			{
 				instructionResult.Screenshot = screenshot;
 				instructionResult.ScreenshotId = Guid.NewGuid();

@@ -452,7 +452,7 @@ namespace PlayerLogic.WebPlayer
             var aiTableResult = await RunTableInstructionFallbackWithAI(
                 webInstruction, instructionConfiguration, webAutomationIntegrator, result, token);
 
-            if (aiTableResult != null && aiTableResult.Status == InstructionRunStatus.NeedsUserAction)
+            if (aiTableResult != null && aiTableResult.Status == InstructionRunStatus.Succeeded)
             {
                 if (aiTableResult.LocatorRunStatuses == null)
                 {
@@ -473,7 +473,7 @@ namespace PlayerLogic.WebPlayer
                 result.FailureReasonAi = aiTableResult.FailureReasonAi;
             }
 
-            // Null means healing did not end in a user action; the AI details are copied into the
+            // Null means healing did not succeed; the AI details are copied into the
             // given result, which the caller keeps using.
             return null;
         }

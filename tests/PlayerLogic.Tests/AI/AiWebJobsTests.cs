@@ -91,9 +91,8 @@ public class AiWebJobsTests(AiWebSite site)
     [InlineData("Cancel order", InstructionRunStatus.Failure, ErrorCodes.NoElementFound, null)]
     public async Task SelfHealingClicksTheElementByTheXpathTheAiMadeAndReportsIt(string text, InstructionRunStatus status, ErrorCodes errorCode, string xpath)
     {
-        ((UserAiAccessLevelStandIn)site.Services.GetRequiredService<IUserAiAccessLevel>()).GrantFullAccessForTest();
         await site.Open("/order", Page);
-        var result = await site.Play(new PlayableScriptWebInstruction
+        var result = await PlayWithFullAiAccess(new PlayableScriptWebInstruction
         {
             ActionType = PlayableScriptWebActionType.LEFT_CLICK, DisplayText = $"Click on '{text}'", UseAiPlaybackSelfHealing = true, TimeoutSeconds = 2,
             DomElementHtml = $"<button id=\"old\">{text}</button>",
@@ -101,6 +100,38 @@ public class AiWebJobsTests(AiWebSite site)
         });
         Assert.Equal((status, errorCode, xpath), (result.Status, result.ErrorCode, result.ActualXpath));
         Assert.Equal(xpath != null, await site.Saw("track", xpath != null));
+    }
+
+    /// <summary>The recorded row's status changed since, so no row matches it; the AI names the cell of the order's row.</summary>
+    [Fact]
+    public async Task SelfHealingClicksTheTableCellOfTheRowThatNoLongerMatches()
+    {
+        await site.Open("/orders", """
+            <html><head><script>function hit(what) { fetch('/hit?' + what); }</script></head><body><table id="orders">
+            <thead><tr><th>Order</th><th>Status</th><th>Action</th></tr></thead>
+            <tbody><tr><td>ORD-1</td><td>Open</td><td onclick="hit('ORD-1')">Track</td></tr>
+            <tr><td>ORD-2</td><td>Shipped</td><td onclick="hit('ORD-2')">Track</td></tr></tbody></table></body></html>
+            """);
+        var result = await PlayWithFullAiAccess(new PlayableScriptWebInstruction
+        {
+            ActionType = PlayableScriptWebActionType.LEFT_CLICK, DisplayText = "Click on 'Track' of order ORD-2", UseAiPlaybackSelfHealing = true, TimeoutSeconds = 2,
+            RuleId = "HtmlTable", Selectors = [new(SelectorType.XPath, MustBeRunWith.XPath) { Value = "//table[@id='orders']", IsEnabled = true }],
+            TableData = new()
+            {
+                PlayerHeaderXpath = ".//thead/tr/th", PlayerRowXpath = ".//tbody/tr[td[normalize-space(.)='{selectedValue}']]",
+                LastRowXpath = ".//tbody/tr[last()]", TableRowXpath = ".//tbody/tr", GetCellsInARow = "./td", MaxStaleAttempts = 1, ScrollNumber = 1, CheckDataFrequencyOnScrolling = 1
+            },
+            TableRowData =
+            [
+                new() { Header = "Order", Value = "ORD-2", IsEnabled = true, IsIdCell = true },
+                new() { Header = "Status", Value = "Pending", IsEnabled = true },
+                new() { Header = "Action", Value = "Track", IsEnabled = true, IsSelected = true }
+            ]
+        });
+        Assert.Equal((InstructionRunStatus.Succeeded, ErrorCodes.aiFallbackSuccessfulWithAiLocator, "//tr[td[normalize-space(.)='ORD-2']]/td[3]"),
+            (result.Status, result.ErrorCode, result.ActualXpath));
+        Assert.True(await site.Saw("ORD-2", true));
+        Assert.DoesNotContain("ORD-1", site.Hits);
     }
 
     /// <summary>
@@ -122,6 +153,21 @@ public class AiWebJobsTests(AiWebSite site)
         Assert.Equal([url, "//*[@id='track']"], JArray.Parse(converted.AiRawResponse).Select(step => (string)step["NavigationUrl"] ?? (string)step["Selectors"][0]["Value"]));
         Assert.True(await site.Saw("track", true));
         Assert.Equal((InstructionRunStatus.Error, ErrorCodes.CommandFailedExecution), (missing.Status, missing.ErrorCode));
+    }
+
+    /// <summary>Plays the instruction as a user with full AI access; the access ends with the play.</summary>
+    private async Task<InstructionExecutePluginResult> PlayWithFullAiAccess(PlayableScriptWebInstruction instruction)
+    {
+        var access = (UserAiAccessLevelStandIn)site.Services.GetRequiredService<IUserAiAccessLevel>();
+        access.GrantFullAccessForTest();
+        try
+        {
+            return await site.Play(instruction);
+        }
+        finally
+        {
+            access.EndFullAccessForTest();
+        }
     }
 
     private static PlayableScriptCommandInstruction Automate(string text) => new()

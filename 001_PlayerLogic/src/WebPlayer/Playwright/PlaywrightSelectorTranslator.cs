@@ -33,6 +33,8 @@ namespace PlayerLogic.WebPlayer.Playwright
             switch (webSelector.MustBeRunWith)
             {
                 case MustBeRunWith.XPath:
+                // The healed table-cell selectors (TableCellById) hold XPaths.
+                case MustBeRunWith.BothRunsSameTime:
                     // The "xpath=" and "css=" prefixes pin Playwright's selector engine instead of
                     // letting it infer one from the string.
                     return Locator("xpath=" + SeleniumElementFinder.NormalizeTextComparison(value));

@@ -1337,9 +1337,9 @@ namespace PlayerLogic.WebPlayer.Selenium
         {
 
             By findBy;
-            // Only XPath selectors are normalized; the other kinds pass their value through
-            // unchanged.
-            if (webSelector.MustBeRunWith == MustBeRunWith.XPath)
+            // Only XPath selectors are normalized (the healed table-cell selectors, run with
+            // BothRunsSameTime, hold XPaths too); the other kinds pass their value through unchanged.
+            if (webSelector.MustBeRunWith == MustBeRunWith.XPath || webSelector.MustBeRunWith == MustBeRunWith.BothRunsSameTime)
             {
                 var normalizeTextResult = NormalizeTextComparison(webSelector.Value);
                 findBy = By.XPath(normalizeTextResult);
