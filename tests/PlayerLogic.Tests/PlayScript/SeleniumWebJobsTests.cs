@@ -30,8 +30,8 @@ public class SeleniumWebJobsTests(SeleniumSite site)
         <select id="color" onchange="hit('selected=' + this.value)"><option value="r">Red</option><option value="g">Green</option></select>
         <div id="hover" onmouseover="hit('hovered')">Hover</div>
         <div id="dbl" ondblclick="hit('doubled')">Double</div>
-        <div id="src" onmousedown="window.dragged = true">Drag</div>
-        <div id="dst" style="height: 40px" onmouseup="if (window.dragged) hit('dropped')">Drop</div>
+        <div id="src" draggable="true" ondragstart="event.dataTransfer.setData('text', 'src')">Drag</div>
+        <div id="dst" style="height: 40px" ondragover="event.preventDefault()" ondrop="hit('dropped=' + event.dataTransfer.getData('text'))">Drop</div>
         <h1 id="heading" title="Home">Welcome</h1>
         <a id="open" href="/second" target="_blank">Open</a>
         <table id="fruits"><thead><tr><th>Fruit</th><th>Price</th></tr></thead>
@@ -57,7 +57,7 @@ public class SeleniumWebJobsTests(SeleniumSite site)
             Element("PressKey", "#name", new { SendKeys = "hello" }), Element("PressSimpleKey", "#name", new { SendKeys = "Enter" }),
             Element("Select", "#color", new { SelectedValue = "Green" }), Element("MouseHover", "#hover"), Element("DoubleClick", "#dbl"),
             Element("Drag", "#src"), Element("DragAndDrop", "#dst")));
-        Assert.True(await site.Saw("typed=hello", "selected=g", "hovered", "doubled", "dropped"));
+        Assert.True(await site.Saw("typed=hello", "selected=g", "hovered", "doubled", "dropped=src"));
     }
 
     [Fact]
