@@ -16,9 +16,10 @@ public sealed class AiRequestContent
     private static readonly Regex BlockPattern = new(@"<<<(\w+)\s*(.*?)\s*\1>>>", RegexOptions.Singleline);
     private static readonly Regex TagBlockPattern = new(@"^<(\w+)>\r?$\s*(.*?)\s*^</\1>\r?$", RegexOptions.Singleline | RegexOptions.Multiline);
     private static readonly string[] QuestionBlocks = { "Request", "Statement", "Query", "Sentence", "Instruction", "user_request" };
-    // The XPath prompt sends "Action Description: '...'" and "HTML: ..."; the planner "User action: ..." and, last, "Page ARIA snapshot:".
+    // The XPath prompt sends "Action Description: '...'" and "HTML: ..."; the planner "User action: ..." (its lines up to
+    // the date line) and, last, "Page ARIA snapshot:".
     private static readonly Regex ActionHtmlPattern = new(@"^Action Description: '(?<Instruction>.*?)'\r?\nHTML: (?<Html>.*)$", RegexOptions.Singleline);
-    private static readonly Regex PlannerPattern = new(@"^User action: (?<Request>[^\r\n]*).*?^Page ARIA snapshot:\r?\n(?<Snapshot>.*)$", RegexOptions.Singleline | RegexOptions.Multiline);
+    private static readonly Regex PlannerPattern = new(@"^User action: (?<Request>.*?)\r?\n^Current local date and time:.*?^Page ARIA snapshot:\r?\n(?<Snapshot>.*)$", RegexOptions.Singleline | RegexOptions.Multiline);
 
     private readonly Dictionary<string, string> _blocks = new(StringComparer.OrdinalIgnoreCase);
 

@@ -7,8 +7,10 @@
 // holds the query's words; a table cell is the one of the row holding the most recorded values whose text,
 // or its column's header, holds the instruction's target; the words to look for are the request's quoted phrase or its key words, and
 // the point to click is the middle of those words where the screenshot shows them; the browser commands
-// for a user action click the element of the page's ARIA snapshot whose name holds them, or ask for a URL
-// when no page is open. Where nothing in the request supports an answer, the answer is an error.
+// for a user action play its lines in order up to a click, which hands the lines left on: a line clicks the
+// element of the page's ARIA snapshot whose name holds its words, or types its quoted value into the field it
+// names; with no page open, the line naming a URL opens it, or the user is asked for one. Where nothing in the
+// request supports an answer, the answer is an error.
 using System.Data;
 using System.Globalization;
 using System.Text.Json;
@@ -99,32 +101,47 @@ public static class Answers
 
     /// <summary>
     /// The browser commands for the user action on the page its ARIA snapshot describes: with no page
-    /// open, the action's own URL is opened, or the user is asked for one; otherwise the element whose
-    /// role and name hold the action's target is clicked.
+    /// open, the URL its line names is opened, or the user is asked for one; otherwise its lines are
+    /// played in order up to the first click. The lines left are the next action.
     /// </summary>
     private static AiAnswer Plan(AiRequestContent request)
     {
-        var action = request.Question ?? string.Empty;
+        var lines = (request.Question ?? string.Empty).Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).ToList();
         var snapshot = request.Block("Snapshot") ?? string.Empty;
         if (Regex.IsMatch(snapshot, @"^URL: (about:|\s*$)", RegexOptions.Multiline))
         {
-            var url = Regex.Match(action, @"(https?|file)://[^\s'""]+").Value;
-            return new AiAnswer(url.Length > 0
-                ? JsonSerializer.Serialize(new { commands = new[] { new { command = "open", arguments = new[] { url } } }, next_action = string.Empty })
+            var urlLine = lines.FindIndex(line => Regex.IsMatch(line, @"(https?|file)://"));
+            return new AiAnswer(urlLine >= 0
+                ? Commands(new[] { new { command = "open", arguments = new[] { Regex.Match(lines[urlLine], @"(https?|file)://[^\s'""]+").Value } } }, lines.Where((_, index) => index != urlLine))
                 : JsonSerializer.Serialize(new { commands = Array.Empty<object>(), needs_user_input = new { type = "missing_url", reason = "The action names no page to open" } }));
         }
 
-        var target = Target(action);
-        var element = target == null ? null : Regex.Matches(snapshot, @"^\s*- (?<role>[\w-]+) ""(?<name>[^""]*)""", RegexOptions.Multiline)
-            .FirstOrDefault(line => WordPattern(target).IsMatch(line.Groups["name"].Value));
-        return element == null
-            ? AiAnswer.NoAnswer($"The page has no element for '{action}'")
-            : new AiAnswer(JsonSerializer.Serialize(new
+        var commands = new List<object>();
+        while (lines.Count > 0)
+        {
+            var line = lines[0];
+            lines.RemoveAt(0);
+            var typing = Regex.Match(line, @"^(enter|type|fill|write|input|put)\s+(['""])(?<value>.*?)\2\s+(in|into)\s+(?<field>.+)$", RegexOptions.IgnoreCase);
+            var target = Target(typing.Success ? typing.Groups["field"].Value : line);
+            var element = target == null ? null : Regex.Matches(snapshot, @"^\s*- (?<role>[\w-]+) ""(?<name>[^""]*)""", RegexOptions.Multiline)
+                .FirstOrDefault(match => (!typing.Success || match.Groups["role"].Value is "textbox" or "searchbox" or "combobox" or "spinbutton")
+                                         && WordPattern(target).IsMatch(match.Groups["name"].Value));
+            if (element == null)
             {
-                commands = new[] { new { command = "click", arguments = new[] { $"internal:role={element.Groups["role"].Value}[name=\"{element.Groups["name"].Value}\"i]" } } },
-                next_action = string.Empty
-            }));
+                return AiAnswer.NoAnswer($"The page has no element for '{line}'");
+            }
+            var selector = $"internal:role={element.Groups["role"].Value}[name=\"{element.Groups["name"].Value}\"i]";
+            commands.Add(typing.Success ? new { command = "fill", arguments = new[] { selector, typing.Groups["value"].Value } } : new { command = "click", arguments = new[] { selector } });
+            if (!typing.Success)
+            {
+                break;
+            }
+        }
+        return new AiAnswer(Commands(commands, lines));
     }
+
+    private static string Commands<T>(IEnumerable<T> commands, IEnumerable<string> linesLeft) =>
+        JsonSerializer.Serialize(new { commands, next_action = string.Join("\n", linesLeft) });
 
     /// <summary>
     /// The cell of the table row holding the most recorded values whose text, or its column's header, holds the

@@ -135,23 +135,30 @@ public class AiWebJobsTests(AiWebSite site)
     }
 
     /// <summary>
-    /// With no page open the user is asked for one; the answer opens it and the click on what the user
-    /// named is played and becomes instructions; an element the page lacks ends the action with an error.
+    /// With no page open the user is asked for one; the answer opens it, and its clicks on what the user
+    /// named and its typing (of a password, given apart from the text sent to the AI) are played in order
+    /// and become instructions; an element the page lacks ends the action with an error.
     /// </summary>
     [Fact]
-    public async Task TextToAutomationAsksForThePageThenClicksWhatTheUserNamed()
+    public async Task TextToAutomationAsksForThePageThenPlaysEachLineTheUserWrote()
     {
-        var url = await site.Open("/order", Page);
+        var url = await site.Open("/sign-in", """
+            <!DOCTYPE html><html><head><title>Sign in</title><script>function hit(what) { fetch('/hit?' + what); }</script></head><body>
+            <button id="track" onclick="hit('track')">Track parcel</button><button id="help" onclick="hit('help')">Help</button>
+            <label for="pw">Password</label><input id="pw" type="password" oninput="hit('pw=' + this.value)">
+            </body></html>
+            """);
         var instruction = Automate("Click 'Track parcel'");
         var asked = await site.Play(instruction);
-        instruction.Variables.Add(new() { Name = "InterventionAnswer", Value = $"Open URL '{url}'\nClick 'Track parcel'" });
+        instruction.Variables.Add(new() { Name = "InterventionAnswer", Value = $"Open URL '{url}'\nClick 'Track parcel'\nClick 'Help'\nEnter 's3cret' in 'Password'" });
         var converted = await site.Play(instruction);
         var missing = await site.Play(Automate("Click 'Cancel order'"));
 
         Assert.Equal((InstructionRunStatus.Error, ErrorCodes.UserInterventionRequired, "missingUrl"), (asked.Status, asked.ErrorCode, (string)JObject.Parse(asked.AiRawResponse)["type"]));
         Assert.Equal(InstructionRunStatus.Passed, converted.Status);
-        Assert.Equal([url, "//*[@id='track']"], JArray.Parse(converted.AiRawResponse).Select(step => (string)step["NavigationUrl"] ?? (string)step["Selectors"][0]["Value"]));
-        Assert.True(await site.Saw("track", true));
+        Assert.Equal([url, "//*[@id='track']", "//*[@id='help']", "//*[@id='pw']"], JArray.Parse(converted.AiRawResponse).Select(step => (string)step["NavigationUrl"] ?? (string)step["Selectors"][0]["Value"]));
+        Assert.True(await site.Saw("pw=s3cret", true));
+        Assert.Equal(["track", "help", "pw=s3cret"], site.Hits.Where(hit => !hit.StartsWith('/')));
         Assert.Equal((InstructionRunStatus.Error, ErrorCodes.CommandFailedExecution), (missing.Status, missing.ErrorCode));
     }
 
