@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using PlayerLogic.Interfaces;
 using TelraVan.Player;
 using TelraVan.Player.PlayableScript;
+using TelraVan.Utils;
 
 namespace PlayScript;
 
@@ -84,9 +85,9 @@ public static class Program
             AddVariables(variables, result.CyvovelVariables);
             var passed = !FailedStatuses.Contains(result.Status);
             allPassed &= passed;
-            output.WriteLine(passed
+            output.WriteLine((passed
                 ? $"{instruction.Number} {result.Status} {result.ActualValue}".TrimEnd()
-                : $"{instruction.Number} {result.Status} {result.ErrorMessage?.Split('\n')[0]}".TrimEnd());
+                : $"{instruction.Number} {result.Status} {result.ErrorMessage?.Split('\n')[0]}".TrimEnd()) + SavedScreenshot(result));
             if (result.SkipNextInstruction && ++index < instructions.Count)
             {
                 output.WriteLine($"{instructions[index].Number} Skipped");
@@ -94,6 +95,22 @@ public static class Program
         }
 
         return allPassed;
+    }
+
+    /// <summary>
+    /// A result's screenshot is saved as the player saves its own, to Screenshots/Playback/&lt;ScreenshotId&gt;.png
+    /// beside the program; the line names the file.
+    /// </summary>
+    private static string SavedScreenshot(InstructionExecutePluginResult result)
+    {
+        if (string.IsNullOrEmpty(result.Screenshot))
+        {
+            return string.Empty;
+        }
+
+        var screenshotId = (result.ScreenshotId ?? Guid.NewGuid()).ToString();
+        LocalScreenshotsUtil.SaveScreenshotsLocally(result.Screenshot, screenshotId, "Playback");
+        return " Screenshot: " + Path.Combine(AppContext.BaseDirectory, "Screenshots", "Playback", screenshotId + ".png");
     }
 
     /// <summary>

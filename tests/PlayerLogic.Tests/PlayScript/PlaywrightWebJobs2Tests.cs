@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Cyvovel.Infra.Data.Enums;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -114,11 +115,10 @@ public class PlaywrightWebJobs2Tests(PlaywrightSite site)
     [Fact]
     public async Task TakeScreenshotWaitsItsSecondsAndCapturesThePage()
     {
-        Assert.Equal(["1 Success", "2 Error TakeScreenshot delay must be a whole number of seconds"],
-            await site.Play(Navigate(), WithoutElement("TakeScreenshot", "Seconds=soon")));
-        var result = (await site.Services.GetRequiredService<IInstructionPlayer>().Play(Instruction(WithoutElement("TakeScreenshot", "Seconds=1")), CancellationToken.None)).ExecutionResult;
-        Assert.Equal(InstructionRunStatus.Success, result.Status);
-        AssertPng(result.Screenshot);
+        var lines = await site.Play(Navigate(), WithoutElement("TakeScreenshot", "Seconds=soon"), WithoutElement("TakeScreenshot", "Seconds=1"));
+        Assert.Equal(["1 Success", "2 Error TakeScreenshot delay must be a whole number of seconds"], lines[..2]);
+        var saved = Regex.Match(lines[2], @"^3 Success Screenshot: (.+/Screenshots/Playback/.+\.png)$").Groups[1].Value;
+        AssertPng(Convert.ToBase64String(File.ReadAllBytes(saved)));
     }
 
     [Theory]

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using PlayerLogic.Interfaces;
@@ -76,8 +77,8 @@ public class PlaywrightWebJobsTests(PlaywrightSite site)
     public async Task AnElementNotFoundGivesItsErrorAfterItsWaitAndTheScriptPlaysOn(string selectors, string error)
     {
         var stopwatch = Stopwatch.StartNew();
-        Assert.Equal(["1 Success", $"2 Failure {error}", "3 Passed"],
-            await site.Play(Navigate(), Element("MouseAction", selectors, new { TimeoutSeconds = 2 }), Element("MouseAction", "#go")));
+        var lines = await site.Play(Navigate(), Element("MouseAction", selectors, new { TimeoutSeconds = 2 }), Element("MouseAction", "#go"));
+        Assert.Equal(["1 Success", $"2 Failure {error} Screenshot:", "3 Passed"], lines.Select(line => Regex.Replace(line, " /.+/Screenshots/Playback/.+\\.png$", string.Empty)));
         Assert.InRange(stopwatch.Elapsed, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(30));
     }
 
