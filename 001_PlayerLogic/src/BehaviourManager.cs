@@ -34,8 +34,8 @@ namespace PlayerLogic
 			string exePath = Assembly.GetEntryAssembly().Location;
 			DirectoryInfo dir = new DirectoryInfo(Path.GetDirectoryName(exePath));
 			FileInfo[] dlls = dir.GetFiles("*.dll");
-			// LoadFrom, not LoadFile: LoadFile gives each DLL a context of its own, whose
-			// BehaviourAttribute is not this one, so no behaviour was found.
+			// LoadFrom loads each DLL into the default context, so its BehaviourAttribute is this
+			// one; a file that is no .NET assembly is skipped.
 			foreach (var din in dlls)
 			{
 				try { assemblies.Add(Assembly.LoadFrom(din.FullName)); }
