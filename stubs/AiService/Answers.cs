@@ -4,13 +4,14 @@
 // image; a validation holds when the given source (or, with none, the statement's own values)
 // supports the statement; a created value is computed as the query says (arithmetic, or a date
 // counted from today in the given date format); an XPath names the page element whose text or label
-// holds the query's words; a table cell is the one of the row holding the most recorded values whose text,
-// or its column's header, holds the instruction's target; the words to look for are the request's quoted phrase or its key words, and
-// the point to click is the middle of those words where the screenshot shows them; the browser commands
-// for a user action play its lines in order up to a click, which hands the lines left on: a line clicks the
-// element of the page's ARIA snapshot whose name holds its words, or types its quoted value into the field it
-// names; with no page open, the line naming a URL opens it, or the user is asked for one. Where nothing in the
-// request supports an answer, the answer is an error.
+// holds the query's words; a table cell is the one of the row holding the most recorded values whose
+// text, or its column's header, holds the instruction's target; the words to look for are the
+// request's quoted phrase or its key words, and the point to click is the middle of those words where
+// the screenshot shows them; the browser commands for a user action play its lines in order up to a
+// click, which hands the lines left on: a line clicks the element of the page's ARIA snapshot whose
+// name holds its words, or types its quoted value into the field it names; with no page open, the
+// line naming a URL opens it, or the user is asked for one. Where nothing in the request supports an
+// answer, the answer is an error.
 using System.Data;
 using System.Globalization;
 using System.Text.Json;
