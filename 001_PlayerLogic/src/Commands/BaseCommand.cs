@@ -1,7 +1,11 @@
+using Cyvovel.Infra.Data.Enums;
+using Cyvovel.Infra.Log;
 using Cyvovel.Infra.Utils;
+using NLog;
 using TelraVan.Player;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -9,6 +13,8 @@ namespace PlayerLogic.Commands
 {
     public abstract class BaseCommand : ICommand
     {
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
         protected BaseCommand()
         {
         }
@@ -37,6 +43,24 @@ namespace PlayerLogic.Commands
                     result.Screenshot = screenshot;
                     result.ScreenshotId = Guid.NewGuid();
                 }
+            }
+        }
+
+        /// <summary>
+        /// Opens the target (a URL, a mailto: link or a file) in the system's default program. Null
+        /// when it opened; otherwise the failure is logged and its error result returned.
+        /// </summary>
+        protected static InstructionExecutePluginResult OpenInDefaultProgram(string target, string errorMessage)
+        {
+            try
+            {
+                using var process = Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+                return null;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, LogCyvovelContext.Player, $"{errorMessage} {target}");
+                return InstructionExecutePluginResult.BuildErrorResult(errorMessage, ErrorCodes.CommandFailedExecution);
             }
         }
     }

@@ -1,8 +1,5 @@
-using System.Diagnostics;
-using NLog;
 using Cyvovel.Infra;
 using Cyvovel.Infra.Data.Enums;
-using Cyvovel.Infra.Log;
 using TelraVan.Player;
 using TelraVan.Player.PlayableScript;
 
@@ -14,8 +11,6 @@ namespace PlayerLogic.Commands;
 /// </summary>
 public class OpenDownloadedFileCommand : BaseCommand
 {
-    private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-
     /// <summary>
     /// Extension of a browser download still in progress.
     /// </summary>
@@ -48,14 +43,10 @@ public class OpenDownloadedFileCommand : BaseCommand
             return InstructionExecutePluginResult.BuildErrorResult($"No downloaded file found in '{folder}'", ErrorCodes.CommandFailedExecution);
         }
 
-        try
+        var openError = OpenInDefaultProgram(file.FullName, "Error opening downloaded file");
+        if (openError != null)
         {
-            using var process = Process.Start(new ProcessStartInfo(file.FullName) { UseShellExecute = true });
-        }
-        catch (Exception ex)
-        {
-            Logger.Error(ex, LogCyvovelContext.Player, $"Error opening downloaded file {file.FullName}");
-            return InstructionExecutePluginResult.BuildErrorResult("Error opening downloaded file", ErrorCodes.CommandFailedExecution);
+            return openError;
         }
 
         var result = new InstructionExecutePluginResult(InstructionRunStatus.Passed);

@@ -1,8 +1,5 @@
-using System.Diagnostics;
-using NLog;
 using Cyvovel.Infra;
 using Cyvovel.Infra.Data.Enums;
-using Cyvovel.Infra.Log;
 using TelraVan.Player;
 
 namespace PlayerLogic.Commands;
@@ -12,8 +9,6 @@ namespace PlayerLogic.Commands;
 /// </summary>
 public class OpenEmailCommand : BaseCommand
 {
-    private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-
     public override async Task<InstructionExecutePluginResult> Execute(CommandParams commandParams, CancellationToken token)
     {
         if (commandParams is not OpenEmailCommandParams cmdParams || cmdParams.HasInvalidParameters)
@@ -25,16 +20,6 @@ public class OpenEmailCommand : BaseCommand
 
         var mailto = $"mailto:{Uri.EscapeDataString(cmdParams.To)}" +
                      $"?subject={Uri.EscapeDataString(cmdParams.Subject)}&body={Uri.EscapeDataString(cmdParams.Body)}";
-        try
-        {
-            using var process = Process.Start(new ProcessStartInfo(mailto) { UseShellExecute = true });
-        }
-        catch (Exception ex)
-        {
-            Logger.Error(ex, LogCyvovelContext.Player, "Error opening e-mail");
-            return InstructionExecutePluginResult.BuildErrorResult("Error opening e-mail", ErrorCodes.CommandFailedExecution);
-        }
-
-        return await Task.FromResult(new InstructionExecutePluginResult(InstructionRunStatus.Passed));
+        return await Task.FromResult(OpenInDefaultProgram(mailto, "Error opening e-mail") ?? new InstructionExecutePluginResult(InstructionRunStatus.Passed));
     }
 }

@@ -1,8 +1,5 @@
-using System.Diagnostics;
-using NLog;
 using Cyvovel.Infra;
 using Cyvovel.Infra.Data.Enums;
-using Cyvovel.Infra.Log;
 using TelraVan.Player;
 
 namespace PlayerLogic.Commands;
@@ -12,8 +9,6 @@ namespace PlayerLogic.Commands;
 /// </summary>
 public class OpenUrlCommand : BaseCommand
 {
-    private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-
     public override async Task<InstructionExecutePluginResult> Execute(CommandParams commandParams, CancellationToken token)
     {
         if (commandParams is not OpenUrlCommandParams cmdParams || cmdParams.HasInvalidParameters)
@@ -28,16 +23,6 @@ public class OpenUrlCommand : BaseCommand
             return InstructionExecutePluginResult.BuildErrorResult($"'{cmdParams.Url}' is not a valid URL", ErrorCodes.InvalidArgument);
         }
 
-        try
-        {
-            using var process = Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
-        }
-        catch (Exception ex)
-        {
-            Logger.Error(ex, LogCyvovelContext.Player, $"Error opening URL {uri}");
-            return InstructionExecutePluginResult.BuildErrorResult("Error opening URL", ErrorCodes.CommandFailedExecution);
-        }
-
-        return await Task.FromResult(new InstructionExecutePluginResult(InstructionRunStatus.Passed));
+        return await Task.FromResult(OpenInDefaultProgram(uri.AbsoluteUri, "Error opening URL") ?? new InstructionExecutePluginResult(InstructionRunStatus.Passed));
     }
 }
