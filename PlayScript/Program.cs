@@ -108,9 +108,7 @@ public static class Program
             return string.Empty;
         }
 
-        var screenshotId = (result.ScreenshotId ?? Guid.NewGuid()).ToString();
-        LocalScreenshotsUtil.SaveScreenshotsLocally(result.Screenshot, screenshotId, "Playback");
-        return " Screenshot: " + Path.Combine(AppContext.BaseDirectory, "Screenshots", "Playback", screenshotId + ".png");
+        return " Screenshot: " + LocalScreenshotsUtil.SaveScreenshotsLocally(result.Screenshot, (result.ScreenshotId ?? Guid.NewGuid()).ToString(), "Playback");
     }
 
     /// <summary>

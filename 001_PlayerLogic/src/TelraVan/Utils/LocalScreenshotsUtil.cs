@@ -21,13 +21,16 @@ public static class LocalScreenshotsUtil
     }
 
     /// <summary>
-    /// Writes the Base64 PNG (plain or as a data URL) to Screenshots/{folderName}/{screenshotId}.png.
+    /// Writes the Base64 PNG (plain or as a data URL) to Screenshots/{folderName}/{screenshotId}.png
+    /// and returns that file's path.
     /// </summary>
-    public static void SaveScreenshotsLocally(string screenshot, string screenshotId, string folderName)
+    public static string SaveScreenshotsLocally(string screenshot, string screenshotId, string folderName)
     {
         string base64 = screenshot.StartsWith("data:") ? screenshot[(screenshot.IndexOf(DataUrlSeparator) + 1)..] : screenshot;
         string folderPath = Path.Combine(ScreenshotsRootPath, folderName);
         Directory.CreateDirectory(folderPath);
-        File.WriteAllBytes(Path.Combine(folderPath, screenshotId + ".png"), Convert.FromBase64String(base64));
+        string filePath = Path.Combine(folderPath, screenshotId + ".png");
+        File.WriteAllBytes(filePath, Convert.FromBase64String(base64));
+        return filePath;
     }
 }
