@@ -9,9 +9,9 @@
 // request's quoted phrase or its key words, and the point to click is the middle of those words where
 // the screenshot shows them; the browser commands for a user action play its lines in order up to a
 // click, which hands the lines left on: a line clicks the element of the page's ARIA snapshot whose
-// name holds its words, or types its quoted value into the field it names; with no page open, the
-// line naming a URL opens it, or the user is asked for one. Where nothing in the request supports an
-// answer, the answer is an error.
+// name holds its words, or types its quoted value (or the value another line gives for that field)
+// into the field it names; with no page open, the line naming a URL opens it, or the user is asked
+// for one. Where nothing in the request supports an answer, the answer is an error.
 using System.Data;
 using System.Globalization;
 using System.Text.Json;
@@ -117,12 +117,17 @@ public static class Answers
                 : JsonSerializer.Serialize(new { commands = Array.Empty<object>(), needs_user_input = new { type = "missing_url", reason = "The action names no page to open" } }));
         }
 
+        // A line giving the value for a field is no step: the line that enters into that field with no quoted value types it.
+        var given = lines.Select(line => Regex.Match(line, @"^Use the exact value '(?<value>[^']*)' for the (?<field>.+) field\.$")).FirstOrDefault(match => match.Success);
+        lines.RemoveAll(line => line == given?.Value);
         var commands = new List<object>();
         while (lines.Count > 0)
         {
             var line = lines[0];
             lines.RemoveAt(0);
             var typing = Regex.Match(line, @"^(enter|type|fill|write|input|put)\s+(['""])(?<value>.*?)\2\s+(in|into)\s+(?<field>.+)$", RegexOptions.IgnoreCase);
+            typing = !typing.Success && given != null && Regex.IsMatch(line, @"^(enter|type|fill|write|input|put)\s", RegexOptions.IgnoreCase)
+                     && WordPattern(given.Groups["field"].Value).IsMatch(line) ? given : typing;
             var target = Target(typing.Success ? typing.Groups["field"].Value : line);
             var element = target == null ? null : Regex.Matches(snapshot, @"^\s*- (?<role>[\w-]+) ""(?<name>[^""]*)""", RegexOptions.Multiline)
                 .FirstOrDefault(match => (!typing.Success || match.Groups["role"].Value is "textbox" or "searchbox" or "combobox" or "spinbutton")
@@ -138,7 +143,7 @@ public static class Answers
                 break;
             }
         }
-        return new AiAnswer(Commands(commands, lines));
+        return new AiAnswer(Commands(commands, given != null && lines.Count > 0 ? lines.Append(given.Value) : lines));
     }
 
     private static string Commands<T>(IEnumerable<T> commands, IEnumerable<string> linesLeft) =>

@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using PlayerLogic.Interfaces;
 using PlayerLogic.WebPlayer;
+using PlayerLogic.WebPlayer.ConvertVideoSmartReport.Interfaces;
 using PlayerLogic.WebPlayer.WebSelectors;
 using PlayScript;
 using TelraVan.Interfaces;
@@ -162,6 +163,33 @@ public class AiWebJobsTests(AiWebSite site)
         Assert.Equal((InstructionRunStatus.Error, ErrorCodes.CommandFailedExecution), (missing.Status, missing.ErrorCode));
     }
 
+    /// <summary>
+    /// An action that enters the password with no value of its own asks the user for it; given apart from the
+    /// text, it is typed into the password field for the AI's placeholder, and no request to the AI holds it.
+    /// </summary>
+    [Fact]
+    public async Task TextToAutomationAsksForThePasswordThenTypesItWithoutTellingTheAi()
+    {
+        var url = await site.Open("/log-in", """
+            <!DOCTYPE html><html><head><title>Log in</title></head><body>
+            <label for="pw">Password</label><input id="pw" type="password">
+            <button onclick="fetch('/hit?signin=' + encodeURIComponent(document.getElementById('pw').value))">Sign in</button>
+            </body></html>
+            """);
+        var instruction = Automate($"Open URL '{url}'\nEnter the password\nClick 'Sign in'");
+        var asked = await site.Play(instruction);
+        instruction.Variables.Add(new() { Name = "InterventionPassword", Value = "Tr0ub4dor&3" });
+        var signedIn = await site.Play(instruction);
+        // The action's browser session ends here, so that the next action starts with no page open.
+        await site.Services.GetRequiredService<IPlaywrightManagerService>().CloseSessionAsync();
+
+        Assert.Equal((InstructionRunStatus.Error, ErrorCodes.UserInterventionRequired, "missingPassword"), (asked.Status, asked.ErrorCode, (string)JObject.Parse(asked.AiRawResponse)["type"]));
+        Assert.Equal(InstructionRunStatus.Passed, signedIn.Status);
+        Assert.True(await site.Saw("signin=Tr0ub4dor&3", true));
+        Assert.Contains(site.AiRequests, request => request.Contains("{{CYVOVEL_PASSWORD}}"));
+        Assert.DoesNotContain(site.AiRequests, request => request.Contains("Tr0ub4dor"));
+    }
+
     /// <summary>Plays the instruction as a user with full AI access; the access ends with the play.</summary>
     private async Task<InstructionExecutePluginResult> PlayWithFullAiAccess(PlayableScriptWebInstruction instruction)
     {
@@ -195,7 +223,8 @@ public class AiWebJobsTests(AiWebSite site)
 /// <summary>
 /// One headless Chromium for the web AI jobs, driven through PlayScript's composition with the
 /// settings beside the tests and the address of an AI service stand-in started on a port the OS
-/// chose, and the pages it plays on, served on 127.0.0.1. Every /hit?what a page sends is recorded.
+/// chose (through a listener recording each request), and the pages it plays on, served on
+/// 127.0.0.1. Every /hit?what a page sends is recorded.
 /// The jobs run alone: the composition is the one the program's static container holds.
 /// </summary>
 public sealed class AiWebSite : IAsyncLifetime
@@ -203,13 +232,18 @@ public sealed class AiWebSite : IAsyncLifetime
     public const string Collection = "AiWeb";
 
     private readonly LocalPages site = new();
+    private readonly HttpClient http = new();
     private AiServer server;
+    private HttpListener aiRequestsListener;
     private string settings;
     private string desktop;
 
     public ServiceProvider Services { get; private set; }
 
     public ConcurrentQueue<string> Hits => site.Hits;
+
+    /// <summary>Every request body the player sent the AI service.</summary>
+    public ConcurrentQueue<string> AiRequests { get; } = new();
 
     public async Task InitializeAsync()
     {
@@ -219,8 +253,16 @@ public sealed class AiWebSite : IAsyncLifetime
         Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Directory.CreateTempSubdirectory().FullName);
         await File.WriteAllTextAsync(AutomationMode.SettingsFilePath, string.Empty);
         server = await AiServer.StartAsync(0);
+        // The player asks the stand-in through a listener that records each request and passes it on.
+        (var aiUrl, aiRequestsListener) = LocalHttp.Serve(async request =>
+        {
+            var body = await new StreamReader(request.InputStream).ReadToEndAsync();
+            AiRequests.Enqueue(body);
+            var answer = await http.PostAsync(server.Url + request.Url!.AbsolutePath, new StringContent(body, Encoding.UTF8, "application/json"));
+            return ("application/json", await answer.Content.ReadAsStringAsync());
+        });
         var settingsJson = JObject.Parse(await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "playersettings.json")));
-        settingsJson["AiServiceUrl"] = server.Url;
+        settingsJson["AiServiceUrl"] = aiUrl.TrimEnd('/');
         settingsJson["Headless"] = true;
         settings = Path.GetTempFileName();
         await File.WriteAllTextAsync(settings, settingsJson.ToString());
@@ -251,6 +293,8 @@ public sealed class AiWebSite : IAsyncLifetime
     {
         Services.GetRequiredService<IPlayRunner>().PostScript([.. Enum.GetValues<PlayableScriptPluginType>()]);
         await Services.DisposeAsync();
+        aiRequestsListener.Close();
+        http.Dispose();
         await server.DisposeAsync();
         site.Dispose();
         File.Delete(settings);
