@@ -36,6 +36,9 @@ public static class Answers
         "displayed", "there", "click", "press", "enter", "type", "select", "choose", "button", "link", "field"
     };
 
+    // The start of a line that types into a field.
+    private const string TypingVerb = @"^(enter|type|fill|write|input|put)\s+";
+
     // Longer forms first, so that "is greater than" is not read as "is".
     private static readonly (string Word, string Op)[] Operators =
     {
@@ -125,8 +128,8 @@ public static class Answers
         {
             var line = lines[0];
             lines.RemoveAt(0);
-            var typing = Regex.Match(line, @"^(enter|type|fill|write|input|put)\s+(['""])(?<value>.*?)\2\s+(in|into)\s+(?<field>.+)$", RegexOptions.IgnoreCase);
-            typing = !typing.Success && given != null && Regex.IsMatch(line, @"^(enter|type|fill|write|input|put)\s", RegexOptions.IgnoreCase)
+            var typing = Regex.Match(line, TypingVerb + @"(['""])(?<value>.*?)\2\s+(in|into)\s+(?<field>.+)$", RegexOptions.IgnoreCase);
+            typing = !typing.Success && given != null && Regex.IsMatch(line, TypingVerb, RegexOptions.IgnoreCase)
                      && WordPattern(given.Groups["field"].Value).IsMatch(line) ? given : typing;
             var target = Target(typing.Success ? typing.Groups["field"].Value : line);
             var element = target == null ? null : Regex.Matches(snapshot, @"^\s*- (?<role>[\w-]+) ""(?<name>[^""]*)""", RegexOptions.Multiline)
