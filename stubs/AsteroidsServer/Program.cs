@@ -67,7 +67,9 @@ public sealed class Server : IDisposable
         catch (ObjectDisposedException) { }
     }
 
-    public void Dispose() => socket.Close();
+    // The socket itself is closed, not the UdpClient: closing the UdpClient drops its socket, and a
+    // Receive that has just begun then meets none; a closed socket throws what Run ends on.
+    public void Dispose() => socket.Client.Close();
 }
 
 /// <summary>
