@@ -123,6 +123,7 @@ public static class Answers
         // A line giving the value for a field is no step: the line that enters into that field with no quoted value types it.
         var given = lines.Select(line => Regex.Match(line, @"^Use the exact value '(?<value>[^']*)' for the (?<field>.+) field\.$")).FirstOrDefault(match => match.Success);
         lines.RemoveAll(line => line == given?.Value);
+        var elements = Regex.Matches(snapshot, @"^\s*- (?<role>[\w-]+) ""(?<name>[^""]*)""", RegexOptions.Multiline);
         var commands = new List<object>();
         while (lines.Count > 0)
         {
@@ -132,7 +133,7 @@ public static class Answers
             typing = !typing.Success && given != null && Regex.IsMatch(line, TypingVerb, RegexOptions.IgnoreCase)
                      && WordPattern(given.Groups["field"].Value).IsMatch(line) ? given : typing;
             var target = Target(typing.Success ? typing.Groups["field"].Value : line);
-            var element = target == null ? null : Regex.Matches(snapshot, @"^\s*- (?<role>[\w-]+) ""(?<name>[^""]*)""", RegexOptions.Multiline)
+            var element = target == null ? null : elements
                 .FirstOrDefault(match => (!typing.Success || match.Groups["role"].Value is "textbox" or "searchbox" or "combobox" or "spinbutton")
                                          && WordPattern(target).IsMatch(match.Groups["name"].Value));
             if (element == null)
