@@ -48,6 +48,7 @@ namespace PlayerLogic
 		private volatile bool loop;
 		private volatile bool stop;
 		private volatile bool busy;
+		private volatile bool inFrame;
 		private bool nameSend;
 		private State currentState = State.NONE;
 		private string textContent = "";
@@ -111,9 +112,10 @@ namespace PlayerLogic
 		public void Disconnect()
 		{
 			connected = false;
-			// Waits for the loop to notice the disconnect and drop to NONE before closing the
-			// socket it uses.
-			while (currentState != State.NONE)
+			Thread.MemoryBarrier();
+			// Waits for the loop to finish any iteration that uses the socket before closing
+			// it.
+			while (inFrame)
 				Thread.Sleep(100);
 			socket.Shutdown(SocketShutdown.Both);
 			socket.Close();
@@ -150,8 +152,11 @@ namespace PlayerLogic
 					if(behaviour != newBehaviour)
 						behaviour = newBehaviour;
 				}
+				inFrame = true;
+				Thread.MemoryBarrier();
 				if (!connected)
 				{
+					inFrame = false;
 					currentState = State.NONE;
 					Thread.Sleep(1000);
 					continue;
@@ -229,6 +234,7 @@ namespace PlayerLogic
 					if(behaviour!=null && currentState==State.RUNNING)
 						keyMessage[6] |= behaviour.AnalyzeFrame(gameState, frameFactor, feedback);
 				}
+				inFrame = false;
 			}
 			busy = false;
 			currentState = State.NONE;
@@ -567,7 +573,7 @@ namespace PlayerLogic
 			{
 				// The screen shows only five digits; the hundred-thousands come from the stored
 				// score, and a drop over 50000 means the display wrapped.
-				long hi = game.score / 100000 * 100000 + ReadScore;
+				long hi = game.score / 100000 * 100000 + ReadScore % 100000;
 				game.score = (game.score - hi) > 50000 ? hi + 100000 : hi;
 			}
 		}
