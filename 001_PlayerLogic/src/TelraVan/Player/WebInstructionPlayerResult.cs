@@ -14,6 +14,8 @@ public class WebInstructionPlayerResult : InstructionExecutePluginResult
 
     public WebInstructionPlayerResult(WebInstructionPlayerResult result) : base(result)
     {
+        ElementFound = result.ElementFound;
+        WasIframeWorkarroundUsed = result.WasIframeWorkarroundUsed;
     }
 
     public WebInstructionPlayerResult(InstructionRunStatus status) : base(status)
