@@ -182,11 +182,11 @@ namespace PlayerLogic
 			double c1 = game.shipAX * 8 + game.shipDX;
 			double c2 = game.shipAY * 8 + game.shipDY;
 			//          x^2 + vx^2*t^2 - c^2*t^2 + 2(x*VX + y*VY)*t + y^2 + VY^2 * t^2 = 0
-			// = -(2(x*VX + y*VY))^2 - 4(VX^2 + VY^2 - C1^2 - C2^2)(x^2+y^2)
-			// = -2x*VX - 2y*VY -/+ sqrt(-(2(x*VX + y*VY))^2 - 4(VX^2 + VY^2 - C1^2 - C2^2)(x^2+y^2)) / 2(VX^2 + VY^2 - C1^2 - C2^2)
+			// = (2(x*VX + y*VY))^2 - 4(VX^2 + VY^2 - C1^2 - C2^2)(x^2+y^2)
+			// = -2x*VX - 2y*VY -/+ sqrt((2(x*VX + y*VY))^2 - 4(VX^2 + VY^2 - C1^2 - C2^2)(x^2+y^2)) / 2(VX^2 + VY^2 - C1^2 - C2^2)
 
 
-			double sqrtOrig = -(2 * x * vx + 2 * y * vy) * (2 * x * vx + 2 * y * vy) - 4 * (vx * vx + vy * vy - c1 * c1 - c2 * c2) * (x * x + y * y);
+			double sqrtOrig = (2 * x * vx + 2 * y * vy) * (2 * x * vx + 2 * y * vy) - 4 * (vx * vx + vy * vy - c1 * c1 - c2 * c2) * (x * x + y * y);
 
 			// A negative discriminant makes Sqrt return NaN, and a NaN t1 fails the test below.
 			double t1 = (-2 * x * vx - 2 * y * vy - Math.Sqrt(sqrtOrig)) / (2 * (vx * vx + vy * vy - c1 * c1 - c2 * c2));
