@@ -289,7 +289,7 @@ namespace PlayerLogic.Utils
                             var stringVal = objValue.ToString() ?? string.Empty;
                             if (!(stringVal.StartsWith(Apostrophe) && stringVal.EndsWith(Apostrophe)))
                             {
-                                stringVal = $"{Apostrophe}{stringVal}{Apostrophe}";
+                                stringVal = $"{Apostrophe}{stringVal.Replace(Apostrophe, BackSlash + Apostrophe)}{Apostrophe}";
                             }
 
                             return stringVal;
@@ -360,7 +360,7 @@ namespace PlayerLogic.Utils
                         : Quote;
             }
 
-            var result = $"{startTag}{val}{endTag}";
+            var result = $"{startTag}{(startTag == Apostrophe && endTag == Apostrophe ? val.Replace(Apostrophe, BackSlash + Apostrophe) : val)}{endTag}";
             if (!string.IsNullOrEmpty(val) && val.Contains(LinuxLineSeparator))
             {
                 if (val.Contains(WindowsLineSeparator))

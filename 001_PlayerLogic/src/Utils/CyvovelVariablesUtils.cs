@@ -274,7 +274,8 @@ namespace PlayerLogic.Utils
             {
                 if (!(strVal.StartsWith(Apostrophe) && strVal.EndsWith(Apostrophe)))
                 {
-                    result = $"{Apostrophe}{strVal}{Apostrophe}";
+                    var escaped = strVal.Replace(Apostrophe.ToString(), $"{Backslash}{Apostrophe}");
+                    result = $"{Apostrophe}{escaped}{Apostrophe}";
                 }
             }
 
