@@ -137,16 +137,16 @@ namespace PlayerLogic.WebPlayer
 
                 foreach (var element in elements)
                 {
-                    // Matches are joined with ", ". An element with no text adds nothing and adds
-                    // no separator.
-                    if (!string.IsNullOrEmpty(sb.ToString()))
-                    {
-                        sb.Append(", ");
-                    }
-
                     var innerText = element.GetAttribute("innerText");
                     var outerText = element.GetAttribute("outerText");
                     var textContent = element.GetAttribute("textContent");
+
+                    // Matches are joined with ", ". An element with no text adds nothing and adds
+                    // no separator.
+                    if (!string.IsNullOrEmpty(sb.ToString()) && (!string.IsNullOrEmpty(textContent) || !string.IsNullOrEmpty(outerText) || !string.IsNullOrEmpty(innerText)))
+                    {
+                        sb.Append(", ");
+                    }
 
                     // The order here is textContent, outerText, innerText, which is not the same
                     // as the fallback in Play.
