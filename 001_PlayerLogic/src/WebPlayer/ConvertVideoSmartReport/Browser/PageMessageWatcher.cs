@@ -151,7 +151,8 @@ namespace PlayerLogic.WebPlayer.ConvertVideoSmartReport.Browser
       if ([...el.querySelectorAll(ALL)].some(inner => candidate(inner) && !inner.closest(CONTROLS) &&
         (inner.textContent || '').trim())) continue;
       const text = (el.innerText || el.textContent || '').trim();
-      if (!text || seen.get(el) === text) continue;
+      if (!text) { seen.delete(el); continue; }
+      if (seen.get(el) === text) continue;
       seen.set(el, text);
       const xpaths = xpathsOf(el);
       if (!xpaths.length) continue;
