@@ -54,7 +54,7 @@ public partial class BrowserScriptTool
     /// instead of the message. Compiled once; not created per <c>capture</c> command.
     /// </summary>
     private static readonly Regex MessageRoleRegex = new(
-        @"role=(alert|status)|aria-live|toast|sbar_msg",
+        @"role\s*=\s*['""]?(alert|status)|aria-live|toast|sbar_msg",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
