@@ -41,7 +41,7 @@ namespace PlayerLogic.WebPlayer.ConvertVideoSmartReport.Utils
                 if (password != null)
                 {
                     return new MaskResult(
-                        $"{action}{Environment.NewLine}Use the exact value '{Placeholder}' for the password field.",
+                        $"{action.Replace(password, Placeholder)}{Environment.NewLine}Use the exact value '{Placeholder}' for the password field.",
                         password,
                         IsPasswordAction: true);
                 }
