@@ -13,8 +13,8 @@ namespace PlayerLogic.WebPlayer
     public class CookieInstructionPlayer : ICookieInstructionPlayer
     {
         /// <summary>
-        /// These fields are instance state, so values left from an earlier Play call remain until a
-        /// variable overwrites them.
+        /// The cookie fields are reset at the start of each Play call; the variables dictionary is
+        /// cleared and reused by GetCookie.
         /// </summary>
         private readonly Dictionary<string, string> cyvovelVariables = new Dictionary<string, string>();
         private string cookieName = string.Empty;
@@ -30,6 +30,11 @@ namespace PlayerLogic.WebPlayer
         /// <returns>A WebInstructionPlayerResult.</returns>
         public WebInstructionPlayerResult Play(PlayableScriptWebInstruction webInstruction, IWebAutomationIntegrator webAutomationIntegrator)
         {
+
+            cookieName = string.Empty;
+            cookieValue = string.Empty;
+            cookieDomain = string.Empty;
+            cookieExpiration = default(DateTime);
 
             // Variables are applied in list order and "Type" acts as soon as it is read, so Name,
             // Value, Domain and Expiration must come before it.
