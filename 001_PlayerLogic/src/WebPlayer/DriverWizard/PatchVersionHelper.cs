@@ -29,9 +29,9 @@ public class PatchVersionHelper : IPatchVersionHelper
 
         try
         {
-            // OpenWrite does not truncate: writing "9" over "12" leaves "92". The stream is not
-            // closed if Write throws.
-            var fs = File.OpenWrite(driverSetup.CurrentVersionFilePath);
+            // File.Create truncates any existing content. The stream is disposed even if
+            // Write throws.
+            using var fs = File.Create(driverSetup.CurrentVersionFilePath);
             fs.Write(Encoding.ASCII.GetBytes(currentVersion));
             fs.Close();
         }
