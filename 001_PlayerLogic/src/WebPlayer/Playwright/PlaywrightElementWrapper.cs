@@ -46,8 +46,8 @@ public sealed class PlaywrightElementWrapper(ILocator locator, string describedB
     /// <summary>The markup attribute as parsed, without the DOM property fallback.</summary>
     public string GetDomAttribute(string name) => Locator.GetAttributeAsync(name).GetAwaiter().GetResult();
 
-    /// <summary>Whether the element is checked.</summary>
-    public bool IsSelected => Locator.IsCheckedAsync().GetAwaiter().GetResult();
+    /// <summary>Whether the element is checked or, for a list option, selected.</summary>
+    public bool IsSelected => Locator.EvaluateAsync<bool>("e => !!(e.checked || e.selected)").GetAwaiter().GetResult();
 
     /// <summary>Whether the element is considered visible by the engine's visibility check.</summary>
     public bool IsDisplayed
