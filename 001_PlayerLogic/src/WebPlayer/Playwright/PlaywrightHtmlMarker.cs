@@ -179,10 +179,14 @@ internal static class PlaywrightHtmlMarker
             if (preferActiveModal)
             {
                 html = await frame.EvaluateAsync<string?>(ActiveModalScript);
+                if (html != null && !html.Contains(WordAttribute, StringComparison.Ordinal))
+                {
+                    html = null;
+                }
             }
 
-            // ActiveModalScript returns null when no dialog is visible, so the frame falls back to
-            // its whole document.
+            // With no visible dialog, or a dialog that holds no marked element, the frame falls
+            // back to its whole document.
             html ??= await frame.ContentAsync();
 
             // When typing inside an input, HTML with no "<input" tag is rejected. The marks are
