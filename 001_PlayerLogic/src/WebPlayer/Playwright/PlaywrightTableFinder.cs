@@ -111,11 +111,8 @@ internal sealed class PlaywrightTableFinder(
         player.IndicationQueue = indicationQueue;
         player.IsAiHealingAvailable = isAiHealingAvailable;
 
-        // Cancellation is honoured only when the scroll wait exceeds 100; at 100 or less the
-        // search ignores the caller's token and runs to completion.
-        var cancellation = tableData.WaitTimeAfterScrolling > 100 ? token : CancellationToken.None;
         var (cells, mismatches, isRecordedRow, isInnerElementNotFound) =
-            await player.FindCellInTable(tables, cancellation);
+            await player.FindCellInTable(tables, token);
         return (cells, mismatches, isRecordedRow, isInnerElementNotFound);
     }
 
