@@ -1822,10 +1822,10 @@ public sealed partial class PlaywrightWebAutomationIntegrator : IWebAutomationIn
 
         var rule = RuleFor(webInstruction, finder);
         RecordedInstructionRules.Apply(webInstruction, rule);
-        var (found, multipleFound) = await FindWithChainAsync(
+        var (found, _) = await FindWithChainAsync(
             webInstruction, ResolvedSelectors(webInstruction), rule, chain, null, finder, token);
         found.EmbeddedDocumentsListRunStatuses = statuses;
-        return (domListRunStatuses, multipleFound, found, _lastTableMismatches);
+        return (domListRunStatuses, found.SeleniumElement is not null, found, _lastTableMismatches);
     }
 
     /// <inheritdoc cref="IWebAutomationIntegrator.SwitchToFrame"/>
@@ -2081,7 +2081,10 @@ public sealed partial class PlaywrightWebAutomationIntegrator : IWebAutomationIn
 
     public async Task DoubleClick()
     {
-        await _engine.Page.Mouse.DblClickAsync(0, 0);
+        await _engine.Page.Mouse.DownAsync(new MouseDownOptions { ClickCount = 1 });
+        await _engine.Page.Mouse.UpAsync(new MouseUpOptions { ClickCount = 1 });
+        await _engine.Page.Mouse.DownAsync(new MouseDownOptions { ClickCount = 2 });
+        await _engine.Page.Mouse.UpAsync(new MouseUpOptions { ClickCount = 2 });
     }
 
     public void ClickByCoordinates(int x, int y)
