@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Management;
+using System.Text.RegularExpressions;
 namespace PlayerLogic.WebPlayer.Selenium
 {
   public static class BrowserProcessTracker
@@ -31,9 +32,9 @@ namespace PlayerLogic.WebPlayer.Selenium
           // elevation, so those processes are skipped.
           if (string.IsNullOrEmpty(cmdLine)) continue;
 
-          // Contains also matches longer ids. A marker for script 12 is found inside
+          // The marker must not be followed by a digit, so script 12 does not match
           // "--scriptpid-123".
-          if (cmdLine.Contains(markerArg))
+          if (Regex.IsMatch(cmdLine, Regex.Escape(markerArg) + @"(?!\d)"))
           {
             int pid = Convert.ToInt32(obj["ProcessId"]);
             try
