@@ -152,9 +152,7 @@ namespace PlayerLogic.WebPlayer.Selenium
 
             // Paths of the Extension State files of the active extension of Source Profile Directory
             string sourceLocalExtensionSettings = Path.Combine(sourceProfileDir, "Local Extension Settings", activeChromeExtensionId);
-            // This path is built from the source profile path plus "Default", not from the
-            // user-data root.
-            string sourceExtensionState = Path.Combine(sourceProfileDir, "Default\\Extension State");
+            string sourceExtensionState = Path.Combine(Path.GetDirectoryName(sourceProfileDir)!, "Default\\Extension State");
 
             // Paths of the Extension State files of Target Profile Directory
             string targetLocalExtensionSettings = Path.Combine(targetProfileDir, Path.GetFileName(sourceProfileDir), "Local Extension Settings", activeChromeExtensionId);
@@ -174,7 +172,7 @@ namespace PlayerLogic.WebPlayer.Selenium
                 Logger.Info("Starting CloneUserDataWithoutProfiles");
                 // Clone user data
                 CloneUserDataWithoutProfiles(
-                    sourceProfileDir,
+                    Path.GetDirectoryName(sourceProfileDir)!,
                     targetProfileDir
                 );
 
@@ -191,8 +189,8 @@ namespace PlayerLogic.WebPlayer.Selenium
                 else
                 {
                     Logger.Error("Released extension not installed on user's browser.");
-                    // This exception is caught by the catch block at the end of this method, so it
-                    // does not reach the caller.
+                    // This exception is rethrown by the catch block at the end of this method after
+                    // the partial golden profile is removed.
                     throw new ExtensionNotInstalledException("Extension not installed");
                 }
 
@@ -231,6 +229,11 @@ namespace PlayerLogic.WebPlayer.Selenium
             }
             catch (Exception)
             {
+                if (Directory.Exists(targetProfileDir))
+                {
+                    Directory.Delete(targetProfileDir, true);
+                }
+                throw;
             }
         }
 
