@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using OpenQA.Selenium;
 using TelraVan.Player;
 using TelraVan.Player.PlayableScript;
+using PlayerLogic.WebPlayer.WebSelectors;
 using Cyvovel.Infra.Log;
 using Cyvovel.Infra.Utils.Task;
 using static Cyvovel.Infra.Utils.win.Win32Api;
@@ -322,17 +323,17 @@ public abstract partial class ChromiumSeleniumIntegrator
             var modifiedWord = word.Replace("or dropdown", "");
 
             // make sure that the object that we manipulate is not inside a hidden element
+            var wordLiteral = XPathLiteral.Of(modifiedWord);
             string wordXpath = $"//*[not(ancestor::*[contains(@style,'display: none;')]) and (" +
-                $"contains(translate(normalize-space(text()), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'), translate(normalize-space('{modifiedWord}'), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')) or " +
-                $"contains(translate(normalize-space(@value), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'), translate(normalize-space('{modifiedWord}'), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')) or " +
-                $"contains(translate(normalize-space(@placeholder), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'), translate(normalize-space('{modifiedWord}'), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')) or " +
-                $"contains(translate(normalize-space(@aria-label), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'), translate(normalize-space('{modifiedWord}'), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')) or " +
-                $"contains(translate(normalize-space(@title), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'), translate(normalize-space('{modifiedWord}'), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'))" +
+                $"contains(translate(normalize-space(text()), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'), translate(normalize-space({wordLiteral}), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')) or " +
+                $"contains(translate(normalize-space(@value), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'), translate(normalize-space({wordLiteral}), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')) or " +
+                $"contains(translate(normalize-space(@placeholder), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'), translate(normalize-space({wordLiteral}), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')) or " +
+                $"contains(translate(normalize-space(@aria-label), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'), translate(normalize-space({wordLiteral}), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')) or " +
+                $"contains(translate(normalize-space(@title), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'), translate(normalize-space({wordLiteral}), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'))" +
                 $")]";
 
-            // The word is placed inside single quotes in the XPath, so a word containing an
-            // apostrophe makes the expression invalid, and the catch below then returns whatever
-            // was marked so far.
+            // The word is passed as an XPath string literal, so quotes inside it keep the
+            // expression valid.
             var elements = WebDriver.FindElements(By.XPath(wordXpath));
             var jsLocal = (IJavaScriptExecutor)WebDriver;
 
@@ -356,8 +357,8 @@ public abstract partial class ChromiumSeleniumIntegrator
             if (secondLetter != "")
             {
                 var xpath = $"//*[contains(@class, 'lsButton__text') and " +
-                            $"contains(translate(normalize-space(.), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'), '{secondLetter}') and " +
-                            $"   .//*[@class='urAccessKey' and translate(., 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')='{firstLetter}']]";
+                            $"contains(translate(normalize-space(.), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz'), {XPathLiteral.Of(secondLetter)}) and " +
+                            $"   .//*[@class='urAccessKey' and translate(., 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')={XPathLiteral.Of(firstLetter)}]]";
 
                 var foundElements = WebDriver.FindElements(By.XPath(xpath));
                 foreach (var element in foundElements)
