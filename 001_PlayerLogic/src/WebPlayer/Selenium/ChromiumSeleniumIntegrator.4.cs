@@ -703,25 +703,26 @@ namespace PlayerLogic.WebPlayer.Selenium
             
             var jsExecutor = (IJavaScriptExecutor)WebDriver;
             int stableChecks = 0;
-            const int requiredStableChecks = 3; // Need 3 consecutive checks with 0 inflight
+            int lastResourceCount = -1;
+            const int requiredStableChecks = 3; // Need 3 consecutive checks with the same finished count
             
             while (DateTime.Now - startTime < maxWaitTime)
             {
                 try
                 {
-                    // Check if there are any resources still loading
+                    // Check whether the document is still loading and how many resource loads have finished;
+                    // a growing count between checks means loads are still in progress
                     var script = @"
                         var resources = performance.getEntriesByType('resource');
-                        var pending = 0;
-                        for (var i = 0; i < resources.length; i++) {
-                            if (resources[i].responseEnd === 0) {
-                                pending++;
-                            }
+                        if (document.readyState !== 'complete') {
+                            return -1;
                         }
-                        return pending;
+                        return resources.length;
                     ";
                     
-                    var pendingRequests = Convert.ToInt32(jsExecutor.ExecuteScript(script));
+                    var resourceCount = Convert.ToInt32(jsExecutor.ExecuteScript(script));
+                    var pendingRequests = (resourceCount < 0 || resourceCount != lastResourceCount) ? 1 : 0;
+                    lastResourceCount = resourceCount;
                     
                     if (pendingRequests == 0)
                     {
@@ -735,7 +736,7 @@ namespace PlayerLogic.WebPlayer.Selenium
                     else
                     {
                         stableChecks = 0; // Reset if requests are still pending
-                        Logger.Debug(LogCyvovelContext.WebPlayer, $"Still waiting for {pendingRequests} pending network requests via JavaScript...");
+                        Logger.Debug(LogCyvovelContext.WebPlayer, $"Still waiting for network requests via JavaScript ({resourceCount} finished so far)...");
                     }
                 }
                 catch (Exception ex)
