@@ -560,8 +560,12 @@ namespace PlayerLogic.WebPlayer.Selenium
             var foregroundWindowHwnd = GetForegroundWindow();
 
             
-                // Only the process is used later, to decide the return value. The focused window's
-                // title is not read into titleFromProcessOfFocusedWindow at this point.
+                int focusedTitleLength = GetWindowTextLength(foregroundWindowHwnd);
+                StringBuilder focusedTitle = new StringBuilder(focusedTitleLength + 1);
+                GetWindowText(foregroundWindowHwnd, focusedTitle, focusedTitle.Capacity);
+                titleFromProcessOfFocusedWindow = focusedTitle.ToString();
+                // The focused window's title decides whether the browser is already in front; its
+                // process decides the return value.
                 Process process = GetMainWindowHandle(foregroundWindowHwnd); 
 
             // Checks webdriver window is active
