@@ -751,8 +751,23 @@ namespace PlayerLogic.WebPlayer.Playwright
                                                           CancellationToken token = default)
         {
             // Each point becomes a two-element array because the page script reads p[0] and p[1].
-            var coordinates = points.Select(p => new[] { p.X, p.Y }).ToArray();
+            // Page points are shifted by the frame's position into the frame's own viewport.
+            var (dx, dy) = await FrameContentOffsetAsync(frame);
+            var coordinates = points.Select(p => new[] { p.X - dx, p.Y - dy }).ToArray();
             return await frame.EvaluateAsync<string>(ProbeLadderJs, coordinates);
+        }
+
+        /// <summary>
+        /// Where the frame's content area starts in the page viewport; (0, 0) for the main frame.
+        /// </summary>
+        private static async Task<(int X, int Y)> FrameContentOffsetAsync(IFrame frame)
+        {
+            var element = frame.ParentFrame == null ? null : await frame.FrameElementAsync();
+            var box = element == null ? null : await element.BoundingBoxAsync();
+            if (box == null) return (0, 0);
+            var inset = await element!.EvaluateAsync<double[]>(
+                "e => { const s = getComputedStyle(e); return [e.clientLeft + (parseFloat(s.paddingLeft) || 0), e.clientTop + (parseFloat(s.paddingTop) || 0)]; }");
+            return ((int)Math.Round(box.X + inset[0]), (int)Math.Round(box.Y + inset[1]));
         }
 
         /// <summary>
@@ -782,7 +797,8 @@ namespace PlayerLogic.WebPlayer.Playwright
         {
             // The element is found again inside the page, so the mark goes on the element the
             // ladder sees now, not one seen by an earlier probe.
-            return await frame.EvaluateAsync<bool>(MarkCandidateJs, new object[] { x, y, index, attribute, token });
+            var (dx, dy) = await FrameContentOffsetAsync(frame);
+            return await frame.EvaluateAsync<bool>(MarkCandidateJs, new object[] { x - dx, y - dy, index, attribute, token });
         }
 
         public async Task<IReadOnlyList<IElementHandle>> ElementHandlesAtAsync(int x, int y)

@@ -480,8 +480,8 @@ namespace PlayerLogic.WebPlayer.Selenium
                 }
                 
                 // Frames are never matched themselves. The driver switches into the frame and the
-                // same point is probed inside it, because the JS lookup cannot see across a frame
-                // boundary.
+                // point, shifted by the frame's position, is probed inside it, because the JS lookup
+                // cannot see across a frame boundary.
                 if (tag == "iframe" || tag == "frame")
                 {
                     // This caps nested frame recursion. Deeper frames are skipped and the
@@ -492,7 +492,8 @@ namespace PlayerLogic.WebPlayer.Selenium
                         continue;
                     }
 
-                    logger.Info($"[CoordinateFinder] Hit iframe at depth {iframeDepth}, drilling in at ({x},{y})");
+                    var frameOffset = GetFrameContentOffset(element);
+                    logger.Info($"[CoordinateFinder] Hit iframe at depth {iframeDepth}, drilling in at ({x - frameOffset.x},{y - frameOffset.y})");
                     try
                     {
                         _webAutomationIntegrator.SwitchToFrameByElement(element);
@@ -506,11 +507,10 @@ namespace PlayerLogic.WebPlayer.Selenium
                         continue;
                     }
 
-                    // The same x,y is reused inside the frame. This is only right when the frame's
-                    // own origin lines up with the page at that point, since the coordinates are
-                    // not offset by the frame position.
+                    // The point is made relative to the frame's content area by subtracting the
+                    // frame's position, so it lines up with the frame's own viewport.
                     var result = FindMatchingElementAtPoint(
-                        x, y, instruction, ref iframeDepth, ref firstFoundDescription, token);
+                        x - frameOffset.x, y - frameOffset.y, instruction, ref iframeDepth, ref firstFoundDescription, token);
                     // On success the driver is left inside the frame that holds the element, so
                     // the caller can act on it without switching again.
                     if (result != null) return result;
@@ -544,6 +544,28 @@ namespace PlayerLogic.WebPlayer.Selenium
             }
             
             return null;
+        }
+        
+        /// <summary>
+        /// Position of a frame's content area in the current viewport, or (0, 0) if unknown.
+        /// </summary>
+        private (int x, int y) GetFrameContentOffset(IWebElement frame)
+        {
+            try
+            {
+                var executor = (frame as IWrapsDriver)?.WrappedDriver as IJavaScriptExecutor;
+                if (executor == null) return (0, 0);
+                var r = executor.ExecuteScript(
+                    "var e=arguments[0],b=e.getBoundingClientRect(),s=window.getComputedStyle(e);" +
+                    "return [b.left+e.clientLeft+(parseFloat(s.paddingLeft)||0),b.top+e.clientTop+(parseFloat(s.paddingTop)||0)];",
+                    frame) as System.Collections.IList;
+                if (r == null || r.Count < 2) return (0, 0);
+                return ((int)Math.Round(Convert.ToDouble(r[0])), (int)Math.Round(Convert.ToDouble(r[1])));
+            }
+            catch
+            {
+                return (0, 0);
+            }
         }
         
         /// <summary>
