@@ -534,10 +534,7 @@ namespace PlayerLogic.WebPlayer.Selenium
                     var tableFinder = SeleniumTablePlayerFactory.Create(instruction.TableData, webAutomationIntegrator, instructionExecuteManager, instruction, rules, instruction.RuleId);
                     tableFinder.IndicationQueue = IndicationQueue;
                     tableFinder.IsAiHealingAvailable = IsAiHealingAvailable;
-                    // The caller's token is passed on only when the table waits longer than 100 ms
-                    // after scrolling; shorter waits run uncancellable.
-                    var waitTime = instruction.TableData.WaitTimeAfterScrolling > 100 ? token : CancellationToken.None;
-                    var (newElements, newMismatchColumnInTable, isRecordedRow, isInnerElementNotFound) = await tableFinder.FindCellInTable(elements, waitTime);
+                    var (newElements, newMismatchColumnInTable, isRecordedRow, isInnerElementNotFound) = await tableFinder.FindCellInTable(elements, token);
                     if (newMismatchColumnInTable != null)
                     {
                         this.mismatchColumnsInTable = newMismatchColumnInTable;
@@ -561,8 +558,7 @@ namespace PlayerLogic.WebPlayer.Selenium
                             tableFinder = SeleniumTablePlayerFactory.Create(rule.TableData, webAutomationIntegrator, instructionExecuteManager, instruction, rules, instruction.RuleId);
                             tableFinder.IndicationQueue = IndicationQueue;
                             tableFinder.IsAiHealingAvailable = IsAiHealingAvailable;
-                            var waitTime2 = rule.TableData.WaitTimeAfterScrolling > 100 ? token : CancellationToken.None;
-                            (newElements, newMismatchColumnInTable, isRecordedRow, isInnerElementNotFound) = await tableFinder.FindCellInTable(elements, waitTime2);
+                            (newElements, newMismatchColumnInTable, isRecordedRow, isInnerElementNotFound) = await tableFinder.FindCellInTable(elements, token);
                             if (newMismatchColumnInTable != null)
                                 mismatchColumnsInTable = newMismatchColumnInTable;
                         }
@@ -591,7 +587,7 @@ namespace PlayerLogic.WebPlayer.Selenium
                     if (string.IsNullOrEmpty(partialXpath)) partialXpath = webSelector.Value;
                     return BuildLocatorRunResult(instruction, elements, textConditionStatus, partialXpath);
                 }
-                else if (shownElements != null && shownElements.Count > 1 && instruction.InCaseOfMultipleChooseFirstDisplayedOrFirst == true)
+                else if (shownElements != null && elements.Count > 1 && instruction.InCaseOfMultipleChooseFirstDisplayedOrFirst == true)
                 {
                     // If InCaseOfMultipleChooseFirstDisplayedOrFirst is true, return the first displayed element
                     // or first element if none are displayed
@@ -605,7 +601,7 @@ namespace PlayerLogic.WebPlayer.Selenium
                     else
                     {
                         // Fallback to original behavior if no displayed elements
-                        var firstElementWithText = new List<IWebElement>(1) { elementsWithText[0] };
+                        var firstElementWithText = new List<IWebElement>(1) { elementsWithText.Count > 0 ? elementsWithText[0] : elements[0] };
                         if (string.IsNullOrEmpty(partialXpath)) partialXpath = webSelector.Value;
                         return BuildLocatorRunResult(instruction, firstElementWithText, textConditionStatus, partialXpath);
                     }
@@ -717,8 +713,7 @@ namespace PlayerLogic.WebPlayer.Selenium
 
                 if (!value.Contains("normalize-space"))
                 {
-                    string replacement = $"normalize-space(text()) = normalize-space('{value}')";
-                    selector = Regex.Replace(selector, pattern, replacement);
+                    selector = Regex.Replace(selector, pattern, m => $"normalize-space(text()) = normalize-space('{m.Groups["value"].Value}')");
                 }
             }
             return selector;
@@ -736,8 +731,7 @@ namespace PlayerLogic.WebPlayer.Selenium
 
                 if (!value.Contains("normalize-space"))
                 {
-                    string replacement = $"normalize-space(text()) = normalize-space('{value}')";
-                    selector = Regex.Replace(selector, pattern, replacement);
+                    selector = Regex.Replace(selector, pattern, m => $"normalize-space(text()) = normalize-space('{m.Groups["value"].Value}')");
                 }
             }
             return selector;
@@ -753,9 +747,7 @@ namespace PlayerLogic.WebPlayer.Selenium
 
             if (match.Success)
             {
-                string value = match.Groups["value"].Value;
-                string replacement = $"normalize-space(text()) = normalize-space('{value}')";
-                selector = Regex.Replace(selector, pattern, replacement);
+                selector = Regex.Replace(selector, pattern, m => $"normalize-space(text()) = normalize-space('{m.Groups["value"].Value}')");
             }
             return selector;
         }
