@@ -93,7 +93,12 @@ namespace PlayerLogic.WebPlayer.Tables
                         {
                             // A null header maps to an empty string, so it can match a header with
                             // no text.
-                            var cell = currentRowCells.ToList()[headers.IndexOf(recordedCell.Header ?? "")];
+                            var headerIndex = headers.IndexOf(recordedCell.Header ?? "");
+                            if (headerIndex < 0)
+                            {
+                                continue;
+                            }
+                            var cell = currentRowCells.ToList()[headerIndex];
                             var rowIndex = GetRowIndex(cell);
                             if (cell != null)
                             {
@@ -112,6 +117,8 @@ namespace PlayerLogic.WebPlayer.Tables
                             }
                         }
                     }
+                    await Scroll(table, token);
+                    tableRowCount = GetTableRowCount(table);
                     retries--;
                 }
             }
