@@ -143,12 +143,12 @@ namespace PlayerLogic.WebPlayer.Tables
         public List<string> FindElementsText(string xpath)
         {
             // When a node has no inner text, its title attribute is used in its place.
-            return _htmlElement.SelectNodes(xpath).Select(h => !string.IsNullOrEmpty(h.InnerText) ? h.InnerText : h.GetAttributeValue("title","")).ToList<string>();
+            return (_htmlElement.SelectNodes(xpath) ?? Enumerable.Empty<HtmlNode>()).Select(h => !string.IsNullOrEmpty(h.InnerText) ? h.InnerText : h.GetAttributeValue("title","")).ToList<string>();
         }
 
         public List<string> FindSortedElementsText(string elementsXpath, string sortAttrXpath)
         {
-            var elements = _htmlElement.SelectNodes(elementsXpath);
+            var elements = _htmlElement.SelectNodes(elementsXpath) ?? Enumerable.Empty<HtmlNode>();
             var sorted = elements
                 .Select(h => new { Text = !string.IsNullOrEmpty(h.InnerText) ? h.InnerText : h.GetAttributeValue("title", ""), Index = GetParentIndex(h, sortAttrXpath) })
                 .Where(e => e.Index != -1)
