@@ -73,8 +73,7 @@ namespace PlayerLogic.WebPlayer.Tables
             _rules = rules;
            
             _ruleId = ruleId;
-            // _ruleObject stays null when the rule id is absent. Several paths dereference it
-            // without a null check.
+            // _ruleObject stays null when the rule id is absent.
             if (_rules.Any(x=>x.Key == ruleId))
             {
                 _ruleObject = _rules.First(x => x.Key == ruleId).Value;
@@ -509,7 +508,7 @@ namespace PlayerLogic.WebPlayer.Tables
             bool done = false;
             int retries = 3;
             // Vertical retries are 40 only when vertical scrolling is enabled. When it is disabled
-            // they are 0 and the loop never runs.
+            // they are 0 and no vertical scroll is tried.
             int verticalScrollingRetries = isVerticallyScrollingEnabled ? 40 : 0;
             int horizontalScrollingRetries = isHorrizontalScrollingEnabled ? 60 : 0;
             int delta = 5;
@@ -521,7 +520,7 @@ namespace PlayerLogic.WebPlayer.Tables
                 delta = -5;
             }
 
-            while (retries > 0 && verticalScrollingRetries > 0 && !done)
+            while (retries > 0 && (verticalScrollingRetries > 0 || !isVerticallyScrollingEnabled) && !done)
             {
                 try
                 {
@@ -571,7 +570,7 @@ namespace PlayerLogic.WebPlayer.Tables
                     horizontalScrollingRetries--;
                     await Cyvovel.Infra.Utils.Task.TaskUtils.WaitAndThrowIfCancelledAsync(_tableData.WaitTimeAfterScrolling, token);
                 }
-                catch (TableElementNotInteractableException)
+                catch (TableElementNotInteractableException) when (isVerticallyScrollingEnabled)
                 {
                     // Table is obscured by non WebElement, lets scroll
                     Engine.ScrollByMouse(_cyvovelTableElementWrapper.LiveElement, tableHeight,0);
@@ -659,7 +658,7 @@ namespace PlayerLogic.WebPlayer.Tables
                 // Skips rows whose cell count cannot be mapped to the headers. With
                 // IgnoreMissingCells, rows with more cells than headers are skipped; without it,
                 // rows with fewer cells are skipped.
-                if (rowCells == null || _ruleObject.TableData.IgnoreMissingCells && rowCells.Count > headers.Count || !_ruleObject.TableData.IgnoreMissingCells && headers.Count > rowCells.Count)
+                if (rowCells == null || _ruleObject?.TableData?.IgnoreMissingCells == true && rowCells.Count > headers.Count || !(_ruleObject?.TableData?.IgnoreMissingCells == true) && headers.Count > rowCells.Count)
                 {
                     // The Player headers contain more cells than this row. this happens when some cells don't appear in the DOM
                     // due to bug or limited rendering window of certain tables that renders only few rows in DOM and recycles tags.
@@ -670,7 +669,7 @@ namespace PlayerLogic.WebPlayer.Tables
                 int removeCellAtIndex = -1;
 
                 // Remove first column because in some web tables the first column may contain a check box or additional buttons
-                if ((_ruleObject.TableData.IgnoreMissingCells && rowCells.Count == headers.Count + 1) || (!_ruleObject.TableData.IgnoreMissingCells && headers.Count + 1 == rowCells.Count))
+                if ((_ruleObject?.TableData?.IgnoreMissingCells == true && rowCells.Count == headers.Count + 1) || (!(_ruleObject?.TableData?.IgnoreMissingCells == true) && headers.Count + 1 == rowCells.Count))
                 {
                     if (_tableData.RemoveFirstColumn)
                     {
@@ -763,7 +762,7 @@ namespace PlayerLogic.WebPlayer.Tables
                         bool useSelectedCellIndex = removeCellAtIndex == 0;
 
                         // Checks if should choose the selected by click cell index
-                        int playbackCellIndex = GetPlaybackIndex(playCell, rowText, headers, _ruleObject.TableData.SelectedColumnIndex, useSelectedCellIndex);
+                        int playbackCellIndex = GetPlaybackIndex(playCell, rowText, headers, _ruleObject?.TableData?.SelectedColumnIndex, useSelectedCellIndex);
 
                         // A cell already collected is not added twice.
                         if (!clickCellsOnPlayer.Values.Contains(rowCells[playbackCellIndex]))
@@ -1339,7 +1338,7 @@ namespace PlayerLogic.WebPlayer.Tables
                 {
                     // With IgnoreMissingCells, headers beyond the row's cells map to an empty
                     // string.
-                    string cellItem = _ruleObject.TableData.IgnoreMissingCells && i >= cells.Count() ? string.Empty : cells[i].Value;
+                    string cellItem = _ruleObject?.TableData?.IgnoreMissingCells == true && i >= cells.Count() ? string.Empty : cells[i].Value;
                     headerAndCell.Add(headers[i], cellItem);
                 }
             }
@@ -1503,7 +1502,7 @@ namespace PlayerLogic.WebPlayer.Tables
 
         private int GetIndexFirstTr()
         {
-            string? indexInRowValue = _tableData.AttrIndexInRow ?? _tableData.AttrRealIndexInRow ?? _ruleObject.TableData.AttrRealIndexInRow;
+            string? indexInRowValue = _tableData.AttrIndexInRow ?? _tableData.AttrRealIndexInRow ?? _ruleObject?.TableData?.AttrRealIndexInRow;
             if (indexInRowValue == null)
             {
                 // 0 means no index attribute is configured. -2 means the first row was not found.
@@ -1595,7 +1594,6 @@ namespace PlayerLogic.WebPlayer.Tables
                         el.style.display = 'table-row';
                         el.scrollIntoView({{ behavior: 'smooth', block: 'center' }});
                     }}
-                    el.click();
                 }}
             ";
 
@@ -2137,7 +2135,7 @@ namespace PlayerLogic.WebPlayer.Tables
         private int GetPlaybackIndex(CellData playCell, List<CellData> playbackCellData, List<string> headers, int? selectedColumnIndex, bool addOneToIndexCell = false)
         {
             CellComponentType[] typesOfCells = { CellComponentType.checkGrid, CellComponentType.button };
-            int indexCell;
+            int indexCell = -1;
             CellData withSameHearderCellData = playbackCellData.FirstOrDefault(x => x.ComponentType == playCell.ComponentType);
             //for NetSuite issue TDX-01781
             if (string.IsNullOrEmpty(playCell.Header) && typesOfCells.Contains(playCell.ComponentType) && withSameHearderCellData != null)
@@ -2157,7 +2155,7 @@ namespace PlayerLogic.WebPlayer.Tables
                 }
             }
             //For some reason a header was a null and exception was thrown, it cause the playCell.Header shouldn't be null
-            indexCell = headers.IndexOf(playCell.Header ?? "");
+            indexCell = indexCell != -1 ? indexCell : headers.IndexOf(playCell.Header ?? "");
 
             // When the first cell was removed, the index is shifted by one back onto the original
             // cells.
