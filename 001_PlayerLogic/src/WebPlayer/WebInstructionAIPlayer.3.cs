@@ -169,7 +169,7 @@ namespace PlayerLogic.WebPlayer
                                     // A response that has no "success" key makes the indexer
                                     // return null, and the ToString call then throws. That lands
                                     // in the catch below and stops the step with an error.
-                                    if (responseLogic2["success"].ToString() == "true")
+                                    if (string.Equals(responseLogic2["success"].ToString(), "true", StringComparison.OrdinalIgnoreCase))
                                     {
                                         theWord = responseLogic2["wordFound"].ToString();
                                         logger.Info(LogCyvovelContext.Player, $"Word to minimize HTML arround (based on screenshot and instruction's text): {theWord}");
@@ -196,7 +196,7 @@ namespace PlayerLogic.WebPlayer
                                             try
                                             {
                                                 var retryJObject = JObject.Parse(aiResponse.Response);
-                                                if (retryJObject["success"].ToString() == "true")
+                                                if (string.Equals(retryJObject["success"].ToString(), "true", StringComparison.OrdinalIgnoreCase))
                                                 {
                                                     theWord = retryJObject["wordFound"].ToString();
                                                     logger.Info(LogCyvovelContext.Player, $"Word to minimize HTML arround (based on screenshot and instruction's text): {theWord}");
