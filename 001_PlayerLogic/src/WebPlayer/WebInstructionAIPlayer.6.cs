@@ -121,14 +121,14 @@ namespace PlayerLogic.WebPlayer
                 // Create iframe path dictionary mapping context indices to iframe paths
                 Dictionary<int, List<DomData>> iframePathMapping = new Dictionary<int, List<DomData>>();
 
-                // Map iframe paths to context indices using proper sequential mapping
+                // Map iframe paths to context indices
                 if (htmlWithWords.htmlsArray != null && htmlWithWords.htmlsArray.Length > 0)
                 {
                     // Create context array with proper indexing
                     string[] contextArray = new string[htmlWithWords.htmlsArray.Length];
                     
-                    // HTML Path Preservation Fix: Instead of relying on content matching (which can fail due to HTML cleaning),
-                    // use sequential mapping since HTML extraction maintains the same order as iframe path collection
+                    // Instead of relying on content matching (which can fail due to HTML cleaning), contexts are
+                    // mapped by position, since HTML extraction keeps the same order as iframe path collection
                     if (htmlAndIframePaths.Count == 1)
                     {
                         // Single HTML source case: all contexts map to the same iframe path(s)
@@ -142,33 +142,27 @@ namespace PlayerLogic.WebPlayer
                     }
                     else
                     {
-                        // Multiple HTML sources case: Map extracted HTML contexts to iframe paths using sequential assignment
-                        bool[] iframePathUsed = new bool[htmlAndIframePaths.Count]; // Track usage
+                        // Multiple HTML sources case: Map extracted HTML contexts to the iframe paths of their sources
                         
-                        // Context i gets source i, in order. This relies on FindAndWrapElements
-                        // keeping the order of the sources. For example, with 3 sources and 5
-                        // contexts, contexts 0 to 2 get sources 0 to 2 and contexts 3 and 4 get
-                        // the main frame.
+                        // Each context gets the source whose document produced it, found by
+                        // counting the containers of each source in order. This relies on
+                        // FindAndWrapElements keeping the order of the sources.
+                        int[] contextSources = GetContextSourceIndices(htmls, isTable, shouldThereBeAnInputInContainer, false);
                         for (int contextIndex = 0; contextIndex < htmlWithWords.htmlsArray.Length; contextIndex++)
                         {
                             bool iframePathFound = false;
                             
-                            // Sequential mapping: take the first unused source
-                            for (int sourceIndex = 0; sourceIndex < htmlAndIframePaths.Count; sourceIndex++)
+                            // Take the source that produced this context
+                            if (contextIndex < contextSources.Length)
                             {
-                                if (!iframePathUsed[sourceIndex])
-                                {
-                                    iframePathUsed[sourceIndex] = true;
-                                    iframePathMapping[contextIndex] = htmlAndIframePaths[sourceIndex].iframePath;
-                                    iframePathFound = true;
-                                    break;
-                                }
+                                iframePathMapping[contextIndex] = htmlAndIframePaths[contextSources[contextIndex]].iframePath;
+                                iframePathFound = true;
                             }
                             
                             // If still no path found, default to empty list (main frame)
                             if (!iframePathFound)
                             {
-                                // A context that has no source left is treated as being in the
+                                // A context with no known source is treated as being in the
                                 // main frame.
                                 iframePathMapping[contextIndex] = new List<DomData>(); // Empty list = main frame
                             }
@@ -252,28 +246,23 @@ namespace PlayerLogic.WebPlayer
                     var htmls = allHtmlResults.Select(r => r.html).ToList();
                     var htmlWithWords = GetHtmlsByWord(htmls, false, false, false, null);
                     
-                    // Contexts are paired with sources by position, the same way as in
+                    // Contexts are paired with the source that produced them, the same way as in
                     // SetMinimizedHtmlForAiWithIframePath.
                     if (!string.IsNullOrEmpty(htmlWithWords.htmlsAsString) && htmlWithWords.htmlsArray != null && htmlWithWords.htmlsArray.Length > 0)
                     {
-                        // Create iframe path mapping using proper sequential mapping
+                        // Create iframe path mapping
                         var iframePathMapping = new Dictionary<int, List<DomData>>();
-                        bool[] iframePathUsed = new bool[allHtmlResults.Count]; // Track usage
+                        int[] contextSources = GetContextSourceIndices(htmls, false, false, false);
                         
                         var contextArray = new string[htmlWithWords.htmlsArray.Length];
                         for (int contextIndex = 0; contextIndex < htmlWithWords.htmlsArray.Length; contextIndex++)
                         {
-                            // Sequential mapping: take the first unused source
+                            // Take the source that produced this context
                             bool iframePathFound = false;
-                            for (int sourceIndex = 0; sourceIndex < allHtmlResults.Count; sourceIndex++)
+                            if (contextIndex < contextSources.Length)
                             {
-                                if (!iframePathUsed[sourceIndex])
-                                {
-                                    iframePathUsed[sourceIndex] = true;
-                                    iframePathMapping[contextIndex] = allHtmlResults[sourceIndex].iframePath; 
-                                    iframePathFound = true;
-                                    break;
-                                }
+                                iframePathMapping[contextIndex] = allHtmlResults[contextSources[contextIndex]].iframePath;
+                                iframePathFound = true;
                             }
                             
                             // If still no path found, default to empty list (main frame)
@@ -499,6 +488,17 @@ namespace PlayerLogic.WebPlayer
             return htmlStr;
         }
 
+        private int[] GetContextSourceIndices(List<string> htmls, bool isTable, bool isTypingInsideInput, bool shouldThereBeAnInputInContainer)
+        {
+            var sourceIndices = new List<int>();
+            for (int sourceIndex = 0; sourceIndex < htmls.Count; sourceIndex++)
+            {
+                int count = FindAndWrapElements(new List<string> { htmls[sourceIndex] }, isTable, isTypingInsideInput, shouldThereBeAnInputInContainer, null).Length;
+                sourceIndices.AddRange(Enumerable.Repeat(sourceIndex, count));
+            }
+            return sourceIndices.ToArray();
+        }
+
         /// <summary>
         /// Every file in logFolderPath is deleted. The folder is created first if it is missing, so
         /// the method does not throw when it is absent.
@@ -523,8 +523,8 @@ namespace PlayerLogic.WebPlayer
             string containerTag,
             string cyvovelEventName = "@cyvovel-word")
         {
-            // results is replaced, not appended, for each document that has marked elements.
-            // Documents without marked elements leave it as it was.
+            // The containers of each document are appended to results, in document order.
+            // Documents without marked elements add nothing.
             var results = new string[] { };
             foreach (var html in htmls)
             {
@@ -667,21 +667,22 @@ namespace PlayerLogic.WebPlayer
                             {
                                 // The size limit is checked again, this time on the outermost
                                 // containers that remain.
-                                results = (from e in aiwrapperElements where e.OuterHtml.Length <= 100000 select e.OuterHtml).ToArray();
+                                results = results.Concat(from e in aiwrapperElements where e.OuterHtml.Length <= 100000 select e.OuterHtml).ToArray();
                             }
                             else
                             {
                                 var wrappedElements = aiwrapperElements.Where(e => e.OuterHtml.Length <= 100000).ToArray();
                                 // This is a literal text test. It also matches any tag whose name
                                 // starts with "input".
-                                results = (from e in wrappedElements where e.OuterHtml.Contains("<input") select e.OuterHtml).ToArray();
-                                if (results.Length == 0)
+                                var inputResults = (from e in wrappedElements where e.OuterHtml.Contains("<input") select e.OuterHtml).ToArray();
+                                if (inputResults.Length == 0)
                                 {
                                     // If no candidate contains an input, all candidates are kept
                                     // rather than returning nothing.
                                     logger.Info(LogCyvovelContext.AI, "AI: No candidate HTML contains an input; falling back to all candidates.");
-                                    results = wrappedElements.Select(e => e.OuterHtml).ToArray();
+                                    inputResults = wrappedElements.Select(e => e.OuterHtml).ToArray();
                                 }
+                                results = results.Concat(inputResults).ToArray();
                             }
 
                             // The output strings were already taken, so they still contain
@@ -691,9 +692,9 @@ namespace PlayerLogic.WebPlayer
                     }
                     else
                     {
-                        // This branch runs only when no container was wrapped, so here results
-                        // becomes empty.
-                        results = (from e in allHtmlContainers select e.OuterHtml).ToArray();
+                        // This branch runs only when no container was wrapped, so nothing is
+                        // added to results here.
+                        results = results.Concat(from e in allHtmlContainers select e.OuterHtml).ToArray();
                         if (allHtmlContainers.Count > 0)
                         {
                             allHtmlContainers.First().Attributes.Remove("AiWrapper");
