@@ -122,10 +122,9 @@ namespace PlayerLogic.WebPlayer
                             // Get final wrappers and clean up attributes
                             allWrappers = htmlDocument.DocumentNode.SelectNodes("//*[@aiwrapper='true']")?.ToList() ?? new List<HtmlNode>();
 
-                            // This assignment replaces s on each pass of the outer loop. The
-                            // method therefore returns the wrappers from the last input document
-                            // that had any.
-                            s = allWrappers.Where(e => e.OuterHtml.Length <= 100_000).Select(e => e.OuterHtml).ToArray();
+                            // The wrappers of each input document are added to s, so the method
+                            // returns the wrappers from every input document that had any.
+                            s = s.Concat(allWrappers.Where(e => e.OuterHtml.Length <= 100_000).Select(e => e.OuterHtml)).ToArray();
 
                             allWrappers.ForEach(node => node.Attributes.Remove("AiWrapper"));
                         }
