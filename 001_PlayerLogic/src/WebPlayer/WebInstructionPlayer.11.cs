@@ -419,13 +419,13 @@ namespace PlayerLogic.WebPlayer
         // receives DomElementHtml and returns the string within then "cyvovel-value" attribute, e.g. logo-background
         private string ExtractCyvovelValue(string htmlElementString)
         {
-            // Index just past the attribute name ("cyvovel-value" is 14 chars). For <span
-            // cyvovel-value="abc" id="x"> this lands on the '=' sign. If the attribute is absent
-            // IndexOf gives -1, so the start becomes 13 and the result is unrelated text.
-            int cyvovelValue = htmlElementString.IndexOf("cyvovel-value") + 14;
+            // Index just past the attribute name, its '=' and opening quote ("cyvovel-value" is 13 chars). For <span
+            // cyvovel-value="abc" id="x"> this lands on the 'a'. If the attribute is absent
+            // IndexOf gives -1, so the start becomes 14 and the result is unrelated text.
+            int cyvovelValue = htmlElementString.IndexOf("cyvovel-value") + 15;
             // The value ends one character before the next space, which drops its closing quote.
-            // In the example above, endOfValue points at the closing quote's preceding 'c'...
-            // minus one, so the substring keeps the '="' prefix as returned.
+            // In the example above, endOfValue points at the closing quote, so the substring
+            // is abc.
             int endOfValue = htmlElementString.IndexOf(" ", cyvovelValue) - 1; // if "cyvovel-value" appear with other parameters after it
             // IndexOf returned -1 (no space after the attribute), and -1 - 1 = -2 marks that case.
             if (endOfValue == -2) // if "cyvovel-value" is at the end of the DOM
