@@ -161,8 +161,13 @@ namespace PlayerLogic.WebPlayer
             // Highlighted elements carry cyvovelAttribute="highlight", so they are found by that
             // attribute rather than by the instruction's selectors.
             LocatorRunResult locatorRunResult = FinderFor(webAutomationIntegrator).FindByAttribute(webAutomationIntegrator, "cyvovelAttribute", "highlight");
-            // Only the ElementsFound status leads to clearing. Any other status, including a
-            // single ElementFound, leaves the page as it is.
+            // The ElementFound and ElementsFound statuses lead to clearing. Any other status
+            // leaves the page as it is.
+            if (locatorRunResult.Status == FindElementResultStatus.ElementFound)
+            {
+                ClearHighlights(new[] { locatorRunResult.SeleniumElement }.ToList(), webAutomationIntegrator);
+                return;
+            }
             if (locatorRunResult.Status != FindElementResultStatus.ElementsFound)
                 return;
             ClearHighlights(locatorRunResult.SeleniumElements, webAutomationIntegrator);
