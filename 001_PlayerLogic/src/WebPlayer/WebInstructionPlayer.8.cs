@@ -26,6 +26,8 @@ namespace PlayerLogic.WebPlayer
     /// </summary>
     public partial class WebInstructionPlayer
     {
+        private List<string> firstVariableValues;
+
         // Execute CaptureTabTitle instruction
         private WebInstructionPlayerResult ExecuteCaptureTabTitleInstruction(PlayableScriptWebInstruction webInstruction,
             IWebAutomationIntegrator webAutomationIntegrator)
@@ -91,8 +93,9 @@ namespace PlayerLogic.WebPlayer
                         // any rule update, however many rules were followed.
                         firstRuleId = webInstruction.RuleId;
                         firstEmbeddedDocumentsList = webInstruction.EmbeddedDocumentsList;
-                        firstSelectors = webInstruction.Selectors;
+                        firstSelectors = webInstruction.Selectors?.ToList();
                         firstVariables = webInstruction.Variables;
+                        firstVariableValues = webInstruction.Variables?.Select(v => v.Value).ToList();
                     }
 
                     logger.Info(LogCyvovelContext.Play, $"Found next rule: {nextRule.RuleId}, updating instruction");
@@ -158,6 +161,13 @@ namespace PlayerLogic.WebPlayer
                 webInstruction.EmbeddedDocumentsList = firstEmbeddedDocumentsList;
                 webInstruction.Selectors = firstSelectors;
                 webInstruction.Variables = firstVariables;
+                if (firstVariables != null && firstVariableValues != null)
+                {
+                    for (int i = 0; i < firstVariables.Count && i < firstVariableValues.Count; i++)
+                    {
+                        firstVariables[i].Value = firstVariableValues[i];
+                    }
+                }
             }
         }
 
