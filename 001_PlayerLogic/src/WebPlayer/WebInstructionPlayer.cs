@@ -459,10 +459,12 @@ namespace PlayerLogic.WebPlayer
                     aiTableResult.LocatorRunStatuses = new Dictionary<Guid, FindElementResultStatus>();
                 }
 
-                // Concat followed by ToDictionary throws if both results hold the same locator
-                // Guid; the per-key loop in TryAiLocatorHealing overwrites instead.
-                aiTableResult.LocatorRunStatuses = aiTableResult.LocatorRunStatuses.Concat(result.LocatorRunStatuses)
-                    .ToDictionary(k => k.Key, v => v.Value);
+                // Original statuses overwrite AI statuses for the same Guid, as in
+                // TryAiLocatorHealing.
+                foreach (var kv in result.LocatorRunStatuses)
+                {
+                    aiTableResult.LocatorRunStatuses[kv.Key] = kv.Value;
+                }
                 return aiTableResult;
             }
 
