@@ -78,7 +78,7 @@ namespace PlayerLogic.WebPlayer.WebSelectors
             {
                 // A radio input without a value attribute is not treated as a list, since
                 // GetRadioXpath keys the match on @value.
-                if (instructionAttributes.Find(a => a.Name.ToLower() == "value") != null)
+                if (instructionAttributes != null && instructionAttributes.Find(a => a.Name.ToLower() == "value") != null)
                 {
                     typeList = TypeList.RADIO;
                     isRelevant = true;
@@ -212,9 +212,10 @@ namespace PlayerLogic.WebPlayer.WebSelectors
                 instruction.DomElementXpath = xPath.Substring(0, xPath.IndexOf("svg") - 1);
                 //Changing font-awesome tag to image
                 int start = instruction.DomElementXpath.LastIndexOf('/') + 1;
-                // The tag name is taken between the last '/' and the last '['; this assumes the
-                // last step carries an index such as "div[2]".
+                // The tag name is taken between the last '/' and the last '[' of the last step, or
+                // the end of the XPath when that step carries no index.
                 int end = instruction.DomElementXpath.LastIndexOf('[');
+                if (end < start) { end = instruction.DomElementXpath.Length; }
                 if (instruction.DomElementXpath != "") { instruction.DomElementTagName = instruction.DomElementXpath.Substring(start, end - start); }
                 isUseLibery = true;
             }
@@ -232,16 +233,16 @@ namespace PlayerLogic.WebPlayer.WebSelectors
         }
 
         /// <summary>
-        /// Converts the XPath-run selectors whose value is not an XPath expression into CSS selectors.
+        /// Converts the XPath-run selectors whose value is an XPath expression into CSS selectors.
         /// </summary>
         public void ConvertFromXpathToCssSelectors(List<WebSelector> selectors, string selectedValue)
         {
             foreach (var selector in selectors)
             {
-                // Only selectors that are meant to run as XPath but whose value has no XPath
+                // Only selectors that are meant to run as XPath and whose value has an XPath
                 // marker are converted.
                 var isXpath = LooksLikeXPath(selector.Value);
-                if (selector.MustBeRunWith == MustBeRunWith.XPath && !isXpath)
+                if (selector.MustBeRunWith == MustBeRunWith.XPath && isXpath)
                 {
                     ConvertXpathToCssSelector(selector, selectedValue);
                 }
@@ -396,10 +397,10 @@ namespace PlayerLogic.WebPlayer.WebSelectors
             }
             if (!string.IsNullOrEmpty(textPattern))
             {
-                // Brackets and parentheses are escaped so the value can sit inside the regex
-                // below; other regex metacharacters in it are not escaped.
-                nonEditableCssValue = nonEditableCssValue.Replace("[", "\\[").Replace("]", "\\]").Replace("(", "\\(").Replace(")", "\\)");
-                var matche_text = Regex.Match(cssSelector, $"\\[.*{textPattern}.*{nonEditableCssValue}[^\\[]*\\]");
+                // All regex metacharacters in the value are escaped so the value can sit inside
+                // the regex below.
+                var escapedCssValue = Regex.Escape(nonEditableCssValue);
+                var matche_text = Regex.Match(cssSelector, $"\\[.*{textPattern}.*{escapedCssValue}[^\\[]*\\]");
                 if (matche_text.Success && !string.IsNullOrEmpty(nonEditableCssValue))
                 {
                     // The text predicate moves into TextCondition, which is checked as an XPath
