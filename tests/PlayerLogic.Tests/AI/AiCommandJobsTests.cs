@@ -91,6 +91,7 @@ public class AiCommandJobsTests
     [InlineData("Enter \"****\" in the password field", "known", "Enter \"{{CYVOVEL_PASSWORD}}\" in the password field", "known", false)]
     [InlineData("Enter the password", "known", "Enter the password\nUse the exact value '{{CYVOVEL_PASSWORD}}' for the password field.", "known", false)]
     [InlineData("Enter the password", "", "Enter the password", null, true)]
+    [InlineData("Enter the password known", "known", "Enter the password {{CYVOVEL_PASSWORD}}\nUse the exact value '{{CYVOVEL_PASSWORD}}' for the password field.", "known", false)]
     [InlineData("Click \"s3cret\"", "known", "Click \"s3cret\"", null, false)]
     public void APasswordIsMaskedInTheActionSentToTheAi(string action, string knownPassword, string masked, string password, bool needsPassword)
     {

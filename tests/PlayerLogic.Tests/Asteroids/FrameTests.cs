@@ -73,6 +73,13 @@ public class FrameTests
     }
 
     [Fact]
+    public void HitTimeMeetsARockComingStraightAtTheShip()
+    {
+        // A shot at 8 a frame and a rock 80 away closing at 2 a frame meet after 8 frames.
+        Assert.Equal(8, Utility.CalcOptimalHitTime(new GameStatus { shipAX = 1 }, 80, 0, -2, 0), 6);
+    }
+
+    [Fact]
     public void AngleIntervalFollowsTurnsAndNarrowsToTheShipImage()
     {
         var interval = new Utility.Interval(253, 3);

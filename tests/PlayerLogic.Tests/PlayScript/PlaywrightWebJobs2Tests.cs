@@ -76,12 +76,15 @@ public class PlaywrightWebJobs2Tests(PlaywrightSite site)
     [Fact]
     public async Task CookieIsAddedReadIntoAVariableAndDeleted()
     {
-        Assert.Equal(["1 Success", "2 Passed", "3 Passed", "4 OK vanilla", "5 Passed", "6 Blocked Cookie not found"], await site.Play(Navigate(),
+        Assert.Equal(["1 Success", "2 Passed", "3 Passed", "4 OK vanilla", "5 Passed", "6 Blocked Cookie not found", "7 Passed", "8 Blocked Cookie not found"], await site.Play(Navigate(),
             WithoutElement("Cookie", "Name=flavour", "Value=vanilla", "Type=Create"),
             WithoutElement("Cookie", "Name=flavour", "Value=Flavour", "Type=Get"),
             Evaluate("Flavour"),
             WithoutElement("Cookie", "Name=flavour", "Type=Delete"),
-            WithoutElement("Cookie", "Name=flavour", "Type=Verify")));
+            WithoutElement("Cookie", "Name=flavour", "Type=Verify"),
+            WithoutElement("Cookie", "Name=flavour", "Value=vanilla", "Type=Create"),
+            // A step without a name checks no cookie left from the one before.
+            WithoutElement("Cookie", "Type=Verify")));
     }
 
     [Fact]
@@ -191,6 +194,17 @@ public class PlaywrightWebJobs2Tests(PlaywrightSite site)
         });
         Assert.Equal("1 Success|" + printed, string.Join("|", lines));
         Assert.True(await site.Saw(code.Contains("Title") ? "title=Jobs2" : "title=none"));
+    }
+
+    [Fact]
+    public async Task AVariableWithAnApostropheReachesTheNextScriptsWhole()
+    {
+        var step = WithoutElement("PlaywrightCode", "Code=CyvovelVars.Title = \"it's\";");
+        step["CyvovelVariables"] = new JObject { ["Title"] = "none" };
+        Assert.Equal(["1 Success", "2 Success", "3 Passed", "4 Passed"], await site.Play(Navigate(), step,
+            SeleniumWebJobsTests.Script("hit('title=' + (cyvovelVars.Title == \"it's\")); cyvovelVars.Title += \"'\";"),
+            SeleniumWebJobsTests.Script("hit('again=' + (cyvovelVars.Title == \"it's'\"));")));
+        Assert.True(await site.Saw("title=true", "again=true"));
     }
 
     private JObject Navigate() => NavigateTo(site.Serve("/jobs2", Page));

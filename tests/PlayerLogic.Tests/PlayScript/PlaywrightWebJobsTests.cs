@@ -63,6 +63,15 @@ public class PlaywrightWebJobsTests(PlaywrightSite site)
     }
 
     [Fact]
+    public async Task APasswordRecordedAsAsterisksIsTypedFromTheElement()
+    {
+        Assert.Equal(["1 Success", "2 Passed", "3 Passed"], await site.Play(Navigate(),
+            Element("PressKey", "#name", new { DomElementType = "password", DomElementHtml = "<input id=\"name\" cyvovel-value=\"s3cret\" type=\"password\">", Variables = Variables("input=******") }),
+            Element("PressSimpleKey", "#name", new { SendKeys = "Enter" })));
+        Assert.True(await site.Saw("typed=s3cret"));
+    }
+
+    [Fact]
     public async Task HoverDoubleClickAndDragActOnTheirElements()
     {
         Assert.Equal(["1 Success", "2 Passed", "3 Passed", "4 Passed", "5 Passed"], await site.Play(Navigate(),

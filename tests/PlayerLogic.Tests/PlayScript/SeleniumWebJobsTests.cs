@@ -197,7 +197,7 @@ public class SeleniumWebJobsTests(SeleniumSite site)
         return navigate;
     }
 
-    private static JObject Script(string script) =>
+    internal static JObject Script(string script) =>
         new() { ["Kind"] = "Web", ["IsExecuteScript"] = true, ["TimeoutSeconds"] = 5, ["Variables"] = Variables("JSScript=" + script) };
 }
 

@@ -1,5 +1,6 @@
 using System.Xml.XPath;
 using PlayerLogic.WebPlayer;
+using PlayerLogic.WebPlayer.Selenium;
 using PlayerLogic.WebPlayer.WebSelectors;
 using TelraVan.Player.PlayableScript;
 using Xunit;
@@ -52,6 +53,15 @@ public class SelectorRewritingTests
         var literal = XPathLiteral.Of(text);
 
         Assert.Equal(text, new XPathDocument(new StringReader("<r/>")).CreateNavigator().Evaluate("string(" + literal + ")"));
+    }
+
+    [Theory]
+    [InlineData("//a[text()='codes' or text()='Lt']")]
+    [InlineData("//a[normalize-space(text())='codes' or normalize-space(text())='Lt']")]
+    [InlineData("//a[text()=normalize-space('codes') or text()=normalize-space('Lt')]")]
+    public void NormalizingKeepsEachComparisonsOwnText(string xpath)
+    {
+        Assert.Equal("codes|Lt", Select(SeleniumElementFinder.NormalizeTextComparison(xpath)));
     }
 
     [Theory]

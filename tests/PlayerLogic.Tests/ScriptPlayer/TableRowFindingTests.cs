@@ -31,6 +31,15 @@ public class TableRowFindingTests
     }
 
     [Fact]
+    public async Task FindsTheRowWhenTheStepHasNoRule()
+    {
+        var (cells, _, isRecordedRow, _) = await FindCell(FindRowStrategy.ByMatchingValues, "Ann", "unknown-rule");
+
+        Assert.True(isRecordedRow);
+        Assert.Equal("AnnOslo", Assert.IsType<NodeHandle>(Assert.Single(cells)).Node.ParentNode.InnerText);
+    }
+
+    [Fact]
     public async Task ReportsTheMismatchedColumnsWhenNoRowMatches()
     {
         var (cells, mismatches, isRecordedRow, _) = await FindCell(FindRowStrategy.ByMatchingValues, "Cy");
@@ -59,7 +68,7 @@ public class TableRowFindingTests
     /// The recorded row is Name = name (the key cell) and City = Oslo (the selected cell); rows are found by
     /// the selected value, except by row number, which takes the second row.
     /// </summary>
-    private static Task<(List<ITableElementHandle>, Dictionary<string, Dictionary<string, ColumnMismatchInfo>>, bool, bool)> FindCell(FindRowStrategy strategy, string name)
+    private static Task<(List<ITableElementHandle>, Dictionary<string, Dictionary<string, ColumnMismatchInfo>>, bool, bool)> FindCell(FindRowStrategy strategy, string name, string ruleId = "rule")
     {
         var tableData = new TableData
         {
@@ -89,7 +98,7 @@ public class TableRowFindingTests
         document.LoadHtml(Table);
         var table = new NodeHandle(document.DocumentNode.SelectSingleNode("//table"));
 
-        var player = TablePlayerFactory.Create(tableData, new Engine(), null, instruction, rules, "rule");
+        var player = TablePlayerFactory.Create(tableData, new Engine(), null, instruction, rules, ruleId);
         return player.FindCellInTable(new List<ITableElementHandle> { table }, CancellationToken.None);
     }
 
