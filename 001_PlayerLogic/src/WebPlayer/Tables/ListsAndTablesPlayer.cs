@@ -33,7 +33,7 @@ namespace PlayerLogic.WebPlayer.Tables
 
         private RuleObject _ruleObject;
 
-        //TDX-04929 - mismatches in column values
+        // mismatches in column values
         private Dictionary<string, Dictionary<string, ColumnMismatchInfo>>? mismatchColumns;
         private readonly string _ruleId;
 
@@ -727,7 +727,7 @@ namespace PlayerLogic.WebPlayer.Tables
                             // this view. It is replaced by the row's index attribute when one is
                             // configured; a non-numeric attribute is kept as raw text.
                             var rowIndex = (rowCount + 1).ToString();
-                            // Bug fix (TDX-05661): Store the actual row index (from data-row-index, etc.) instead of incremental count
+                            // Store the actual row index (from data-row-index, etc.) instead of incremental count
                             // When mapping back to recorded row, we need the real row index, not the player's incremental position
                             if (_ruleObject?.TableData?.AttrRealIndexInRow != null)
                             {
@@ -1242,7 +1242,7 @@ namespace PlayerLogic.WebPlayer.Tables
         /// <summary>
         /// Gets the row count from the rows tags. For example, if there's an attribute name this
         /// function will count the rows with the name. These rows could be display:none, thus
-        /// the value will start from 1. fix for bug TDX-05451
+        /// the value will start from 1.
         /// </summary>
         /// <returns>count of rows</returns>
         private int GetCountRows()
@@ -1254,7 +1254,7 @@ namespace PlayerLogic.WebPlayer.Tables
                 // parent rows are counted.
                 if (_tableData.AttrCountRowsInTable == null && _ruleObject?.TableData.AttrCountRowsInTable == null)
                 {
-                    // TDX-06174 — In row-grouping mode without a rows count attribute, the "real" row count is the
+                    // In row-grouping mode without a rows count attribute, the "real" row count is the
                     // number of parent rows (i.e., elements matching PlayerRowXpath).
                     if (IsRowGroupingMode(_tableData) && !string.IsNullOrEmpty(_tableData.PlayerRowXpath))
                     {
@@ -1613,7 +1613,6 @@ namespace PlayerLogic.WebPlayer.Tables
 
         /// <summary>
         /// Might be Extended columns are not part of the TR tag.They are resized TH tag but with TR parent
-        /// Handle bug TDX-04751
         /// </summary>
         /// <param name="trParent"></param>
         /// <param name="cells"></param>
@@ -2137,7 +2136,7 @@ namespace PlayerLogic.WebPlayer.Tables
             CellComponentType[] typesOfCells = { CellComponentType.checkGrid, CellComponentType.button };
             int indexCell = -1;
             CellData withSameHearderCellData = playbackCellData.FirstOrDefault(x => x.ComponentType == playCell.ComponentType);
-            //for NetSuite issue TDX-01781
+            //for NetSuite tables
             if (string.IsNullOrEmpty(playCell.Header) && typesOfCells.Contains(playCell.ComponentType) && withSameHearderCellData != null)
             {
                 indexCell = playbackCellData.IndexOf(withSameHearderCellData);
