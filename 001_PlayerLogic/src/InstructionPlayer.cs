@@ -33,8 +33,7 @@ public class InstructionPlayer : IInstructionPlayer
     {
         // Play always skips pre-execute work and uses a default configuration.
         var instructionPlayerResult = await Execute(instruction, new InstructionConfiguration(), token, skipPreExecuteWork: true);
-        var result = new InstructionRunCompletedResult(instructionPlayerResult, CreateActualValuesMap(instruction));
-        return result;
+        return new InstructionRunCompletedResult(instructionPlayerResult, CreateActualValuesMap(instruction));
     }
 
     public async Task<InstructionExecutePluginResult> Execute(PlayableScriptBaseInstruction instruction, InstructionConfiguration instructionConfiguration, CancellationToken token, bool skipPreExecuteWork = false, List<ParameterDetails>? parameters = null)

@@ -101,8 +101,7 @@ namespace PlayerLogic.WebPlayer
             {
                 var integrator = await webAutomationIntegratorsRepository.GetChromeOrEdgeIntegrator();
                 var domData = await integrator.GetScreenshot(token);
-                var executeCode = await GetExecuteCodeImprovedPromptByAI(query, domData, token);
-                return executeCode;
+                return await GetExecuteCodeImprovedPromptByAI(query, domData, token);
             }
             // Without full access the query is returned unchanged, so callers always get a usable
             // prompt.

@@ -436,8 +436,7 @@ namespace PlayerLogic.WebPlayer
                 endOfValue = htmlElementString.IndexOf(">", cyvovelValue) - 1; // e.g. <span cyvovel-value="placeholder"></span>
             }
             // Length is end minus start, so the character at endOfValue itself is excluded.
-            string x = htmlElementString.Substring(cyvovelValue, endOfValue - cyvovelValue);
-            return x;
+            return htmlElementString.Substring(cyvovelValue, endOfValue - cyvovelValue);
         }
 
 

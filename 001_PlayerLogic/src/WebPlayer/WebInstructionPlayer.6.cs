@@ -376,8 +376,7 @@ public partial class WebInstructionPlayer
                 $"Failed to execute Selenium code: {errorMessage}", ErrorCodes.ValueRequired);
         }
 
-        var res = new WebInstructionPlayerResult(InstructionRunStatus.Success) { CyvovelVariables = vars };
-        return res;
+        return new WebInstructionPlayerResult(InstructionRunStatus.Success) { CyvovelVariables = vars };
     }
 
     private async Task<WebInstructionPlayerResult> ExecutePlaywrightCode(PlayableScriptWebInstruction webInstruction,
@@ -398,8 +397,7 @@ public partial class WebInstructionPlayer
                 $"Failed to execute Playwright code: {errorMessage}", ErrorCodes.PlaywrightCodeFailed);
         }
 
-        var res = new WebInstructionPlayerResult(InstructionRunStatus.Success) { CyvovelVariables = vars };
-        return res;
+        return new WebInstructionPlayerResult(InstructionRunStatus.Success) { CyvovelVariables = vars };
     }
 
     private async Task<WebInstructionPlayerResult> ExecuteTakeScreenshot(PlayableScriptWebInstruction webInstruction,

@@ -33,8 +33,7 @@ namespace PlayerLogic.WebPlayer
             ,System.Collections.Generic.List<ParameterDetails> parameters = null
             )
         {
-            var result = await webInstructionPlayer.PlayInstruction(webInstruction, instructionConfiguration, token, parameters);
-            return result;
+            return await webInstructionPlayer.PlayInstruction(webInstruction, instructionConfiguration, token, parameters);
         }
 
         public async Task<HighlightElementByLocatorRunResult> HighlightElementsByLocator(PlayableScriptWebInstruction webInstruction, WebSelector selector, CancellationToken token)
@@ -58,8 +57,7 @@ namespace PlayerLogic.WebPlayer
         /// </summary>
         public async Task<HighlightElementByLocatorRunResult> HighlightElementsByLocators(PlayableScriptWebInstruction webInstruction, CancellationToken token)
         {
-            var result = await webInstructionPlayer.HighlightElementsByLocators(webInstruction, token);
-            return result;
+            return await webInstructionPlayer.HighlightElementsByLocators(webInstruction, token);
         }
 
         public async Task ClearHighlights(PlayableScriptWebInstruction webInstruction, CancellationToken token)
@@ -69,8 +67,7 @@ namespace PlayerLogic.WebPlayer
 
         public async Task<ElementLocationData> CaptureElementLocation(PlayableScriptWebInstruction webInstruction, CancellationToken token)
         {
-            var result = await webInstructionPlayer.CaptureElementLocation(webInstruction, token);
-            return result;
+            return await webInstructionPlayer.CaptureElementLocation(webInstruction, token);
         }
 
         public void Stop(bool isImmidiate = false)

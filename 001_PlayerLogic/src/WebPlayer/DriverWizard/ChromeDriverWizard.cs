@@ -59,8 +59,7 @@ public class ChromeDriverWizard : IChromeDriverWizard
 
         // Retries the whole sequence, presumably with the version the fallback wrote into
         // driverSetup; the recursion depends on that version eventually reaching below 73.
-        var retryResult = await Install(driverSetup, token);
-        return retryResult;
+        return await Install(driverSetup, token);
     }
 
     public string GetDriverZipFileName()

@@ -45,8 +45,7 @@ public class EdgeDriverWizard : IEdgeDriverWizard
         if (backToPrevious) return backToPrevious;
 
         // Recursion relies on the fallback changing driverSetup, as in the Chrome wizard.
-        var retryResult = await Install(driverSetup, token);
-        return retryResult;
+        return await Install(driverSetup, token);
     }
 
     public string GetDriverZipFileName()

@@ -2898,8 +2898,7 @@ public sealed partial class PlaywrightWebAutomationIntegrator : IWebAutomationIn
         }
 
         var match = new TabMatch(webInstruction.NavigationUrl, RecordedTabTitle(webInstruction));
-        var switched = await _engine.SwitchToRecordedTabAsync(webInstruction.RecordingTabId, match);
-        return switched;
+        return await _engine.SwitchToRecordedTabAsync(webInstruction.RecordingTabId, match);
     }
 
     /// <summary>The recorded `tabTitle` variable's value, if any.</summary>

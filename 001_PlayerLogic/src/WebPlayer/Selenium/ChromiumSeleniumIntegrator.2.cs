@@ -221,8 +221,7 @@ public abstract partial class ChromiumSeleniumIntegrator
 
     public int GetOriginalRecordTabId(int currentTabId)
     {
-        var originalTabId = this.seleniumTabsManager.GetOriginalRecordingTabId(currentTabId);
-        return originalTabId;
+        return this.seleniumTabsManager.GetOriginalRecordingTabId(currentTabId);
     }
 
     public async Task SetCurrentRecordTabId(int chromeTabId, bool useCurrentWindowHandle = false, CancellationToken? token = null)
@@ -718,8 +717,7 @@ public abstract partial class ChromiumSeleniumIntegrator
         // The window's owning process id is looked up, and the process with that id is returned,
         // or null when none is running.
         GetWindowThreadProcessId(id, out processId);
-        var process = Process.GetProcesses().FirstOrDefault(x => x.Id == processId);
-        return process;
+        return Process.GetProcesses().FirstOrDefault(x => x.Id == processId);
     }
 
     public void SwitchToDefaultContent()

@@ -259,8 +259,7 @@ namespace PlayerLogic.WebPlayer.Selenium
                     // The script's returned object arrives as a dictionary that holds two nested
                     // maps under the caller's key names: element attributes, and every computed
                     // CSS property.
-                    Dictionary<string, object> result = (Dictionary<string, object>)JsExecuter.ExecuteScript(script, new object[] { seleniumElementWrapper.SeleniumElement });
-                    return result;
+                    return (Dictionary<string, object>)JsExecuter.ExecuteScript(script, new object[] { seleniumElementWrapper.SeleniumElement });
                 }
             }
             catch (Exception ex)

@@ -387,8 +387,7 @@ namespace PlayerLogic.WebPlayer.Selenium
                     // profiles are not compared against it.
                     if (version is not null)
                     {
-                        var v = version.ToString();
-                        return v;
+                        return version.ToString();
                     }
                 }
             }

@@ -261,8 +261,7 @@ public class SeleniumTabsManager
 
     public bool ChromeTabIdExistsForSeleniumTabId(string seleniumId)
     {
-        bool result = _tabsRecordingChromeIdToSeleniumId.ContainsValue(seleniumId);
-        return result;
+        return _tabsRecordingChromeIdToSeleniumId.ContainsValue(seleniumId);
     }
 
     public async Task AddOrChangeTabsSeleniumId(int chromeId, string seleniumId, CancellationToken? token)

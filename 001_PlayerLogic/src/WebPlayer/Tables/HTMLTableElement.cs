@@ -70,8 +70,7 @@ namespace PlayerLogic.WebPlayer.Tables
         /// </summary>
         public bool HasAttribute(string attributeName)
         {
-            var result = _htmlElement.Attributes.Contains(attributeName);
-            return result;
+            return _htmlElement.Attributes.Contains(attributeName);
         }
 
         /// <summary>

@@ -197,8 +197,7 @@ public partial class BrowserScriptTool
         try
         {
             var locator = aex.Page.Locator(command.Arguments[0]);
-            var count = await locator.CountAsync();
-            return count;
+            return await locator.CountAsync();
         }
         catch (Exception ex)
         {

@@ -291,8 +291,7 @@ namespace PlayerLogic.WebPlayer.ConvertVideoSmartReport.Utils
                 int keepCount = Math.Max(0, _cachedSteps.Count - stepsToUndo);
                 _cachedSteps.RemoveRange(keepCount, _cachedSteps.Count - keepCount);
 
-                var replayResult = await ReplayCachedStepsOnFreshPageAsync(token);
-                return replayResult;
+                return await ReplayCachedStepsOnFreshPageAsync(token);
             }
             catch (Exception ex)
             {
