@@ -41,7 +41,7 @@ namespace PlayerLogic
 				relY = Utility.normalizeY(relY);
 
 				// Shot flight time at 8 units per frame, plus 2 frames.
-				radiusship = (int)((Math.Sqrt((double)relX * (double)relX + (double)relY * (double)relY) - game.asteroids[i].Radius) / 8 + 2 + 0.5);       // 2 frames verzögerung durch aufnehmen des knopfdrucks, vefrehung des schuffs
+				radiusship = (int)((Math.Sqrt((double)relX * (double)relX + (double)relY * (double)relY) - game.asteroids[i].Radius) / GameStatus.BULLETSPEED + 2 + 0.5);       // 2 frames verzögerung durch aufnehmen des knopfdrucks, vefrehung des schuffs
 				// Only targets reachable within 72 frames are considered.
 				if (radiusship < 72) {      // nur wenn innerhalb entfernungsvektor
 					// testen ob vorhandene sicht reicht

@@ -294,8 +294,8 @@ public class GameStatus
                 else
                 {
                     // New Ship-Bullet: Direction = Direction/Speed of Ship
-                    bullets[i].DX = shipAX * 8.0 + shipDX;
-                    bullets[i].DY = shipAY * 8.0 + shipDY;
+                    bullets[i].DX = shipAX * BULLETSPEED + shipDX;
+                    bullets[i].DY = shipAY * BULLETSPEED + shipDY;
                     bullets[i].HasDirection = true;
                 }
             }
@@ -393,7 +393,7 @@ public class GameStatus
         // shipEX/shipEY and to move 8 units per frame, checked over 70 frames. Asteroids already
         // marked IsHit are skipped so no second shot is spent on them.
         double x0 = shipX + shipEX * 3.5, y0 = shipY + shipEY * 3.5;
-        double bdx = shipEX * 8.0, bdy = shipEY * 8.0;
+        double bdx = shipEX * BULLETSPEED, bdy = shipEY * BULLETSPEED;
         int best = int.MaxValue;
         for (int a = 0; a < numAsteroids; a++)
         {
@@ -426,7 +426,7 @@ public class GameStatus
     public bool WillHitSomething()
     {
         double x0 = shipX + shipEX * 3.5, y0 = shipY + shipEY * 3.5;
-        double bdx = shipEX * 8.0, bdy = shipEY * 8.0;
+        double bdx = shipEX * BULLETSPEED, bdy = shipEY * BULLETSPEED;
         for (int a = 0; a < numAsteroids; a++)
         {
             if (!asteroids[a].IsHit)
@@ -452,7 +452,7 @@ public class GameStatus
         if (hasSaucer)
         {
             double x0 = shipX + shipEX * 3.5, y0 = shipY + shipEY * 3.5;
-            double bdx = shipEX * 8.0, bdy = shipEY * 8.0;
+            double bdx = shipEX * BULLETSPEED, bdy = shipEY * BULLETSPEED;
             int frames = CheckForHitIterative(x0, y0, bdx, bdy, 70, saucer);
             return frames >= 0;
         }

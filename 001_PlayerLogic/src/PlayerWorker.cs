@@ -140,8 +140,8 @@ namespace PlayerLogic
 			byte[] keyMessage = new byte[8];
 			// Key message layout: six bytes of prefix, the key byte at 6 and a ping counter at 7.
 			new ASCIIEncoding().GetBytes("ctmame").CopyTo(keyMessage, 0);
-			keyMessage[6] = 64;
-			keyMessage[7] = 0;
+			keyMessage[KEYIDX] = 64;
+			keyMessage[PINGIDX] = 0;
 			byte send = 0, last = 0, idx = 0;
 			int sendCounter = 0;
 			while (!stop)
@@ -162,29 +162,29 @@ namespace PlayerLogic
 					continue;
 				}
 				sendCounter++;
-				keyMessage[7]++;
+				keyMessage[PINGIDX]++;
 				socket.SendTo(keyMessage, 8, SocketFlags.None, serverEndpoint);
 				// send is the key byte just sent and last the one before; the frame received next
 				// reflects last, not send.
 				last = send;
-				send = keyMessage[6];
+				send = keyMessage[KEYIDX];
 				// Bit 64 stays set in every key message; strategy and phase keys are OR-ed onto it
 				// for the next send.
-				keyMessage[6] = 64;
+				keyMessage[KEYIDX] = 64;
 				feedback.UpdateView(gameState);
 				StateControl();
 				// Toggles every 60 sends: START is held for 60 messages then released, so the game
 				// sees a fresh press.
 				if(currentState==State.SELECT && sendCounter/60%2==0)
-					keyMessage[6] |= KEY_START;
+					keyMessage[KEYIDX] |= KEY_START;
 				else if((currentState!=State.RUNNING && currentState!=State.PREGAME) && sendCounter/60%2==0)
-					keyMessage[6] |= KEY_HYPERSPACE;
+					keyMessage[KEYIDX] |= KEY_HYPERSPACE;
 				if(ReceiveFrame(frame))
 				{
 					int frameFactor;
 					// Each reply carries its own frame counter at 1024 and the echoed ping byte at
 					// 1025; a mismatch means frames were dropped or delayed.
-					if(frame[1024+0]!=unchecked(++idx) || frame[1024+1]!=keyMessage[7])
+					if(frame[1024+0]!=unchecked(++idx) || frame[1024+1]!=keyMessage[PINGIDX])
 					{
 						// After a gap the key history no longer matches the shown frame, so turn
 						// tracking below ignores the last two presses.
@@ -232,7 +232,7 @@ namespace PlayerLogic
 						gameState.shipEY = (float)Math.Sin(angle);
 					}
 					if(behaviour!=null && currentState==State.RUNNING)
-						keyMessage[6] |= behaviour.AnalyzeFrame(gameState, frameFactor, feedback);
+						keyMessage[KEYIDX] |= behaviour.AnalyzeFrame(gameState, frameFactor, feedback);
 				}
 				inFrame = false;
 			}

@@ -140,7 +140,7 @@ namespace PlayerLogic
 			hitPointY = targetY + (int)(targetSpeedY * hitTime);
 
 			double t = Utility.Distance(targetX, targetY, hitPointX, hitPointY) / Utility.Length(targetSpeedX, targetSpeedY);
-			double f = Utility.Length(hitPointX, hitPointY) / 8;
+			double f = Utility.Length(hitPointX, hitPointY) / GameStatus.BULLETSPEED;
 			frames = (int)(t - f + 0.5);
 		}
 
@@ -163,7 +163,7 @@ namespace PlayerLogic
 			// units per frame plus latenz. A resting target at (80, 0) with latenz 0 gives deltaT
 			// = 10.
 			for (iter = 0; iter < 5; iter++) {
-				deltaT = Math.Sqrt(hitX * hitX + hitY * hitY) / 8 + game.latenz;
+				deltaT = Math.Sqrt(hitX * hitX + hitY * hitY) / GameStatus.BULLETSPEED + game.latenz;
 				hitX = targetX + targetSpeedX * deltaT;
 				hitY = targetY + targetSpeedY * deltaT;
 			}
@@ -179,8 +179,8 @@ namespace PlayerLogic
 			double vx = dx;
 			double y = py;
 			double vy = dy;
-			double c1 = game.shipAX * 8 + game.shipDX;
-			double c2 = game.shipAY * 8 + game.shipDY;
+			double c1 = game.shipAX * GameStatus.BULLETSPEED + game.shipDX;
+			double c2 = game.shipAY * GameStatus.BULLETSPEED + game.shipDY;
 			//          x^2 + vx^2*t^2 - c^2*t^2 + 2(x*VX + y*VY)*t + y^2 + VY^2 * t^2 = 0
 			// = (2(x*VX + y*VY))^2 - 4(VX^2 + VY^2 - C1^2 - C2^2)(x^2+y^2)
 			// = -2x*VX - 2y*VY -/+ sqrt((2(x*VX + y*VY))^2 - 4(VX^2 + VY^2 - C1^2 - C2^2)(x^2+y^2)) / 2(VX^2 + VY^2 - C1^2 - C2^2)
@@ -213,7 +213,7 @@ namespace PlayerLogic
 				frame++;
 			}
 
-			double l = Utility.Length(tx, ty) / 8 + 0.5;
+			double l = Utility.Length(tx, ty) / GameStatus.BULLETSPEED + 0.5;
 			int shipFrames = (int)l;
 
 			// Only fires if the path passes within 8 units and the target arrives later than the
