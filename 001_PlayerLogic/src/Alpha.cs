@@ -32,7 +32,7 @@ namespace PlayerLogic
 				relX = Utility.normalizeX(game.asteroids[i].X - game.shipX);
 				relY = Utility.normalizeY(game.asteroids[i].Y - game.shipY);
 				// Distance to the asteroid's edge, used below for the hyperspace check.
-				radiusship = (int)(Math.Sqrt((double)relX * (double)relX + (double)relY * (double)relY) +0.5 - game.asteroids[i].Radius);
+				radiusship = (int)(Math.Sqrt(relX * (double)relX + relY * (double)relY) +0.5 - game.asteroids[i].Radius);
 				if (radiusship < minfinal) minfinal = radiusship;		// distanz speichern
 				// feuern
 				Utility.InterceptCorrection2(game, relX, relY, game.asteroids[i].DX, game.asteroids[i].DY, out relX, out relY, out angleToFireZ);
@@ -41,7 +41,7 @@ namespace PlayerLogic
 				relY = Utility.normalizeY(relY);
 
 				// Shot flight time at 8 units per frame, plus 2 frames.
-				radiusship = (int)((Math.Sqrt((double)relX * (double)relX + (double)relY * (double)relY) - game.asteroids[i].Radius) / GameStatus.BULLETSPEED + 2 + 0.5);       // 2 frames verzögerung durch aufnehmen des knopfdrucks, vefrehung des schuffs
+				radiusship = (int)((Math.Sqrt(relX * (double)relX + relY * (double)relY) - game.asteroids[i].Radius) / GameStatus.BULLETSPEED + 2 + 0.5);       // 2 frames verzögerung durch aufnehmen des knopfdrucks, vefrehung des schuffs
 				// Only targets reachable within 72 frames are considered.
 				if (radiusship < 72) {      // nur wenn innerhalb entfernungsvektor
 					// testen ob vorhandene sicht reicht
@@ -92,7 +92,7 @@ namespace PlayerLogic
 			if (game.hasSaucer && !game.saucer.IsHit) {
 				angleToFireX = Utility.normalizeX(game.saucer.X - game.shipX);
 				angleToFireY = Utility.normalizeY(game.saucer.Y - game.shipY);
-				temp = (int)(Math.Sqrt((double)angleToFireX * (double)angleToFireX + (double)angleToFireY * (double)angleToFireY) + 0.5);
+				temp = (int)(Math.Sqrt(angleToFireX * (double)angleToFireX + angleToFireY * (double)angleToFireY) + 0.5);
 				temp -= (int)(game.saucer.Radius);
 				if (temp < minfinal) minfinal = temp;
 					angleToFireX = Utility.normalizeX(game.saucer.X - game.shipX);

@@ -385,7 +385,7 @@ namespace PlayerLogic
 			// this frame.
 			game.Clear();
 			for (int i = 0; i < 512; i++)
-				line[i] = (ushort)((int)frame [2 * i] | (((int)frame [2 * i + 1]) << 8));
+				line[i] = (ushort)(frame[2 * i] | (frame[2 * i + 1] << 8));
 			// Frames whose first instruction is not one of these two jump words are ignored
 			// entirely.
 			if (line [0] != 0xE001 && line [0] != 0xE201)

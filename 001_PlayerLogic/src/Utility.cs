@@ -307,8 +307,8 @@ namespace PlayerLogic
 			public void Shift(int d)
 			{
 				// Byte addition wraps modulo 256, so negative d turns the range the other way.
-				left += (byte)((int) d & 0xff);
-				right += (byte)((int) d & 0xff);
+				left += (byte)(d & 0xff);
+				right += (byte)(d & 0xff);
 			}
 
 			public void Intersect(Interval other)

@@ -67,7 +67,7 @@ namespace PlayerLogic.WebPlayer
             {
                 return true;
             }
-            var playableScriptWebInstruction = instruction as PlayableScriptWebInstruction;
+            var playableScriptWebInstruction = instruction;
             return playableScriptWebInstruction.SubType != PlayableScriptInstructionSubType.WEB_EXECUTE_JAVASCRIPT;
         }
 
