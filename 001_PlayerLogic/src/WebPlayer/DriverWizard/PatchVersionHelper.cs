@@ -33,7 +33,6 @@ public class PatchVersionHelper : IPatchVersionHelper
             // Write throws.
             using var fs = File.Create(driverSetup.CurrentVersionFilePath);
             fs.Write(Encoding.ASCII.GetBytes(currentVersion));
-            fs.Close();
         }
         catch (Exception e)
         {
