@@ -88,6 +88,8 @@ public class AiCommandJobsTests
     [Theory]
     [InlineData("Type \"s3cret\" in the password field", null, "Type \"{{CYVOVEL_PASSWORD}}\" in the password field", "s3cret", false)]
     [InlineData("Enter password: 's3cret'", null, "Enter password: '{{CYVOVEL_PASSWORD}}'", "s3cret", false)]
+    [InlineData("Type in the password field \"s3cret\"", null, "Type in the password field \"{{CYVOVEL_PASSWORD}}\"", "s3cret", false)]
+    [InlineData("Type \"it's\" in the password field", null, "Type \"{{CYVOVEL_PASSWORD}}\" in the password field", "it's", false)]
     [InlineData("Enter \"****\" in the password field", "known", "Enter \"{{CYVOVEL_PASSWORD}}\" in the password field", "known", false)]
     [InlineData("Enter the password", "known", "Enter the password\nUse the exact value '{{CYVOVEL_PASSWORD}}' for the password field.", "known", false)]
     [InlineData("Enter the password", "", "Enter the password", null, true)]

@@ -96,17 +96,18 @@ namespace PlayerLogic.WebPlayer.ConvertVideoSmartReport.Utils
             @"\bpassword\b",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-        // 'Enter "X" in the password field'.
+        // 'Enter "X" in the password field'. The closing quote must be the same character as the
+        // opening one, so a password may hold the other kind of quote.
         private static readonly Regex ValueBeforeFieldRegex = new Regex(
-            @"(?<q>['""])(?<v>[^'""\r\n]*)\k<q>\s+(?:in|into|to|on|for)\s+(?:the\s+)?['""]?(?:(?!(?:and|then)\b)[\w-]+\s+){0,2}?password\b",
+            @"(?<q>['""])(?<v>(?:(?!\k<q>)[^\r\n])*)\k<q>\s+(?:in|into|to|on|for)\s+(?:the\s+)?['""]?(?:(?!(?:and|then)\b)[\w-]+\s+){0,2}?password\b",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
         /// The lookahead stops a quoted field name such as 'password"' from being read as the start
-        /// of the value.
+        /// of the value. The word "field" may follow, as in 'Type in the password field "X"'.
         /// </summary>
         private static readonly Regex ValueAfterFieldRegex = new Regex(
-            @"\bpassword\b(?!['""])\s*(?:is|=|:|of|as|with|to)?\s*(?<q>['""])(?<v>[^'""\r\n]*)\k<q>",
+            @"\bpassword\b(?!['""])(?:\s+field)?\s*(?:is|=|:|of|as|with|to)?\s*(?<q>['""])(?<v>(?:(?!\k<q>)[^\r\n])*)\k<q>",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         // A quoted value that is not a password: nothing in it, an all-asterisk mask, or the word itself.
