@@ -236,10 +236,13 @@ public partial class WebInstructionPlayer
                 var navigationResult = await HandleWebNavigation(
                     webInstruction, webAutomationIntegrator, instructionConfiguration, token);
 
-                // The navigation's own status is overwritten, so even a failed navigation comes
-                // back as Warning.
-                navigationResult.Status = InstructionRunStatus.Warning;
-                navigationResult.ErrorCode = ErrorCodes.AiActionNeeded;
+                // A navigation that succeeded comes back as Warning; a failed one keeps its own
+                // status and error.
+                if (navigationResult.Status == InstructionRunStatus.Success)
+                {
+                    navigationResult.Status = InstructionRunStatus.Warning;
+                    navigationResult.ErrorCode = ErrorCodes.AiActionNeeded;
+                }
                 navigationResult.ImproveText = aiImprovedText;
                 navigationResult.AiRawResponse = responseFromAi;
                 return navigationResult;
