@@ -339,15 +339,14 @@ public partial class WebInstructionPlayer
     private async Task<WebInstructionPlayerResult> ExecuteCloseTab(PlayableScriptWebInstruction webInstruction,
         IWebAutomationIntegrator webAutomationIntegrator)
     {
-        // The tab list is read before switching, so its IsActive flags describe the tab that was
-        // active before the close.
-        var browserTabs = webAutomationIntegrator.GetTabs();
         var found = await webAutomationIntegrator.SwitchToTab(webInstruction);
+        // The tab list is read after switching, so its IsActive flag marks the tab that is closed.
+        var browserTabs = webAutomationIntegrator.GetTabs();
         if (found)
         {
             webAutomationIntegrator.CloseCurrentTab();
-            // Drops the tab that was active before the switch, then focuses the first remaining
-            // one so the driver is not left on a closed handle.
+            // Drops the closed tab, then focuses the first remaining one so the driver is not left
+            // on a closed handle.
             browserTabs = browserTabs.Where(t => !t.IsActive);
             if (browserTabs.Any())
                 webAutomationIntegrator.SwitchToTab(browserTabs.First().Id);

@@ -86,6 +86,15 @@ public class SeleniumWebJobsTests(SeleniumSite site)
         Assert.True(await site.Saw("/second", "framed", "shadowed", "go"));
     }
 
+    /// <summary>Closing a tab that is not the active one leaves the driver on the tab that was active.</summary>
+    [Fact]
+    public async Task ClosingAnotherTabByTitleKeepsTheActiveTab()
+    {
+        Assert.Equal(["1 Success", "2 Passed", "3 Passed", "4 Success", "5 Passed"], await site.Play("Chrome", Navigate(),
+            Element("MouseAction", "#open"), Element("MouseAction", "#open"), CloseTabByTitle("Second"), Element("MouseAction", "#go")));
+        Assert.True(await site.Saw("go"));
+    }
+
     [Fact]
     public async Task TableCellByKeyColumnScreenshotsAndHighlightByLocator()
     {
