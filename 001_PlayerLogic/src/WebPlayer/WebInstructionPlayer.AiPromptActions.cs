@@ -276,9 +276,12 @@ public partial class WebInstructionPlayer
                     // in this case we wants to click on the element and take new screenshot, then try to get another xapth from the ai
                     var xpath = xpathFromAi.Substring(21).Trim();
                     elements = FinderFor(webAutomationIntegrator).FindByXPath(xpath, webAutomationIntegrator);
-                    // This assumes the first XPath matched at least one element; an empty list
-                    // throws here.
-                    webAutomationIntegrator.ClickElement(elements[0]);
+                    // When the first XPath matches nothing there is nothing to click, and the AI is
+                    // asked again on the page as it is.
+                    if (elements.Count > 0)
+                    {
+                        webAutomationIntegrator.ClickElement(elements[0]);
+                    }
                     // A new screenshot is taken after the click so the second AI request sees the
                     // changed page. It is always taken, whatever ShouldTakeScreenshots says.
                     screenshot = await TakeScreenshot(webInstruction, webAutomationIntegrator, CancellationToken.None,
