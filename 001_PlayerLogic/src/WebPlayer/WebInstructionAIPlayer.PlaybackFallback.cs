@@ -236,14 +236,14 @@ namespace PlayerLogic.WebPlayer
                                     webInstruction.DisplayText.ToLower().StartsWith("enter")) ||
                                     AIPromptOrInstructionFallback == "AIPrompt" && webInstruction.DisplayText.ToLower().StartsWith("enter"))
                                 {
-                                    actionType = "Enter Value";
+                                    actionType = $"Enter value: {webInstruction.DomElementText}";
                                 }
                                 else if (webInstruction.ActionType == PlayableScriptWebActionType.GO_TO_URL ||
                                     webInstruction.ActionType == PlayableScriptWebActionType.KEY_HIT ||
                                     webInstruction.ActionType == PlayableScriptWebActionType.HIT_ENTER ||
                                     webInstruction.DisplayText.ToLower().StartsWith("press"))
                                 {
-                                    actionType = "Hit Key";
+                                    actionType = $"Hit Key: {webInstruction.SendKeys}";
                                 }
                                 else if (webInstruction.ActionType == PlayableScriptWebActionType.SELECT_DROPDOWN ||
                                     webInstruction.DisplayText.ToLower().StartsWith("select"))

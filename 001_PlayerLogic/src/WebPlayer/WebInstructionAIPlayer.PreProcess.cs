@@ -268,11 +268,11 @@ public partial class WebInstructionAIPlayer : InstructionAIPlayer
                 }
                 else if (webInstruction.ActionType == PlayableScriptWebActionType.EnterValue && webInstruction.DisplayText.ToLower().StartsWith("enter") || AIPromptOrInstructionFallback == "AIPrompt" && webInstruction.DisplayText.ToLower().StartsWith("enter"))
                 {
-                    actionType = "Enter Value";
+                    actionType = $"Enter value: {webInstruction.DomElementText}";
                 }
                 else if (webInstruction.ActionType == PlayableScriptWebActionType.KeyHitByChar || webInstruction.ActionType == PlayableScriptWebActionType.KeyHitByCharCodes || webInstruction.ActionType == PlayableScriptWebActionType.KeyHit || webInstruction.DisplayText.ToLower().StartsWith("press"))
                 {
-                    actionType = "Hit Key";
+                    actionType = $"Hit Key: {webInstruction.SendKeys}";
                 }
                 else if (webInstruction.ActionType == PlayableScriptWebActionType.SelectCombo || webInstruction.DisplayText.ToLower().StartsWith("select"))
                 {

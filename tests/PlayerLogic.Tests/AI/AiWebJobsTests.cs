@@ -103,6 +103,20 @@ public class AiWebJobsTests(AiWebSite site)
         Assert.Equal(xpath != null, await site.Saw("track", xpath != null));
     }
 
+    /// <summary>A key press whose element is gone, with no action named by the AI, presses the recorded key.</summary>
+    [Fact]
+    public async Task SelfHealingPressesTheRecordedKeyWhenTheAiNamesNoAction()
+    {
+        await site.Open("/keys", "<!DOCTYPE html><html><head><script>function hit(what) { fetch('/hit?' + what); }</script></head><body onkeydown=\"hit('key=' + event.key)\">Keys</body></html>");
+        await PlayWithFullAiAccess(new PlayableScriptWebInstruction
+        {
+            ActionType = PlayableScriptWebActionType.KeyHit, SendKeys = "Enter", DisplayText = "Press Enter", UseAiPlaybackSelfHealing = true, TimeoutSeconds = 2,
+            DomElementHtml = "<input id=\"old\">", Variables = [new PlayableScriptVariable { Name = "fieldName", Value = "Keys" }],
+            Selectors = [new(SelectorType.Css, MustBeRunWith.CSS) { Value = "#old" }]
+        });
+        Assert.True(await site.Saw("key=Enter", true));
+    }
+
     /// <summary>The recorded row's status changed since, so no row matches it; the AI names the cell of the order's row.</summary>
     [Fact]
     public async Task SelfHealingClicksTheTableCellOfTheRowThatNoLongerMatches()
