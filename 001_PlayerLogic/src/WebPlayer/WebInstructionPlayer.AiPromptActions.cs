@@ -330,12 +330,11 @@ public partial class WebInstructionPlayer
         if (healedWebSelectorInfo != null)
         {
             // A selector already marked Deleted passes its text on as the failure reason, unless
-            // execution set a reason already; otherwise CreatedDuring records which path produced
-            // it.
-            if (healedWebSelectorInfo.PlayStatus == PlayStatusType.Deleted &&
-                stepResult.FailureReasonAi == null)
+            // execution set a reason already, and stays Deleted; otherwise CreatedDuring records
+            // which path produced it.
+            if (healedWebSelectorInfo.PlayStatus == PlayStatusType.Deleted)
             {
-                stepResult.FailureReasonAi = healedWebSelectorInfo.Selector ?? "";
+                stepResult.FailureReasonAi ??= healedWebSelectorInfo.Selector ?? "";
             }
             else
             {
