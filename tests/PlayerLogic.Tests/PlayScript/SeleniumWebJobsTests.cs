@@ -140,6 +140,14 @@ public class SeleniumWebJobsTests(SeleniumSite site)
         Assert.True(await site.Saw("go", "typed=hello", "selected=g", "shadowed", "go"));
     }
 
+    /// <summary>A run cancelled while the Edge browser starts stops as cancelled, as on the Chrome path, and not as a browser error.</summary>
+    [Fact]
+    public async Task ACancelWhileTheEdgeBrowserStartsIsACancel()
+    {
+        await site.Play("CDPEdge", [Navigate()], services => Assert.ThrowsAsync<OperationCanceledException>(() =>
+            services.GetRequiredService<IWebAutomationIntegratorsRepository>().GetChromeOrEdgeIntegrator(false, new CancellationToken(true))));
+    }
+
     /// <summary>A step runs in the tab it was recorded in: a recording tab id stands for the driver's window of that tab.</summary>
     [Fact]
     public async Task EachStepRunsInTheTabItsRecordingTabIdNames()

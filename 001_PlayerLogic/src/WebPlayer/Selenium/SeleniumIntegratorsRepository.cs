@@ -658,6 +658,11 @@ namespace PlayerLogic.WebPlayer.Selenium
                 Logger.Info("DriverVersionMismatchException for Edge");
                 throw;
             }
+            catch (OperationCanceledException)
+            {
+                Logger.Info(LogCyvovelContext.Player, "OperationCanceledException for Edge");
+                throw;
+            }
             catch (Exception ex)
             {
                 Logger.Error(ex, LogCyvovelContext.Player, "Error init driver");
