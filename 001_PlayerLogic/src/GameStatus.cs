@@ -339,10 +339,11 @@ public class GameStatus
             {
                 //Last Bullet has no Direction: Test for close Position but preferr predicted over these ones
                 int dx = Utility.normalizeX(cx - bulletsOld[i].X), dy = Utility.normalizeY(cy - bulletsOld[i].Y);
-                // Subtracting 64 has no effect on which match wins, and there is no distance
-                // limit, so any old bullet without a direction can be matched.
+                // Subtracting 64 has no effect on which match wins. Only an old bullet within two
+                // shot steps a frame counts, so a new shot is not matched to one far away.
                 int dist = dx * dx + dy * dy - 64;
-                if (dist < safeDistance)
+                int reach = 2 * BULLETSPEED * frameFactor;
+                if (dx * dx + dy * dy < reach * reach && dist < safeDistance)
                 {
                     safeDistance = dist;
                     indexSafe = i;

@@ -67,6 +67,17 @@ public class FrameTests
     }
 
     [Fact]
+    public void ANewShotIsNotTakenForAFarSaucerShot()
+    {
+        var game = new GameStatus();
+        var worker = new PlayerWorker(null);
+        var saucerAndShip = new[] { Position(300, 400, 14), [0xC929], Position(500, 600, 0), Vector(6, 30, 40, 12), Vector(6, -30, -40, 12) };
+        worker.InterpretFrame(Frame([.. saucerAndShip, Position(305, 400, 0), Vector(7, 0, 0, 15)]), game, 1);
+        worker.InterpretFrame(Frame([.. saucerAndShip, Position(311, 400, 0), Vector(7, 0, 0, 15), Position(520, 620, 0), Vector(7, 0, 0, 15)]), game, 1);
+        Assert.Equal((true, 1, false, 0), (game.bullets[0].FromSaucer, game.bullets[0].LifeCounter, game.bullets[1].FromSaucer, game.bullets[1].LifeCounter));
+    }
+
+    [Fact]
     public void CoordinatesWrapOntoThePlayfield()
     {
         Assert.Equal((-424, -368, 511, 383), (Utility.normalizeX(600), Utility.normalizeY(400), Utility.normalizeX(-513), Utility.normalizeY(-385)));
