@@ -511,7 +511,10 @@ public class GameStatus
         for (int b = 0; b < numBullets; b++)
         {
             // Asteroid and bullet positions are projected without normalization, as for the ship.
+            // A bullet's age and shooter go with it, its age moved on by the frames projected.
             bullets[b].HasDirection = real.bullets[b].HasDirection;
+            bullets[b].LifeCounter = real.bullets[b].LifeCounter + frames;
+            bullets[b].FromSaucer = real.bullets[b].FromSaucer;
             if (bullets[b].HasDirection)
             {
                 bullets[b].DX = real.bullets[b].DX;
@@ -525,8 +528,7 @@ public class GameStatus
                 bullets[b].Y = real.bullets[b].Y;
             }
         }
-        // The hit flags are recomputed on the projected positions. FramesLeft comes from this
-        // instance's bullets, since it is not copied from `real`.
+        // The hit flags are recomputed on the projected positions and ages.
         for (int a = 0; a < numAsteroids; a++)
         {
             asteroids[a].IsHit = IsHitSoon(a);

@@ -78,6 +78,18 @@ public class FrameTests
     }
 
     [Fact]
+    public void APredictionAgesTheShotsItMovesOn()
+    {
+        var real = new GameStatus { numAsteroids = 1, numBullets = 1 };
+        (real.asteroids[0].X, real.asteroids[0].Size) = (200, 15);
+        (real.bullets[0].HasDirection, real.bullets[0].DX, real.bullets[0].LifeCounter) = (true, 8, 60);
+        var predicted = new GameStatus();
+        predicted.PredictStatus(real, 2);
+        // Eight frames are left to the shot, at 8 a frame from 16: it ends short of the rock at 200.
+        Assert.False(predicted.asteroids[0].IsHit);
+    }
+
+    [Fact]
     public void CoordinatesWrapOntoThePlayfield()
     {
         Assert.Equal((-424, -368, 511, 383), (Utility.normalizeX(600), Utility.normalizeY(400), Utility.normalizeX(-513), Utility.normalizeY(-385)));
