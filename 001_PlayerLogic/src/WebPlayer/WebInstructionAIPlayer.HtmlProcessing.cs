@@ -635,14 +635,14 @@ namespace PlayerLogic.WebPlayer
                 {
                     logger.Info((LogCyvovelContext)INFRA_LOG_CYVOVEL_CONTEXT.AI, $"[OPTIMIZED] Compressing screenshot from {base64Data.Length} to {50000} chars for AI performance");
 
-                    base64Data = base64Data.Substring(0, 50000);
-                    // Cutting the base64 text at 50000 characters can break its length rule, so
-                    // '=' is appended until the length is a multiple of 4. 50000 is already a
-                    // multiple of 4, so in practice this loop adds nothing.
-                    while (base64Data.Length % 4 != 0)
-                    {
-                        base64Data += "=";
-                    }
+                    // The image is scaled down by the ratio of the lengths and saved again in its
+                    // own format, so the AI gets the whole picture, only smaller.
+                    using var image = new System.Drawing.Bitmap(new MemoryStream(Convert.FromBase64String(base64Data)));
+                    double scale = Math.Sqrt(50000.0 / base64Data.Length);
+                    using var smaller = new System.Drawing.Bitmap(image, (int)(image.Width * scale), (int)(image.Height * scale));
+                    using var output = new MemoryStream();
+                    smaller.Save(output, image.RawFormat);
+                    base64Data = Convert.ToBase64String(output.ToArray());
                 }
 
                 return screenshot.Contains(",") ? screenshot.Split(',')[0] + "," + base64Data : base64Data;
