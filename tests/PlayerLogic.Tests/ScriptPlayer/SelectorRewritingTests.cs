@@ -33,6 +33,12 @@ public class SelectorRewritingTests
         Assert.Equal(expected, Select(rewritten));
     }
 
+    [Fact]
+    public void APatternThatHoldsThePlaceholderTextIsRewrittenOnce()
+    {
+        Assert.Equal("database", Select(WildcardXPathRewriter.TryRewrite("//a[text()='data']", "data", "data*")));
+    }
+
     [Theory]
     [InlineData("//a[text()='" + P + "']", "data")]
     [InlineData("//a[text()!='" + P + "']", "data*")]

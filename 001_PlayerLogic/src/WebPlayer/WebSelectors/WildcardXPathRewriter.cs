@@ -43,19 +43,17 @@ namespace PlayerLogic.WebPlayer.WebSelectors
 
             var segments = wildcardMatcher.Segments;
             var rewritten = xpath;
+            int searchFrom = 0;
             // The loop stops after MaxOccurrences rewrites; an XPath with more placeholders
             // returns null and keeps its exact match.
             for (int pass = 0; pass < MaxOccurrences; pass++)
             {
-                int index = rewritten.IndexOf(placeholder, StringComparison.Ordinal);
+                int index = rewritten.IndexOf(placeholder, searchFrom, StringComparison.Ordinal);
                 if (index < 0)
                 {
                     return rewritten;
                 }
 
-                // Each rewrite removes the placeholder it found, so the next IndexOf finds the
-                // next one. A pattern segment that contains the placeholder text would be found
-                // again and rewritten in a later pass.
                 var next = RewriteComparisonAt(rewritten, index, placeholder, segments);
                 if (next == null)
                 {
@@ -63,6 +61,10 @@ namespace PlayerLogic.WebPlayer.WebSelectors
                     // XPath is never left half wildcard and half exact.
                     return null;
                 }
+                // The next search starts past the placeholder, shifted by the change in length, so
+                // it lands at the end of the inserted tests: a pattern segment that holds the
+                // placeholder text stands in those tests and is not rewritten again.
+                searchFrom = index + placeholder.Length + 1 + next.Length - rewritten.Length;
                 rewritten = next;
             }
             return null;
