@@ -61,9 +61,10 @@ namespace PlayerLogic.WebPlayer.WebSelectors
                     // XPath is never left half wildcard and half exact.
                     return null;
                 }
-                // The next search starts past the placeholder, shifted by the change in length, so
-                // it lands at the end of the inserted tests: a pattern segment that holds the
-                // placeholder text stands in those tests and is not rewritten again.
+                // The next search starts past the placeholder's closing quote, shifted by the change
+                // in length: at the end of the inserted tests, or as many characters before it as
+                // the functions around the literal took after the quote. A pattern segment that
+                // holds the placeholder text stands in those tests and is not rewritten again.
                 searchFrom = index + placeholder.Length + 1 + next.Length - rewritten.Length;
                 rewritten = next;
             }
